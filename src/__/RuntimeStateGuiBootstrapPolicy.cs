@@ -1,0 +1,10 @@
+namespace UsbReadOnlyGuard
+{
+    internal static class RuntimeStateGuiBootstrapPolicy
+    {
+        internal static bool CanOpenMainForm(RuntimeStateMigrationResult migration)
+        {
+            return migration != null && migration.CanUseCurrentRoot;
+        }
+    }
+}
