@@ -455,7 +455,7 @@ namespace UsbReadOnlyGuard
                 }
 
                 var snapshot = LicensePolicy.Evaluate(state, now);
-                if (snapshot.Access == LicenseAccess.Full &&
+                if (snapshot.Access == LicenseAccess.Valid &&
                     now >= state.LastTrustedUtc &&
                     now - state.LastTrustedUtc >= SaveInterval)
                 {

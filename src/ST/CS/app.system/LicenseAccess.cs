@@ -1,0 +1,10 @@
+namespace UsbReadOnlyGuard
+{
+internal enum LicenseAccess
+{
+    Valid,
+    Expired,
+    ClockRollback,
+    InvalidState
+}
+}

@@ -1,0 +1,9 @@
+namespace UsbReadOnlyGuard {
+    internal enum ProgramLaunchMode {
+        Rejected,
+        Gui,
+        Service,
+        FullRestoreHandoff,
+        FullRestoreRecovery
+    }
+}

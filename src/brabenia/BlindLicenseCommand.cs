@@ -1,0 +1,9 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum BlindLicenseCommand
+    {
+        None,
+        Renew,
+        Unlimited
+    }
+}
