@@ -45,7 +45,7 @@ namespace UsbReadOnlyGuard {
                 if ((!current && !legacy) || transaction.Stage == RuntimeStateServiceStopStage.DoNotRestore) throw new System.Security.SecurityException("The durable migration transaction does not authorize this service mutation.");
                 if (!requireRestart) {
                     if (restoring) throw new System.Security.SecurityException("A rollback-bound authority cannot stop or terminate services.");
-                    RuntimeStateServiceStopStage required = current ? RuntimeStateServiceStopStage.CurrentStopped : RuntimeStateServiceStopStage.LegacyStopped;
+                    RuntimeStateServiceStopStage required = current ? RuntimeStateServiceStopStage.Planned : RuntimeStateServiceStopStage.CurrentStopped;
                     if (transaction.Stage != required) throw new System.Security.SecurityException("The durable migration transaction is not at the required stop stage.");
                 } else {
                     if (!restoring) throw new System.Security.SecurityException("The durable migration transaction has not entered rollback.");

@@ -739,7 +739,7 @@ namespace UsbReadOnlyGuard
                 RequestId = ServiceCommandValidator.IsCanonicalRequestId(requestId) ? requestId : NewCorrelationId(),
                 Success = false,
                 Status = null,
-                Error = ProtectionError.FromMessage(code, step, target, message, exception == null ? message : exception.ToString(), true)
+                Error = ProtectionError.FromMessage(code, step, target, message, exception == null ? message : ServiceCommandValidator.IsSafeText(exception.Message, 512, true) ? exception.Message : exception.GetType().FullName, true)
             };
         }
 

@@ -937,7 +937,7 @@ namespace UsbReadOnlyGuard
                             disk.DevicePath,
                             devicePath,
                             "USB 存储设备",
-                            UsbAuditDeviceBusType.Usb));
+                            UsbAuditDeviceBusType.Usb, disk.SerialNumber));
                         if (mappings.Count == 128)
                         {
                             break;

@@ -844,7 +844,7 @@ namespace UsbReadOnlyGuard
         {
             return new WindowsEventLogOperationException(
                 WindowsEventLogFailure.IsMissing(error)
-                    ? SecurityEventBookmarkValidationKind.CursorUnavailable
+                    ? SecurityEventBookmarkValidationKind.Missing
                     : SecurityEventBookmarkValidationKind.Corrupt,
                 operation,
                 error);

@@ -375,7 +375,7 @@ namespace UsbReadOnlyGuard
             foreach (var path in GetDataFiles().OrderBy(GetSequence))
             {
                 var info = new FileInfo(path);
-                identityBuilder.Append(Path.GetFileName(path));
+                identityBuilder.Append(GetSequence(path).ToString(CultureInfo.InvariantCulture));
                 identityBuilder.Append('|');
                 identityBuilder.Append(info.Length.ToString(CultureInfo.InvariantCulture));
                 identityBuilder.Append('|');

@@ -12,7 +12,7 @@ namespace UsbReadOnlyGuard
         internal static FullRestoreResultViewModel Create(FullRestoreResult result)
         {
             if (result == null) return MissingResult();
-            if (IsContradictory(result) || result.LastStage == FullRestoreStage.None) return UntrustedResult(result, "完全恢复结果缺少可信阶段证据或包含相互矛盾的完成信息。");
+            if (IsContradictory(result) || result.LastStage == FullRestoreStage.NotStarted) return UntrustedResult(result, "完全恢复结果缺少可信阶段证据或包含相互矛盾的完成信息。");
             bool completed = HasTrustedCompletedEvidence(result);
             if (result.Completed && !completed) return UntrustedResult(result, "结果带有完成标记，但缺少完整且一致的完成证据。");
             bool handoff = HasTrustedHandoffEvidence(result);
@@ -49,7 +49,7 @@ namespace UsbReadOnlyGuard
                 conclusion,
                 items,
                 FormatTechnicalDetail(result),
-                completed ? FullRestoreVisualState.Completed : (handoff ? FullRestoreVisualState.PendingHandoff : FullRestoreVisualState.Failed),
+                completed ? FullRestoreVisualState.Success : (handoff ? FullRestoreVisualState.Busy : FullRestoreVisualState.Error),
                 handoff,
                 completed || handoff);
         }
@@ -102,7 +102,7 @@ namespace UsbReadOnlyGuard
         private static FullRestoreUiItem InstallFilesItem(FullRestoreResult result, bool handoffPending, bool trustedCompleted)
         {
             if (trustedCompleted) return RestoredWhen("安装文件", true, "完成证据确认安装文件和运行目录已由安全助手清理。", null);
-            return new FullRestoreUiItem("安装文件", handoffPending ? FullRestoreUiItemStatus.Deferred : FullRestoreUiItemStatus.Incomplete, handoffPending ? "等待退出后处理：安全清理助手将在本程序退出后核验并删除安装文件。当前状态不是错误。" : SafeReason(FailureReason(result, new string[] { "install-root" }), "没有确认安装文件已安全删除的正向证据。"));
+            return new FullRestoreUiItem("安装文件", handoffPending ? FullRestoreUiItemStatus.PendingExit : FullRestoreUiItemStatus.Incomplete, handoffPending ? "等待退出后处理：安全清理助手将在本程序退出后核验并删除安装文件。当前状态不是错误。" : SafeReason(FailureReason(result, new string[] { "install-root" }), "没有确认安装文件已安全删除的正向证据。"));
         }
 
         private static FullRestoreUiItem RestoredWhen(string name, bool restored, string successReason, string failureReason) =>

@@ -217,8 +217,8 @@ namespace UsbReadOnlyGuard
             ProcessId = record.ProcessId;
             Scope = record.FileExists &&
                 record.BinaryEvidence == ServiceBinaryEvidence.VerifiedLegacy
-                    ? VerifiedLegacyCapabilityScope.Exact
-                    : VerifiedLegacyCapabilityScope.MissingArtifact;
+                    ? VerifiedLegacyCapabilityScope.FullFilesCleanup
+                    : VerifiedLegacyCapabilityScope.ServiceRegistrationOnly;
         }
 
         public string ServiceName { get; private set; }

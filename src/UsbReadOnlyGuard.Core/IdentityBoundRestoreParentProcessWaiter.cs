@@ -32,7 +32,7 @@ internal sealed class IdentityBoundRestoreParentProcessWaiter
                 return true;
             }
             if (session.StartedUtc.Kind != DateTimeKind.Utc
-                || session.StartedUtc != expectedStartedUtc)
+                || session.StartedUtc.Ticks / TimeSpan.TicksPerMillisecond != expectedStartedUtc.Ticks / TimeSpan.TicksPerMillisecond)
             {
                 return true;
             }

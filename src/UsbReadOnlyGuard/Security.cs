@@ -79,7 +79,7 @@ namespace UsbReadOnlyGuard
             ProtectionTransaction transaction = journal.Load();
             if (transaction == null ||
                 transaction.Stage != TransactionStage.Active ||
-                transaction.Operation != ProtectionOperation.Enable ||
+                transaction.Operation != ProtectionTransitionOperation.None ||
                 transaction.Mode != ProtectionMode.AllReadOnly ||
                 transaction.TargetMode != ProtectionMode.AllReadOnly ||
                 transaction.SourceConfigurationVersion != configuration.Version ||

@@ -91,6 +91,10 @@ namespace UsbReadOnlyGuard
         Unknown,
         Verified,
         Failed,
-        NotApplicable
+        NotApplicable,
+        Unverified = Unknown,
+        Passed = Verified,
+        ProductOwned = Verified,
+        NotProductOwned = Failed
     }
 }

@@ -5,7 +5,7 @@ using System.Management;
 namespace UsbReadOnlyGuard
 {
     // Device-control synchronization decorator for the protection mode coordinator.
-    internal sealed class DeviceControlSynchronizedProtectionModeCoordinator : IProtectionModeCoordinator
+    internal sealed class DeviceControlSynchronizedProtectionModeCoordinator : IProtectionModeCoordinator, IServiceLifecycleCommandCoordinator
     {
         private readonly IProtectionModeCoordinator inner;
         private readonly IDeviceControlEnforcer enforcer;
@@ -110,6 +110,15 @@ namespace UsbReadOnlyGuard
         public DevicePolicyStatus PrepareUninstall(long expectedVersion)
         {
             return inner.PrepareUninstall(expectedVersion);
+        }
+
+        public ServiceLifecycleCommandResult ExecuteLifecycleCommand(ServiceCommandKind command, long expectedVersion)
+        {
+            IServiceLifecycleCommandCoordinator lifecycle = inner as IServiceLifecycleCommandCoordinator;
+            if (lifecycle != null) return lifecycle.ExecuteLifecycleCommand(command, expectedVersion);
+            return new ServiceLifecycleCommandResult(command == ServiceCommandKind.PrepareUninstall
+                ? inner.PrepareUninstall(expectedVersion) : inner.PrepareUpdate(expectedVersion),
+                ServiceLifecycleCommandOutcome.CommittedOrPostJournalFailure);
         }
 
         private void SynchronizeIfConfirmed()

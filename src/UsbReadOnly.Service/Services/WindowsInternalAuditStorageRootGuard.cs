@@ -13,7 +13,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace UsbReadOnlyGuard
 {
-    internal sealed class WindowsInternalAuditStorageRootGuard : IAuditStorageRootGuard
+    internal sealed class WindowsInternalAuditStorageRootGuard : IAuditStorageRootGuard, IAuditLogRootGuard
     {
         private const uint DriveFixed = 3;
 
@@ -74,6 +74,14 @@ namespace UsbReadOnlyGuard
                 Directory.GetAccessControl(programData));
             SecureStateDirectory.ValidateRequiredSecurity(
                 Directory.GetAccessControl(actualRoot));
+        }
+
+        // 日志窗口读取前的检查：目录尚未创建时没有日志可读；已存在的目录必须通过与服务相同的身份和 ACL 检查。
+        public bool ValidateForRead(string root)
+        {
+            if (!Directory.Exists(root)) return false;
+            ValidateExisting(root);
+            return true;
         }
 
         private static void ValidateInternalDisk(char driveLetter)

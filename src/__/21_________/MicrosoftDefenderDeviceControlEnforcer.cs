@@ -255,12 +255,12 @@ internal sealed class MicrosoftDefenderDeviceControlEnforcer : IDeviceControlEnf
 
     private static bool MatchesDword(RegistryValueSnapshot value, int expected)
     {
-        return value != null && value.Exists && value.Kind == RegistryValueKind.DWord && value.DwordValue == expected;
+        return value != null && value.Exists && value.Kind == (int)RegistryValueKind.DWord && value.DwordValue == expected;
     }
 
     private static bool MatchesString(RegistryValueSnapshot value, string expected)
     {
-        return value != null && value.Exists && value.Kind == RegistryValueKind.String && PathEquals(value.StringValue, expected);
+        return value != null && value.Exists && value.Kind == (int)RegistryValueKind.String && PathEquals(value.StringValue, expected);
     }
 
     private static bool Matches(RegistryValueSnapshot left, RegistryValueSnapshot right)

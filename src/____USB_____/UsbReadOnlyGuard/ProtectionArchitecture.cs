@@ -257,7 +257,7 @@ namespace UsbReadOnlyGuard {
                     if (transaction.TargetConfigurationVersion
                         != transaction.SourceConfigurationVersion)
                         return "Protection transaction operation version is invalid.";
-                    if (transaction.Stage != TransactionStage.Active
+                    if (transaction.Stage != TransactionStage.Preparing
                         && transaction.Stage != TransactionStage.RecoveryRequired)
                         return "Protection transaction operation stage is invalid.";
                     break;
@@ -268,7 +268,7 @@ namespace UsbReadOnlyGuard {
                     if (transaction.TargetConfigurationVersion
                         != transaction.SourceConfigurationVersion)
                         return "Protection transaction operation version is invalid.";
-                    if (transaction.Stage != TransactionStage.Active
+                    if (transaction.Stage != TransactionStage.Preparing
                         && transaction.Stage != TransactionStage.RecoveryRequired)
                         return "Protection transaction operation stage is invalid.";
                     break;

@@ -470,8 +470,8 @@ namespace UsbReadOnlyGuard
                 { return Missing(); }
                 var kind = key.GetValueKind(parts[1]);
                 var raw = key.GetValue(parts[1], null, RegistryValueOptions.DoNotExpandEnvironmentNames);
-                if (kind == RegistryValueKind.DWord) { return new RegistryValueSnapshot { Exists = true, Kind = RegistryValueKind.DWord, DwordValue = Convert.ToInt32(raw), StringValue = string.Empty }; }
-                if (kind == RegistryValueKind.String) { return new RegistryValueSnapshot { Exists = true, Kind = RegistryValueKind.String, DwordValue = 0, StringValue = Convert.ToString(raw) ?? string.Empty }; }
+                if (kind == RegistryValueKind.DWord) { return new RegistryValueSnapshot { Exists = true, Kind = (int)RegistryValueKind.DWord, DwordValue = Convert.ToInt32(raw), StringValue = string.Empty }; }
+                if (kind == RegistryValueKind.String) { return new RegistryValueSnapshot { Exists = true, Kind = (int)RegistryValueKind.String, DwordValue = 0, StringValue = Convert.ToString(raw) ?? string.Empty }; }
                 throw new InvalidOperationException("Defender Device Control registry value has an unsupported type.");
             }
         }
@@ -498,8 +498,8 @@ namespace UsbReadOnlyGuard
                 }
                 using (var key = hklm.CreateSubKey(parts[0], true))
                 {
-                    if (value.Kind == RegistryValueKind.DWord) { key.SetValue(parts[1], value.DwordValue, RegistryValueKind.DWord); }
-                    else if (value.Kind == RegistryValueKind.String) { key.SetValue(parts[1], value.StringValue, RegistryValueKind.String); }
+                    if (value.Kind == (int)RegistryValueKind.DWord) { key.SetValue(parts[1], value.DwordValue, RegistryValueKind.DWord); }
+                    else if (value.Kind == (int)RegistryValueKind.String) { key.SetValue(parts[1], value.StringValue, RegistryValueKind.String); }
                     else { throw new InvalidOperationException("Registry restore value type is unsupported."); }
                     key.Flush();
                 }
@@ -515,7 +515,7 @@ namespace UsbReadOnlyGuard
         }
         private static RegistryValueSnapshot Missing()
         {
-            return new RegistryValueSnapshot { Exists = false, Kind = RegistryValueKind.Unknown, DwordValue = 0, StringValue = string.Empty };
+            return new RegistryValueSnapshot { Exists = false, Kind = (int)RegistryValueKind.Unknown, DwordValue = 0, StringValue = string.Empty };
         }
         private static string[] Split(string address)
         {

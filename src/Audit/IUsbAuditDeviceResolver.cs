@@ -1,0 +1,9 @@
+using System;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IUsbAuditDeviceResolver
+    {
+        UsbAuditDeviceResolution Resolve(string objectPath, DateTime eventUtc);
+    }
+}

@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IWindowsAuditCaptureSessionFactory
+    {
+        string LogDirectory { get; }
+        IWindowsAuditCaptureSession Open();
+    }
+}

@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IWindowsAuditPolicyLifecycle
+    {
+        AuditPolicyEnsureResult EnsureEnabled();
+        AuditPolicyRestoreResult Restore();
+    }
+}

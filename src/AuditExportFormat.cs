@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum AuditExportFormat
+    {
+        Csv = 1,
+        JsonLines = 2
+    }
+}

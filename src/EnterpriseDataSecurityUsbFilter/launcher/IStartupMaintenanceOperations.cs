@@ -1,0 +1,9 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupMaintenanceOperations
+    {
+        StartupMaintenanceScanResult ScanEnvironment();
+        void StopVerifiedServices();
+        RuntimeStateMigrationResult RunMigration();
+    }
+}

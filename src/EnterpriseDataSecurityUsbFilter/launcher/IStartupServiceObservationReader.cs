@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupServiceObservationReader
+    {
+        StartupServiceEvidence ReadStartupService(KnownServiceIdentity identity);
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface ISecurityEventWatcherFactory
+    {
+        ISecurityEventWatcher Create(SecurityEventWatcherRequest request);
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceBootstrapDiscoveryReader
+    {
+        ServiceDiscoveryRecord ReadKnownService(KnownServiceIdentity identity);
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceLifecycleCommandCoordinator
+    {
+        ServiceLifecycleCommandResult ExecuteLifecycleCommand(ServiceCommandKind command, long expectedVersion);
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IStateDirectoryIdentityResolver
+    {
+        string Resolve(string canonicalDirectory);
+    }
+}

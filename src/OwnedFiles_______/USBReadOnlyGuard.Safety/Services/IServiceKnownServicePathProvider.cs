@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceKnownServicePathProvider
+    {
+        string GetExpectedExecutablePath(KnownServiceIdentity identity);
+    }
+}

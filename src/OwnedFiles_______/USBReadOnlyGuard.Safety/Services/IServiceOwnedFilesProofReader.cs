@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceOwnedFilesProofReader
+    {
+        VerifiedOwnedFilesProof ReadOwnedFilesProof(string serviceName);
+    }
+}

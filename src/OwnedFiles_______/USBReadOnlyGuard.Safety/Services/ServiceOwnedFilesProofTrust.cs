@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum ServiceOwnedFilesProofTrust
+    {
+        Untrusted = 0,
+        VerifiedHandleBound = 1
+    }
+}

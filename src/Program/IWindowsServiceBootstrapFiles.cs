@@ -1,0 +1,10 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IWindowsServiceBootstrapFiles
+    {
+        WindowsBootstrapFileObservation InspectExecutable(
+            string normalizedExecutablePath,
+            KnownServiceIdentity identity);
+        void RemoveOwnedFilesExact(VerifiedOwnedFilesProof proof);
+    }
+}

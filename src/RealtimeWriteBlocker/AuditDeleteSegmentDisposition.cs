@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum AuditDeleteSegmentDisposition
+    {
+        RemoveWholeSegment = 1,
+        RewriteMatchingRecords = 2
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServicePipeAsyncCancellation
+    {
+        void CancelPendingIo();
+    }
+}

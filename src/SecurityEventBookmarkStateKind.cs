@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum SecurityEventBookmarkStateKind
+    {
+        Bookmark = 1,
+        EmptyBaseline = 2
+    }
+}

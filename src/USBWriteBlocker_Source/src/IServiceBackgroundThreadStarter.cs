@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceBackgroundThreadStarter
+    {
+        ServiceBackgroundThreadStartResult Start(ThreadStart callback, string name);
+    }
+}

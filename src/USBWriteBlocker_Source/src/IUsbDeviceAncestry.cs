@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IUsbDeviceAncestry
+    {
+        UsbConnectionState Classify(string pnpInstanceId);
+    }
+}

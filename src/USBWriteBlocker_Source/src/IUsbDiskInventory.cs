@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IUsbDiskInventory
+    {
+        IList<UsbDisk> GetUsbDisks();
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IUsbDiskSnapshotSource
+    {
+        DiskInventorySnapshot Capture();
+    }
+}

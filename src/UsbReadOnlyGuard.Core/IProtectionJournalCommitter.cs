@@ -1,0 +1,6 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IProtectionJournalCommitter : IAtomicStateCommitter
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum PolicyKind
+    {
+        OfficialRemovableDisk = 1,
+        CompatibilityStorageDevice = 2
+    }
+}

@@ -1,0 +1,30 @@
+using System.Security.Principal;
+
+namespace UsbReadOnlyGuard
+{
+    internal sealed class WindowsAdministrativeIdentity : IAdministrativeIdentity
+    {
+        public SecurityIdentifier CurrentUser
+        {
+            get
+            {
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    return identity.User;
+                }
+            }
+        }
+
+        public bool IsElevatedAdministrator
+        {
+            get
+            {
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    return new WindowsPrincipal(identity)
+                        .IsInRole(WindowsBuiltInRole.Administrator);
+                }
+            }
+        }
+    }
+}

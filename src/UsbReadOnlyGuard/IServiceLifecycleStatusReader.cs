@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceLifecycleStatusReader
+    {
+        ServiceLifecycleStatus Inspect();
+    }
+}

@@ -1,0 +1,9 @@
+using System.IO.Pipes;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IServicePipeClientAuthorizer
+    {
+        bool IsAuthorized(NamedPipeServerStream pipe);
+    }
+}

@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IServicePipeRequestServer
+    {
+        void ServeOne(CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,9 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceRuntimeControl
+    {
+        DevicePolicyStatus Inspect();
+        DevicePolicyStatus PrepareUpdate(long expectedConfigurationVersion);
+        DevicePolicyStatus PrepareUninstall(long expectedConfigurationVersion);
+    }
+}

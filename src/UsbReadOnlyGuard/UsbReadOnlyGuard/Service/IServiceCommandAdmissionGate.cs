@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceCommandAdmissionGate
+    {
+        IServiceCommandExecutionLease TryBeginCommand(ServiceCommandKind command);
+    }
+}

@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IServiceProtectionPauseControl
+    {
+        bool BeginProtectionPause(string token);
+        bool EndProtectionPause(string token);
+    }
+}

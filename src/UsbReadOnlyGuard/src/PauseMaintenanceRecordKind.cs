@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum PauseMaintenanceRecordKind
+    {
+        Primary = 1,
+        FinalizationCorrection = 2
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IUsbAuditObserver
+    {
+        void OnAuditRecordsAvailable(UsbAuditBatchNotification notification);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupClock
+    {
+        DateTime UtcNow { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupProtectionVerifier
+    {
+        StartupProtectionVerification VerifyProtection();
+    }
+}

@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupProvisioningPort
+    {
+        void InstallCurrentService();
+        void StartCurrentService();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupSelfHealingRunner
+    {
+        StartupResult Run(Action<StartupProgress> publishProgress);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupServiceRepairRunner
+    {
+        StartupResult RepairService(Action<StartupProgress> publishProgress);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IStartupWaiter
+    {
+        void Wait(TimeSpan duration);
+    }
+}

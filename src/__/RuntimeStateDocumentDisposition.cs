@@ -1,0 +1,8 @@
+namespace UsbReadOnlyGuard
+{
+    internal enum RuntimeStateDocumentDisposition
+    {
+        Migrate = 1,
+        PreserveInLegacy = 2
+    }
+}

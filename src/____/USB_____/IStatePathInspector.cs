@@ -1,0 +1,9 @@
+using System.IO;
+
+namespace UsbReadOnlyGuard
+{
+    internal interface IStatePathInspector
+    {
+        bool TryGetAttributes(string path, out FileAttributes attributes);
+    }
+}
