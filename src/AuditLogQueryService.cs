@@ -76,7 +76,6 @@ namespace UsbReadOnlyGuard
             var full = Path.GetFullPath(destinationPath);
             exportGuard.Validate(full, root);
             var filter = query.Copy();
-            filter.Skip = 0;
             var result = new AuditExportResult { Path = full };
             var statistics = new AuditQueryPage();
             var temporary = full + "." + Guid.NewGuid().ToString("N") + ".tmp";
@@ -156,22 +155,33 @@ namespace UsbReadOnlyGuard
         private IList<AuditQuerySegment> ListSegments()
         {
             var index = ReadIndex();
-            var segments = new List<AuditQuerySegment>();
-            var paths = Directory.GetFiles(root, "audit-*.jsonl")
-                .Where(path => !string.Equals(Path.GetFileName(path), LedgerFileName, StringComparison.OrdinalIgnoreCase))
-                .Concat(Directory.GetFiles(root, "active-*.jsonl.tmp"));
-            foreach (var path in paths)
+            // 先列出正在写入的分段，再列出已关闭分段：两次列举之间被定稿（改名）的分段会以关闭名称出现，按序号只读取一次。
+            var activePaths = Directory.GetFiles(root, "active-*.jsonl.tmp");
+            var closedPaths = Directory.GetFiles(root, "audit-*.jsonl")
+                .Where(path => !string.Equals(Path.GetFileName(path), LedgerFileName, StringComparison.OrdinalIgnoreCase));
+            var segments = new Dictionary<long, AuditQuerySegment>();
+            foreach (var path in closedPaths.Concat(activePaths))
             {
                 var info = new FileInfo(path);
-                if ((info.Attributes & (FileAttributes.ReparsePoint | FileAttributes.Directory)) != 0)
+                var sequence = GetSequence(info.Name);
+                if (segments.ContainsKey(sequence)) continue;
+                var active = info.Name.EndsWith(".jsonl.tmp", StringComparison.OrdinalIgnoreCase);
+                if (!info.Exists)
+                {
+                    // 已关闭分段在列举后被删除时跳过；正在写入的分段改名后在读取时按序号重新定位。
+                    if (!active) continue;
+                }
+                else if ((info.Attributes & (FileAttributes.ReparsePoint | FileAttributes.Directory)) != 0)
+                {
                     throw new InvalidDataException("审计日志文件是重解析点或目录，已拒绝读取：" + info.Name);
+                }
                 var segment = new AuditQuerySegment
                 {
                     Path = info.FullName,
                     FileName = info.Name,
-                    Sequence = GetSequence(info.Name),
-                    IsActive = info.Name.EndsWith(".jsonl.tmp", StringComparison.OrdinalIgnoreCase),
-                    Length = info.Length,
+                    Sequence = sequence,
+                    IsActive = active,
+                    Length = info.Exists ? info.Length : -1L,
                     MaximumLineBytes = MaximumLineBytes
                 };
                 AuditQueryIndexEntry entry;
@@ -189,9 +199,9 @@ namespace UsbReadOnlyGuard
                 {
                     segment.RecordCount = -1L;
                 }
-                segments.Add(segment);
+                segments.Add(sequence, segment);
             }
-            return segments.OrderByDescending(item => item.Sequence).ToList();
+            return segments.Values.OrderByDescending(item => item.Sequence).ToList();
         }
 
         private Dictionary<string, AuditQueryIndexEntry> ReadIndex()

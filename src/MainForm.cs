@@ -43,6 +43,7 @@ namespace UsbReadOnlyGuard
         private DashboardViewModel view;
         private DevicePolicyManagementSnapshot policy;
         private DeviceApprovalUiSnapshot approval;
+        private string sessionTechnical;
         private int refreshTicks;
         private bool startupFinished;
 
@@ -372,7 +373,7 @@ namespace UsbReadOnlyGuard
             }
         }
 
-        internal async Task RefreshAsync()
+        private async Task RefreshAsync()
         {
             if (!interaction.TryBeginInspection())
             {
@@ -395,6 +396,7 @@ namespace UsbReadOnlyGuard
                         failure = exception;
                     }
                 });
+                if (IsDisposed) return;
                 if (inspection != null)
                 {
                     externalBusy = inspection.Report.State == OverallState.Busy;
@@ -434,6 +436,7 @@ namespace UsbReadOnlyGuard
                 }
                 serviceSnapshot = services.Services.Inspect();
             });
+            if (IsDisposed) return;
             if (approvalSnapshot != null)
             {
                 ShowPolicy(approvalSnapshot.Policy);
@@ -458,7 +461,7 @@ namespace UsbReadOnlyGuard
             officialSummary.Text = model.OfficialPolicySummary;
             compatibilitySummary.Text = model.CompatibilityPolicySummary;
             deviceSummary.Text = model.DeviceSummary;
-            technicalDetail.Text = model.TechnicalDetail ?? string.Empty;
+            technicalDetail.Text = JoinTechnical(model.TechnicalDetail, sessionTechnical);
             actionButton.Text = model.ActionText;
             actionButton.AccessibleName = model.ActionText;
             actionButton.Enabled = model.ActionEnabled;
@@ -816,6 +819,7 @@ namespace UsbReadOnlyGuard
             try
             {
                 ApplicationUpdateCheckResult result = await Task.Run(() => services.Updates.Check());
+                if (IsDisposed) return;
                 if (result.UpdateAvailable)
                 {
                     updateStatus.ForeColor = UiTheme.Warning;
@@ -830,7 +834,7 @@ namespace UsbReadOnlyGuard
             catch (Exception exception)
             {
                 if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                if (manual)
+                if (manual && !IsDisposed)
                 {
                     updateStatus.ForeColor = UiTheme.Error;
                     updateStatus.Text = "检查更新失败：" + DiagnosticReportSanitizer.Sanitize(exception.Message);
@@ -895,9 +899,17 @@ namespace UsbReadOnlyGuard
             services.DeviceChanges.Dispose();
         }
 
+        // Startup and full-restore details stay under the dashboard's own detail for the session.
         private void AppendTechnical(string text)
         {
-            technicalDetail.AppendText((technicalDetail.TextLength == 0 ? string.Empty : Environment.NewLine) + text);
+            sessionTechnical = JoinTechnical(sessionTechnical, text);
+            technicalDetail.Text = JoinTechnical(view == null ? null : view.TechnicalDetail, sessionTechnical);
+        }
+
+        private static string JoinTechnical(string first, string second)
+        {
+            if (string.IsNullOrEmpty(first)) return second ?? string.Empty;
+            return string.IsNullOrEmpty(second) ? first : first + Environment.NewLine + Environment.NewLine + second;
         }
 
         private void Post(Action action)

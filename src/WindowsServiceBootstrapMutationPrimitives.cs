@@ -45,10 +45,10 @@ namespace UsbReadOnlyGuard
                 if (!Scm.ControlService(service, Scm.SERVICE_CONTROL_STOP, out ignored))
                 {
                     int error = Marshal.GetLastWin32Error();
-                    if (error != Scm.ERROR_SERVICE_NOT_ACTIVE)
+                    if (error != Scm.ERROR_SERVICE_NOT_ACTIVE && error != Scm.ERROR_SERVICE_CANNOT_ACCEPT_CTRL)
                         throw new Win32Exception(error, "The service stop request failed.");
                 }
-                WaitForStopped(service);
+                WaitForStopped(service, 0u);
             }
         }
 
@@ -89,7 +89,9 @@ namespace UsbReadOnlyGuard
                     if (wait != Scm.WAIT_OBJECT_0)
                         throw new TimeoutException("The service process did not exit in time.");
                 }
-                WaitForStopped(service);
+                // The SCM may already restart it under a recovery action: wait only
+                // until it no longer reports the terminated process.
+                WaitForStopped(service, (uint)record.ProcessId);
             }
         }
 
@@ -150,13 +152,14 @@ namespace UsbReadOnlyGuard
             }
         }
 
-        private void WaitForStopped(Scm.Handle service)
+        private void WaitForStopped(Scm.Handle service, uint goneProcessId)
         {
             DateTime deadline = DateTime.UtcNow + timeout;
             while (true)
             {
                 Scm.SERVICE_STATUS_PROCESS status = Scm.QueryStatus(service);
                 if (status.dwCurrentState == Scm.SERVICE_STOPPED) return;
+                if (goneProcessId != 0u && status.dwProcessId != goneProcessId) return;
                 if (DateTime.UtcNow >= deadline)
                     throw new TimeoutException("The service did not stop in time.");
                 Thread.Sleep(PollInterval);
@@ -217,6 +220,7 @@ namespace UsbReadOnlyGuard
             internal const uint SYNCHRONIZE = 0x00100000u;
             internal const uint WAIT_OBJECT_0 = 0u;
             internal const int ERROR_INSUFFICIENT_BUFFER = 122;
+            internal const int ERROR_SERVICE_CANNOT_ACCEPT_CTRL = 1061;
             internal const int ERROR_SERVICE_NOT_ACTIVE = 1062;
             internal const int ERROR_SERVICE_MARKED_FOR_DELETE = 1072;
             private const int SC_STATUS_PROCESS_INFO = 0;
