@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace UsbReadOnlyGuard
@@ -13,9 +12,6 @@ namespace UsbReadOnlyGuard
     // active-*.jsonl.tmp），按从新到旧的顺序返回记录；删除通过分段存储的删除后端完成。
     internal sealed class AuditLogQueryService
     {
-        private const string LedgerFileName = "audit-batches.jsonl";
-        private const string IndexFileName = "audit-index.json";
-        private const int MaximumLineBytes = 16 * 1024 * 1024;
         private const int ReadChunkBytes = 64 * 1024;
         private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
 
@@ -157,13 +153,12 @@ namespace UsbReadOnlyGuard
             var index = ReadIndex();
             // 先列出正在写入的分段，再列出已关闭分段：两次列举之间被定稿（改名）的分段会以关闭名称出现，按序号只读取一次。
             var activePaths = Directory.GetFiles(root, "active-*.jsonl.tmp");
-            var closedPaths = Directory.GetFiles(root, "audit-*.jsonl")
-                .Where(path => !string.Equals(Path.GetFileName(path), LedgerFileName, StringComparison.OrdinalIgnoreCase));
+            var closedPaths = ClosedSegmentPaths();
             var segments = new Dictionary<long, AuditQuerySegment>();
             foreach (var path in closedPaths.Concat(activePaths))
             {
                 var info = new FileInfo(path);
-                var sequence = GetSequence(info.Name);
+                var sequence = SegmentedAuditLogStore.GetSequence(info.Name);
                 if (segments.ContainsKey(sequence)) continue;
                 var active = info.Name.EndsWith(".jsonl.tmp", StringComparison.OrdinalIgnoreCase);
                 if (!info.Exists)
@@ -182,7 +177,7 @@ namespace UsbReadOnlyGuard
                     Sequence = sequence,
                     IsActive = active,
                     Length = info.Exists ? info.Length : -1L,
-                    MaximumLineBytes = MaximumLineBytes
+                    MaximumLineBytes = SegmentedAuditLogStore.MaximumLineBytes
                 };
                 AuditQueryIndexEntry entry;
                 // 索引只对内容未变的已关闭分段有效；正在写入的分段总是完整读取。
@@ -193,7 +188,7 @@ namespace UsbReadOnlyGuard
                     segment.FirstRecordUtc = entry.FirstRecordUtc;
                     segment.LastRecordUtc = entry.LastRecordUtc;
                     if (entry.MaximumLineBytes > 0)
-                        segment.MaximumLineBytes = Math.Min(MaximumLineBytes, entry.MaximumLineBytes);
+                        segment.MaximumLineBytes = Math.Min(SegmentedAuditLogStore.MaximumLineBytes, entry.MaximumLineBytes);
                 }
                 else
                 {
@@ -204,10 +199,18 @@ namespace UsbReadOnlyGuard
             return segments.Values.OrderByDescending(item => item.Sequence).ToList();
         }
 
+        // audit-*.jsonl without the batch ledger, listed when called.
+        private IList<string> ClosedSegmentPaths()
+        {
+            return Directory.GetFiles(root, "audit-*.jsonl")
+                .Where(path => !string.Equals(Path.GetFileName(path), SegmentedAuditLogStore.LedgerFileName, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+        }
+
         private Dictionary<string, AuditQueryIndexEntry> ReadIndex()
         {
             var result = new Dictionary<string, AuditQueryIndexEntry>(StringComparer.OrdinalIgnoreCase);
-            var path = Path.Combine(root, IndexFileName);
+            var path = Path.Combine(root, SegmentedAuditLogStore.IndexFileName);
             AuditQueryIndex index;
             try
             {
@@ -235,7 +238,7 @@ namespace UsbReadOnlyGuard
             if (segment.IsActive || segment.RecordCount < 0L) return false;
             if (segment.RecordCount == 0L) return true;
             if (!segment.FirstRecordUtc.HasValue || !segment.LastRecordUtc.HasValue) return false;
-            return !Intersects(filter, EnsureUtc(segment.FirstRecordUtc.Value), EnsureUtc(segment.LastRecordUtc.Value));
+            return !Intersects(filter, SegmentedAuditLogStore.EnsureUtc(segment.FirstRecordUtc.Value), SegmentedAuditLogStore.EnsureUtc(segment.LastRecordUtc.Value));
         }
 
         private IEnumerable<AuditReverseLine> ReadLinesNewestFirst(AuditQuerySegment segment)
@@ -299,11 +302,9 @@ namespace UsbReadOnlyGuard
         {
             // 列出文件后，正在写入的分段可能已被定稿为 audit-*-序号.jsonl；按序号重新定位。
             // 分段已被保留期清理或删除时跳过。
-            foreach (var path in Directory.GetFiles(root, "audit-*.jsonl"))
+            foreach (var path in ClosedSegmentPaths())
             {
-                var name = Path.GetFileName(path);
-                if (string.Equals(name, LedgerFileName, StringComparison.OrdinalIgnoreCase)) continue;
-                if (GetSequence(name) != segment.Sequence) continue;
+                if (SegmentedAuditLogStore.GetSequence(path) != segment.Sequence) continue;
                 try
                 {
                     return new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
@@ -357,7 +358,7 @@ namespace UsbReadOnlyGuard
         private static AuditQueryBatchEnvelope ReadEnvelope(string line, string fileName)
         {
             AuditQueryBatchEnvelope envelope;
-            try { envelope = Deserialize<AuditQueryBatchEnvelope>(line); }
+            try { envelope = SegmentedAuditLogStore.Deserialize<AuditQueryBatchEnvelope>(line); }
             catch (System.Runtime.Serialization.SerializationException exception)
             {
                 throw new InvalidDataException("审计日志包含无法解析的批次记录：" + fileName, exception);
@@ -365,7 +366,7 @@ namespace UsbReadOnlyGuard
             Guid batchId;
             if (envelope == null || envelope.SchemaVersion != 1
                 || !string.Equals(envelope.RecordKind, "BatchCommit", StringComparison.Ordinal)
-                || !Guid.TryParse(envelope.BatchId, out batchId) || !IsSha256(envelope.ContentHash))
+                || !Guid.TryParse(envelope.BatchId, out batchId) || !SegmentedAuditLogStore.IsSha256(envelope.ContentHash))
                 throw new InvalidDataException("审计日志包含无效的批次记录：" + fileName);
             var hashable = new AuditQueryBatchHashContent
             {
@@ -374,7 +375,7 @@ namespace UsbReadOnlyGuard
                 Events = envelope.Events ?? new UsbAuditEvent[0],
                 Gaps = envelope.Gaps ?? new AuditQueryStoredGap[0]
             };
-            if (!string.Equals(Sha256(Serialize(hashable)), envelope.ContentHash, StringComparison.Ordinal))
+            if (!string.Equals(SegmentedAuditLogStore.Sha256(SegmentedAuditLogStore.Serialize(hashable)), envelope.ContentHash, StringComparison.Ordinal))
                 throw new InvalidDataException("审计日志批次 " + envelope.BatchId + " 的内容与 SHA-256 校验值不符，记录可能已被篡改：" + fileName);
             return envelope;
         }
@@ -383,7 +384,7 @@ namespace UsbReadOnlyGuard
         {
             var first = item.FirstOccurrenceUtc == default(DateTime) ? item.TimestampUtc : item.FirstOccurrenceUtc;
             var last = item.LastOccurrenceUtc == default(DateTime) ? first : item.LastOccurrenceUtc;
-            return Intersects(filter, EnsureUtc(first), EnsureUtc(last))
+            return Intersects(filter, SegmentedAuditLogStore.EnsureUtc(first), SegmentedAuditLogStore.EnsureUtc(last))
                 && Contains(item.DeviceId, filter.DeviceId)
                 && Contains(item.ProcessPath, filter.ProcessPath)
                 && Contains(item.Account, filter.Account)
@@ -394,8 +395,8 @@ namespace UsbReadOnlyGuard
         private static bool GapMatches(AuditQueryStoredGap gap, DateTime storedUtc, AuditQuery filter)
         {
             return gap.TimeRangeComplete
-                ? Intersects(filter, EnsureUtc(gap.FirstAffectedUtc), EnsureUtc(gap.LastAffectedUtc))
-                : Intersects(filter, EnsureUtc(storedUtc), EnsureUtc(storedUtc));
+                ? Intersects(filter, SegmentedAuditLogStore.EnsureUtc(gap.FirstAffectedUtc), SegmentedAuditLogStore.EnsureUtc(gap.LastAffectedUtc))
+                : Intersects(filter, SegmentedAuditLogStore.EnsureUtc(storedUtc), SegmentedAuditLogStore.EnsureUtc(storedUtc));
         }
 
         // Same half-open rule as AuditDateRange: start <= time < end.
@@ -407,8 +408,8 @@ namespace UsbReadOnlyGuard
                 first = last;
                 last = exchange;
             }
-            return (!filter.ToUtc.HasValue || first < EnsureUtc(filter.ToUtc.Value))
-                && (!filter.FromUtc.HasValue || last >= EnsureUtc(filter.FromUtc.Value));
+            return (!filter.ToUtc.HasValue || first < SegmentedAuditLogStore.EnsureUtc(filter.ToUtc.Value))
+                && (!filter.FromUtc.HasValue || last >= SegmentedAuditLogStore.EnsureUtc(filter.FromUtc.Value));
         }
 
         private static bool Contains(string value, string wanted)
@@ -423,7 +424,7 @@ namespace UsbReadOnlyGuard
         {
             var fields = new[]
             {
-                EnsureUtc(item.TimestampUtc).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
+                SegmentedAuditLogStore.EnsureUtc(item.TimestampUtc).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture),
                 item.DeviceId,
                 AuditLogText.Operation(item.Operation),
                 AuditLogText.Result(item),
@@ -454,53 +455,6 @@ namespace UsbReadOnlyGuard
                 serializer.WriteObject(stream, item);
                 return StrictUtf8.GetString(stream.ToArray());
             }
-        }
-
-        private static long GetSequence(string name)
-        {
-            var baseName = name.EndsWith(".jsonl.tmp", StringComparison.OrdinalIgnoreCase)
-                ? name.Substring(0, name.Length - ".jsonl.tmp".Length)
-                : Path.GetFileNameWithoutExtension(name);
-            var separator = baseName.LastIndexOf('-');
-            long value;
-            if (separator < 0 || !long.TryParse(baseName.Substring(separator + 1), NumberStyles.None,
-                CultureInfo.InvariantCulture, out value))
-                throw new InvalidDataException("审计日志分段文件名中的序号无效：" + name);
-            return value;
-        }
-
-        private static byte[] Serialize<T>(T value)
-        {
-            using (var stream = new MemoryStream())
-            {
-                new DataContractJsonSerializer(typeof(T)).WriteObject(stream, value);
-                return stream.ToArray();
-            }
-        }
-
-        private static T Deserialize<T>(string json)
-        {
-            using (var stream = new MemoryStream(StrictUtf8.GetBytes(json), false))
-                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(stream);
-        }
-
-        private static string Sha256(byte[] bytes)
-        {
-            using (var sha = SHA256.Create())
-                return string.Concat(sha.ComputeHash(bytes).Select(value => value.ToString("x2", CultureInfo.InvariantCulture)));
-        }
-
-        private static bool IsSha256(string value)
-        {
-            return !string.IsNullOrEmpty(value) && value.Length == 64
-                && value.All(character => (character >= '0' && character <= '9') || (character >= 'a' && character <= 'f'));
-        }
-
-        private static DateTime EnsureUtc(DateTime value)
-        {
-            if (value.Kind == DateTimeKind.Utc) return value;
-            if (value.Kind == DateTimeKind.Unspecified) return DateTime.SpecifyKind(value, DateTimeKind.Utc);
-            return value.ToUniversalTime();
         }
     }
 }

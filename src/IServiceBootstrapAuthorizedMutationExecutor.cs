@@ -1,11 +1,7 @@
 namespace UsbReadOnlyGuard
 {
+    // Named by ServiceBootstrapAuthorizedMutationExecutor; its callers take the class itself, so no member is called through it.
     internal interface IServiceBootstrapAuthorizedMutationExecutor
     {
-        void ExecuteStop(ServiceStopAuthorization authorization);
-        void ExecuteTerminateExactProcess(ExactProcessTerminationAuthorization authorization);
-        void ExecuteDeleteVerifiedLegacy(VerifiedLegacyDeletionAuthorization authorization);
-        void ExecuteDeleteVerifiedService(VerifiedServiceDeletionAuthorization authorization);
-        void ExecuteRemoveOwnedFiles(VerifiedOwnedFilesCapability capability);
     }
 }

@@ -104,7 +104,7 @@ namespace UsbReadOnlyGuard
             actions.AutoSize = true;
             actions.Dock = DockStyle.Fill;
             actions.Margin = new Padding(0, 6, 0, 12);
-            actionButton = NewButton("正在处理…");
+            actionButton = StartupMaintenanceForm.CreateButton("正在处理…");
             actionButton.Name = "actionButton";
             actionButton.Enabled = false;
             actionButton.FlatStyle = FlatStyle.Flat;
@@ -151,7 +151,7 @@ namespace UsbReadOnlyGuard
             modeBox.Items.Add(DevicePolicyManagementController.DeviceManagedModeText);
             modeBox.SelectedIndex = 0;
             modeBox.AccessibleName = "保护模式";
-            applyModeButton = NewButton("切换模式");
+            applyModeButton = StartupMaintenanceForm.CreateButton("切换模式");
             applyModeButton.Click += OnApplyMode;
             policyMessage = NewLabel(string.Empty, UiTheme.Muted);
             policyMessage.Margin = new Padding(8, 8, 0, 0);
@@ -173,7 +173,7 @@ namespace UsbReadOnlyGuard
             approvalList.Dock = DockStyle.Fill;
             approvalList.CheckOnClick = true;
             approvalList.AccessibleName = "新设备确认列表";
-            confirmApprovalButton = NewButton("确认所选设备");
+            confirmApprovalButton = StartupMaintenanceForm.CreateButton("确认所选设备");
             confirmApprovalButton.Dock = DockStyle.Bottom;
             confirmApprovalButton.Click += OnConfirmApproval;
             approvalPanel.Controls.Add(approvalList);
@@ -190,10 +190,10 @@ namespace UsbReadOnlyGuard
             FlowLayoutPanel serviceActions = new FlowLayoutPanel();
             serviceActions.Dock = DockStyle.Top;
             serviceActions.AutoSize = true;
-            installServiceButton = NewButton("安装后台服务");
+            installServiceButton = StartupMaintenanceForm.CreateButton("安装后台服务");
             installServiceButton.Enabled = false;
             installServiceButton.Click += OnInstallService;
-            uninstallServiceButton = NewButton("卸载后台服务");
+            uninstallServiceButton = StartupMaintenanceForm.CreateButton("卸载后台服务");
             uninstallServiceButton.Enabled = false;
             uninstallServiceButton.Click += OnUninstallService;
             serviceActions.Controls.Add(installServiceButton);
@@ -251,18 +251,6 @@ namespace UsbReadOnlyGuard
             label.Margin = new Padding(0, 0, 0, 6);
             label.UseMnemonic = false;
             return label;
-        }
-
-        private static Button NewButton(string text)
-        {
-            Button button = new Button();
-            button.AutoSize = true;
-            button.Text = text;
-            button.AccessibleName = text;
-            button.Padding = new Padding(14, 6, 14, 6);
-            button.Margin = new Padding(0, 0, 8, 8);
-            button.UseMnemonic = false;
-            return button;
         }
 
         private static TabPage NewPage(string text)
@@ -383,32 +371,10 @@ namespace UsbReadOnlyGuard
             try
             {
                 ProtectionInspection inspection = null;
-                Exception failure = null;
-                await Task.Run(delegate
-                {
-                    try
-                    {
-                        inspection = services.Protection.InspectCurrent();
-                    }
-                    catch (Exception exception)
-                    {
-                        if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                        failure = exception;
-                    }
-                });
+                Exception failure = await Task.Run(() => Capture(delegate { inspection = services.Protection.InspectCurrent(); }));
                 if (IsDisposed) return;
-                if (inspection != null)
-                {
-                    externalBusy = inspection.Report.State == OverallState.Busy;
-                    Render(DashboardPresenter.Create(inspection.Report, inspection.Mode, services.IsHomeEdition));
-                }
-                else
-                {
-                    Render(DashboardPresenter.Create(
-                        DashboardPresenter.UnexpectedError(failure, "inspect"),
-                        ProtectionSessionMode.RecoveryRequired,
-                        services.IsHomeEdition));
-                }
+                externalBusy = inspection != null && inspection.Report.State == OverallState.Busy;
+                Render(inspection != null ? inspection.Report : DashboardPresenter.UnexpectedError(failure, "inspect"), inspection);
                 await RefreshPolicyAndServiceAsync();
             }
             finally
@@ -425,15 +391,8 @@ namespace UsbReadOnlyGuard
             string policyFailure = null;
             await Task.Run(delegate
             {
-                try
-                {
-                    approvalSnapshot = services.DeviceApprovals.Inspect();
-                }
-                catch (Exception exception)
-                {
-                    if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                    policyFailure = DiagnosticReportSanitizer.Sanitize(exception.Message);
-                }
+                Exception failure = Capture(delegate { approvalSnapshot = services.DeviceApprovals.Inspect(); });
+                if (failure != null) policyFailure = DiagnosticReportSanitizer.Sanitize(failure.Message);
                 serviceSnapshot = services.Services.Inspect();
             });
             if (IsDisposed) return;
@@ -448,6 +407,15 @@ namespace UsbReadOnlyGuard
                 policyMessage.Text = "设备策略读取失败：" + policyFailure;
             }
             ShowService(serviceSnapshot);
+        }
+
+        // A report with the session mode of the inspection it came with; without one the session needs recovery.
+        private void Render(ProtectionReport report, ProtectionInspection inspection)
+        {
+            Render(DashboardPresenter.Create(
+                report,
+                inspection == null ? ProtectionSessionMode.RecoveryRequired : inspection.Mode,
+                services.IsHomeEdition));
         }
 
         private void Render(DashboardViewModel model)
@@ -563,7 +531,7 @@ namespace UsbReadOnlyGuard
                 StartupResult reactivation = null;
                 await Task.Run(delegate
                 {
-                    try
+                    Exception failure = Capture(delegate
                     {
                         // After a full restore the first Enable is the explicit user reactivation.
                         if (action == DashboardActionKind.Enable && !services.StartupGuard.CanEnterNormalStartup())
@@ -575,27 +543,14 @@ namespace UsbReadOnlyGuard
                         {
                             report = services.ProtectionActions.Execute(action);
                         }
-                    }
-                    catch (Exception exception)
-                    {
-                        if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                        report = DashboardPresenter.UnexpectedError(exception, DashboardProtectionActionDispatcher.OperationName(action));
-                    }
-                    try
-                    {
-                        current = services.Protection.InspectCurrent();
-                    }
-                    catch (Exception exception)
-                    {
-                        if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                        if (report == null) report = DashboardPresenter.UnexpectedError(exception, "inspect");
-                    }
+                    });
+                    if (failure != null)
+                        report = DashboardPresenter.UnexpectedError(failure, DashboardProtectionActionDispatcher.OperationName(action));
+                    failure = Capture(delegate { current = services.Protection.InspectCurrent(); });
+                    if (failure != null && report == null) report = DashboardPresenter.UnexpectedError(failure, "inspect");
                 });
                 if (reactivation != null) ShowStartupResult(reactivation);
-                Render(DashboardPresenter.Create(
-                    DashboardPresenter.SelectPostOperationReport(report, current == null ? null : current.Report),
-                    current == null ? ProtectionSessionMode.RecoveryRequired : current.Mode,
-                    services.IsHomeEdition));
+                Render(DashboardPresenter.SelectPostOperationReport(report, current == null ? null : current.Report), current);
             }
             finally
             {
@@ -615,30 +570,11 @@ namespace UsbReadOnlyGuard
                 Exception failure = null;
                 await Task.Run(delegate
                 {
-                    try
-                    {
-                        result = services.Restore.Pause(progress => Post(delegate { detail.Text = progress.Message; }));
-                    }
-                    catch (Exception exception)
-                    {
-                        if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                        failure = exception;
-                    }
-                    try
-                    {
-                        inspection = services.Protection.InspectCurrent();
-                    }
-                    catch (Exception exception)
-                    {
-                        if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                    }
+                    failure = Capture(delegate { result = services.Restore.Pause(progress => Post(delegate { detail.Text = progress.Message; })); });
+                    Capture(delegate { inspection = services.Protection.InspectCurrent(); });
                 });
-                Render(failure == null
-                    ? DashboardPresenter.CreateAfterPause(result, inspection, services.IsHomeEdition)
-                    : DashboardPresenter.Create(
-                        DashboardPresenter.UnexpectedError(failure, "pause"),
-                        inspection == null ? ProtectionSessionMode.RecoveryRequired : inspection.Mode,
-                        services.IsHomeEdition));
+                if (failure == null) Render(DashboardPresenter.CreateAfterPause(result, inspection, services.IsHomeEdition));
+                else Render(DashboardPresenter.UnexpectedError(failure, "pause"), inspection);
             }
             finally
             {
@@ -678,26 +614,13 @@ namespace UsbReadOnlyGuard
             await PolicyMutationAsync(() => services.DeviceApprovals.Confirm(expected, writable));
         }
 
-        private async Task PolicyMutationAsync(Func<DevicePolicyManagementSnapshot> mutation)
+        private Task PolicyMutationAsync(Func<DevicePolicyManagementSnapshot> mutation)
         {
-            if (!interaction.TryBeginMutation()) return;
-            try
+            return ChangeAsync(mutation, ShowPolicy, policyMessage, "设备策略未更改：", delegate
             {
                 policyMessage.ForeColor = UiTheme.Muted;
                 policyMessage.Text = "正在应用设备策略，请勿关闭程序。";
-                ShowPolicy(await Task.Run(mutation));
-            }
-            catch (Exception exception)
-            {
-                if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                policyMessage.ForeColor = UiTheme.Error;
-                policyMessage.Text = "设备策略未更改：" + DiagnosticReportSanitizer.Sanitize(exception.Message);
-            }
-            finally
-            {
-                interaction.End();
-            }
-            await RefreshAsync();
+            });
         }
 
         private async void OnInstallService(object sender, EventArgs eventArgs)
@@ -712,21 +635,31 @@ namespace UsbReadOnlyGuard
             await ServiceMutationAsync(() => services.Services.Uninstall(services.Protection.CurrentConfigurationVersion()));
         }
 
-        private async Task ServiceMutationAsync(Func<ServiceManagementSnapshot> mutation)
+        private Task ServiceMutationAsync(Func<ServiceManagementSnapshot> mutation)
         {
-            if (!interaction.TryBeginMutation()) return;
-            try
+            return ChangeAsync(mutation, ShowService, serviceStatus, "后台服务操作未完成：", delegate
             {
                 installServiceButton.Enabled = false;
                 uninstallServiceButton.Enabled = false;
                 serviceStatus.Text = "正在处理后台服务，请勿关闭程序。";
-                ShowService(await Task.Run(mutation));
+            });
+        }
+
+        // One device-policy or service change: runs off the UI thread, shows its snapshot or its
+        // failure on the given label, then refreshes the dashboard.
+        private async Task ChangeAsync<T>(Func<T> mutation, Action<T> show, Label message, string failurePrefix, Action begin)
+        {
+            if (!interaction.TryBeginMutation()) return;
+            try
+            {
+                begin();
+                show(await Task.Run(mutation));
             }
             catch (Exception exception)
             {
                 if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
-                serviceStatus.ForeColor = UiTheme.Error;
-                serviceStatus.Text = "后台服务操作未完成：" + DiagnosticReportSanitizer.Sanitize(exception.Message);
+                message.ForeColor = UiTheme.Error;
+                message.Text = failurePrefix + DiagnosticReportSanitizer.Sanitize(exception.Message);
             }
             finally
             {
@@ -910,6 +843,21 @@ namespace UsbReadOnlyGuard
         {
             if (string.IsNullOrEmpty(first)) return second ?? string.Empty;
             return string.IsNullOrEmpty(second) ? first : first + Environment.NewLine + Environment.NewLine + second;
+        }
+
+        // Runs work and hands back its failure; critical exceptions still propagate.
+        private static Exception Capture(Action work)
+        {
+            try
+            {
+                work();
+                return null;
+            }
+            catch (Exception exception)
+            {
+                if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
+                return exception;
+            }
         }
 
         private void Post(Action action)

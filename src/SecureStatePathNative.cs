@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using Microsoft.Win32.SafeHandles;
 
 namespace UsbReadOnlyGuard
 {
@@ -34,16 +35,24 @@ namespace UsbReadOnlyGuard
             uint flagsAndAttributes,
             IntPtr templateFile);
 
-        [DllImport("kernel32.dll", EntryPoint = "GetFinalPathNameByHandleW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
-        internal static extern uint GetFinalPathNameByHandle(
+        // GetFinalPathNameByHandleW is declared once, in NativeMethods; the raw handle stays owned by the caller.
+        internal static uint GetFinalPathNameByHandle(
             IntPtr file,
             StringBuilder filePath,
             uint filePathLength,
-            uint flags);
+            uint flags)
+        {
+            using (SafeFileHandle handle = new SafeFileHandle(file, false))
+            {
+                return NativeMethods.GetFinalPathNameByFileHandle(handle, filePath, filePathLength, flags);
+            }
+        }
 
-        [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool CloseHandle(IntPtr handle);
+        // CloseHandle is declared once, in NativeMethods.
+        internal static bool CloseHandle(IntPtr handle)
+        {
+            return NativeMethods.CloseHandle(handle);
+        }
 
         [DllImport("kernel32.dll", EntryPoint = "GetLongPathNameW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
         internal static extern uint GetLongPathName(

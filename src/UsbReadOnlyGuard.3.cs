@@ -180,7 +180,7 @@ namespace UsbReadOnlyGuard
 
         internal RuntimeStateMigrationResult SuccessfulMigration { get; private set; }
 
-        private static Button CreateButton(string text)
+        internal static Button CreateButton(string text)
         {
             Button button = new Button();
             button.AutoSize = true;

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Management;
 using System.Runtime.InteropServices;
-using System.Text;
 
 namespace UsbReadOnlyGuard
 {
@@ -128,27 +127,14 @@ namespace UsbReadOnlyGuard
                 {
                     return null;
                 }
-                uint serviceType;
-                uint startType;
-                uint errorControl;
-                string binaryPath;
-                string accountName;
-                string displayName;
-                ServiceControlNativeMethods.ReadConfig(
-                    service,
-                    out serviceType,
-                    out startType,
-                    out errorControl,
-                    out binaryPath,
-                    out accountName,
-                    out displayName);
+                ServiceControlNativeMethods.ServiceConfiguration config = ServiceControlNativeMethods.ReadConfig(service);
                 ServiceControlNativeMethods.ServiceStatusProcess status =
                     ServiceControlNativeMethods.ReadStatus(service);
-                if (!Enum.IsDefined(typeof(DiscoveredServiceType), (int)serviceType))
+                if (!Enum.IsDefined(typeof(DiscoveredServiceType), (int)config.ServiceType))
                 {
-                    throw new NotSupportedException("服务类型不受支持：0x" + serviceType.ToString("x"));
+                    throw new NotSupportedException("服务类型不受支持：0x" + config.ServiceType.ToString("x"));
                 }
-                ServiceStartMode startMode = (ServiceStartMode)(int)startType;
+                ServiceStartMode startMode = (ServiceStartMode)(int)config.StartType;
                 if (!Enum.IsDefined(typeof(ServiceStartMode), startMode) || startMode == ServiceStartMode.Unknown)
                 {
                     throw new NotSupportedException("服务启动类型不受支持。");
@@ -161,11 +147,11 @@ namespace UsbReadOnlyGuard
                 bool marked = ServiceControlNativeMethods.IsMarkedForDeletion(service);
                 return new WindowsBootstrapServiceSnapshot(
                     serviceName,
-                    displayName,
-                    (DiscoveredServiceType)(int)serviceType,
+                    config.DisplayName,
+                    (DiscoveredServiceType)(int)config.ServiceType,
                     startMode,
-                    accountName,
-                    binaryPath,
+                    config.ServiceStartName,
+                    config.BinaryPathName,
                     state,
                     checked((int)status.ProcessId),
                     marked);
@@ -198,13 +184,11 @@ namespace UsbReadOnlyGuard
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
-                StringBuilder buffer = new StringBuilder(1024);
-                uint size = (uint)buffer.Capacity;
-                if (!NativeMethods.QueryFullProcessImageName(process, 0u, buffer, ref size))
+                imagePath = WindowsServicePipeServerIdentityProbe.QueryProcessImage(process);
+                if (imagePath == null)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
-                imagePath = buffer.ToString(0, (int)size);
                 if (NativeMethods.GetProcessId(process) != processId)
                 {
                     throw new IOException("The service process identity changed.");
@@ -288,14 +272,11 @@ namespace UsbReadOnlyGuard
             }
             finally
             {
-                LocalFree(argv);
+                NativeMethods.LocalFree(argv);
             }
         }
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
         private static extern IntPtr CommandLineToArgvW(string commandLine, out int argumentCount);
-
-        [DllImport("kernel32.dll", ExactSpelling = true)]
-        private static extern IntPtr LocalFree(IntPtr memory);
     }
 }

@@ -4,7 +4,6 @@ namespace UsbReadOnlyGuard
 {
     internal interface IWindowsAuditCaptureSession : IDisposable
     {
-        string LogDirectory { get; }
         void StartWriter();
         void StartSubscription();
         AuditLifecycleStopEvidence StopAndFinalize();

@@ -5,6 +5,5 @@ namespace UsbReadOnlyGuard
         WindowsBootstrapFileObservation InspectExecutable(
             string normalizedExecutablePath,
             KnownServiceIdentity identity);
-        void RemoveOwnedFilesExact(VerifiedOwnedFilesProof proof);
     }
 }

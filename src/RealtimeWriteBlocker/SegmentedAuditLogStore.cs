@@ -16,10 +16,10 @@ namespace UsbReadOnlyGuard
     {
         internal const long DefaultSegmentBytes = 100L * 1024L * 1024L;
         internal const long DefaultTotalBytes = 5L * 1024L * 1024L * 1024L;
-        private const int MaximumLineBytes = 16 * 1024 * 1024;
+        internal const int MaximumLineBytes = 16 * 1024 * 1024;
         private const int MaximumReplayLedgerEntries = 32768;
-        private const string LedgerFileName = "audit-batches.jsonl";
-        private const string IndexFileName = "audit-index.json";
+        internal const string LedgerFileName = "audit-batches.jsonl";
+        internal const string IndexFileName = "audit-index.json";
         private static readonly UTF8Encoding StrictUtf8 = new UTF8Encoding(false, true);
 
         private readonly string root;
@@ -1988,7 +1988,7 @@ namespace UsbReadOnlyGuard
             return line;
         }
 
-        private static byte[] Serialize<T>(T value)
+        internal static byte[] Serialize<T>(T value)
         {
             using (var stream = new MemoryStream())
             {
@@ -1998,7 +1998,7 @@ namespace UsbReadOnlyGuard
             }
         }
 
-        private static T Deserialize<T>(string json)
+        internal static T Deserialize<T>(string json)
         {
             using (var stream = new MemoryStream(StrictUtf8.GetBytes(json), false))
             {
@@ -2007,7 +2007,7 @@ namespace UsbReadOnlyGuard
             }
         }
 
-        private static string Sha256(byte[] bytes)
+        internal static string Sha256(byte[] bytes)
         {
             using (var sha = SHA256.Create())
                 return string.Concat(sha.ComputeHash(bytes).Select(value => value.ToString("x2", CultureInfo.InvariantCulture)));
@@ -2027,14 +2027,14 @@ namespace UsbReadOnlyGuard
                     .Select(value => value.ToString("x2", CultureInfo.InvariantCulture)));
         }
 
-        private static bool IsSha256(string value)
+        internal static bool IsSha256(string value)
         {
             if (string.IsNullOrWhiteSpace(value) || value.Length != 64) return false;
             return value.All(character => (character >= '0' && character <= '9')
                 || (character >= 'a' && character <= 'f'));
         }
 
-        private static long GetSequence(string path)
+        internal static long GetSequence(string path)
         {
             var name = Path.GetFileName(path);
             var baseName = name.EndsWith(".jsonl.tmp", StringComparison.OrdinalIgnoreCase)
@@ -2048,7 +2048,7 @@ namespace UsbReadOnlyGuard
             return value;
         }
 
-        private static DateTime EnsureUtc(DateTime value)
+        internal static DateTime EnsureUtc(DateTime value)
         {
             if (value.Kind == DateTimeKind.Utc) return value;
             if (value.Kind == DateTimeKind.Unspecified) return DateTime.SpecifyKind(value, DateTimeKind.Utc);

@@ -46,19 +46,19 @@ namespace UsbReadOnlyGuard
             string checkedPath = RequireAbsolute(path);
             using (SafeFileHandle probe = TryOpen(
                 checkedPath,
-                InstalledServiceFileNative.FileReadAttributes | InstalledServiceFileNative.ReadControl |
-                InstalledServiceFileNative.Synchronize,
-                InstalledServiceFileNative.FileShareRead | InstalledServiceFileNative.FileShareWrite |
-                InstalledServiceFileNative.FileShareDelete))
+                FileNativeMethods.FileReadAttributes | FileNativeMethods.ReadControl |
+                FileNativeMethods.Synchronize,
+                FileNativeMethods.FileShareRead | FileNativeMethods.FileShareWrite |
+                FileNativeMethods.FileShareDelete))
             {
                 if (probe == null)
                 {
                     return new ServiceFileObservation { Exists = false };
                 }
 
-                InstalledServiceFileNative.ByHandleFileInformation information = ReadInformation(probe);
-                bool directory = (information.FileAttributes & InstalledServiceFileNative.FileAttributeDirectory) != 0;
-                bool reparse = (information.FileAttributes & InstalledServiceFileNative.FileAttributeReparsePoint) != 0;
+                FileNativeMethods.ByHandleFileInformation information = ReadInformation(probe);
+                bool directory = (information.FileAttributes & FileNativeMethods.FileAttributeDirectory) != 0;
+                bool reparse = (information.FileAttributes & FileNativeMethods.FileAttributeReparsePoint) != 0;
                 if (directory || reparse)
                 {
                     return Describe(probe, information, directory, reparse);
@@ -67,10 +67,10 @@ namespace UsbReadOnlyGuard
                 // Regular file: hold a read handle that denies writers and deleters while it is hashed and parsed.
                 using (SafeFileHandle content = Open(
                     checkedPath,
-                    InstalledServiceFileNative.GenericRead | InstalledServiceFileNative.ReadControl,
-                    InstalledServiceFileNative.FileShareRead))
+                    FileNativeMethods.GenericRead | FileNativeMethods.ReadControl,
+                    FileNativeMethods.FileShareRead))
                 {
-                    InstalledServiceFileNative.ByHandleFileInformation contentInformation = ReadInformation(content);
+                    FileNativeMethods.ByHandleFileInformation contentInformation = ReadInformation(content);
                     ServiceFileObservation observation = Describe(content, contentInformation, false, false);
                     if (!observation.Identity.Equals(ReadIdentity(probe)))
                     {
@@ -89,13 +89,13 @@ namespace UsbReadOnlyGuard
             GCHandle pinned = GCHandle.Alloc(descriptor, GCHandleType.Pinned);
             try
             {
-                InstalledServiceFileNative.SecurityAttributes attributes = new InstalledServiceFileNative.SecurityAttributes
+                NativeMethods.SecurityAttributes attributes = new NativeMethods.SecurityAttributes
                 {
-                    Length = Marshal.SizeOf(typeof(InstalledServiceFileNative.SecurityAttributes)),
+                    Length = Marshal.SizeOf(typeof(NativeMethods.SecurityAttributes)),
                     SecurityDescriptor = pinned.AddrOfPinnedObject(),
                     InheritHandle = 0
                 };
-                if (!InstalledServiceFileNative.CreateDirectory(checkedPath, ref attributes))
+                if (!FileNativeMethods.CreateDirectory(checkedPath, ref attributes))
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
@@ -118,18 +118,16 @@ namespace UsbReadOnlyGuard
             string destination = RequireAbsolute(destinationPath);
             using (SafeFileHandle sourceHandle = Open(
                 source,
-                InstalledServiceFileNative.GenericRead,
-                InstalledServiceFileNative.FileShareRead))
+                FileNativeMethods.GenericRead,
+                FileNativeMethods.FileShareRead))
             {
                 RequireRegularIdentity(sourceHandle, expectedSource);
-                SafeFileHandle destinationHandle = InstalledServiceFileNative.CreateFile(
+                SafeFileHandle destinationHandle = FileNativeMethods.OpenHandle(
                     destination,
-                    InstalledServiceFileNative.GenericWrite | InstalledServiceFileNative.GenericRead,
+                    FileNativeMethods.GenericWrite | FileNativeMethods.GenericRead,
                     0,
-                    IntPtr.Zero,
-                    InstalledServiceFileNative.CreateNew,
-                    InstalledServiceFileNative.FileAttributeNormal | InstalledServiceFileNative.FileFlagWriteThrough,
-                    IntPtr.Zero);
+                    FileNativeMethods.CreateNew,
+                    FileNativeMethods.FileAttributeNormal | FileNativeMethods.FileFlagWriteThrough);
                 if (destinationHandle.IsInvalid)
                 {
                     int error = Marshal.GetLastWin32Error();
@@ -157,15 +155,15 @@ namespace UsbReadOnlyGuard
             string destination = RequireAbsolute(destinationPath);
             using (SafeFileHandle handle = Open(
                 source,
-                InstalledServiceFileNative.Delete | InstalledServiceFileNative.FileReadAttributes |
-                InstalledServiceFileNative.Synchronize,
-                InstalledServiceFileNative.FileShareRead))
+                FileNativeMethods.Delete | FileNativeMethods.FileReadAttributes |
+                FileNativeMethods.Synchronize,
+                FileNativeMethods.FileShareRead))
             {
                 RequireRegularIdentity(handle, expectedSource);
                 byte[] rename = BuildRenameInformation(destination);
-                if (!InstalledServiceFileNative.SetFileInformationByHandle(
+                if (!FileNativeMethods.SetFileInformationByHandle(
                     handle,
-                    InstalledServiceFileNative.FileRenameInfoClass,
+                    FileNativeMethods.FileRenameInfoClass,
                     rename,
                     rename.Length))
                 {
@@ -179,8 +177,8 @@ namespace UsbReadOnlyGuard
             string checkedPath = RequireAbsolute(path);
             using (SafeFileHandle handle = Open(
                 checkedPath,
-                InstalledServiceFileNative.Delete | InstalledServiceFileNative.FileReadAttributes |
-                InstalledServiceFileNative.Synchronize,
+                FileNativeMethods.Delete | FileNativeMethods.FileReadAttributes |
+                FileNativeMethods.Synchronize,
                 0))
             {
                 RequireRegularIdentity(handle, expectedIdentity);
@@ -193,13 +191,13 @@ namespace UsbReadOnlyGuard
             string checkedPath = RequireAbsolute(path);
             using (SafeFileHandle handle = Open(
                 checkedPath,
-                InstalledServiceFileNative.Delete | InstalledServiceFileNative.FileReadAttributes |
-                InstalledServiceFileNative.FileListDirectory | InstalledServiceFileNative.Synchronize,
+                FileNativeMethods.Delete | FileNativeMethods.FileReadAttributes |
+                FileNativeMethods.FileListDirectory | FileNativeMethods.Synchronize,
                 0))
             {
-                InstalledServiceFileNative.ByHandleFileInformation information = ReadInformation(handle);
-                if ((information.FileAttributes & InstalledServiceFileNative.FileAttributeDirectory) == 0 ||
-                    (information.FileAttributes & InstalledServiceFileNative.FileAttributeReparsePoint) != 0 ||
+                FileNativeMethods.ByHandleFileInformation information = ReadInformation(handle);
+                if ((information.FileAttributes & FileNativeMethods.FileAttributeDirectory) == 0 ||
+                    (information.FileAttributes & FileNativeMethods.FileAttributeReparsePoint) != 0 ||
                     !ReadIdentity(handle).Equals(expectedIdentity))
                 {
                     throw new SecurityException("The service directory identity changed before deletion.");
@@ -211,7 +209,7 @@ namespace UsbReadOnlyGuard
 
         private static ServiceFileObservation Describe(
             SafeFileHandle handle,
-            InstalledServiceFileNative.ByHandleFileInformation information,
+            FileNativeMethods.ByHandleFileInformation information,
             bool directory,
             bool reparse)
         {
@@ -223,9 +221,9 @@ namespace UsbReadOnlyGuard
             {
                 using (SafeFileHandle parent = Open(
                     parentPath,
-                    InstalledServiceFileNative.FileReadAttributes | InstalledServiceFileNative.Synchronize,
-                    InstalledServiceFileNative.FileShareRead | InstalledServiceFileNative.FileShareWrite |
-                    InstalledServiceFileNative.FileShareDelete))
+                    FileNativeMethods.FileReadAttributes | FileNativeMethods.Synchronize,
+                    FileNativeMethods.FileShareRead | FileNativeMethods.FileShareWrite |
+                    FileNativeMethods.FileShareDelete))
                 {
                     parentIdentity = ReadIdentity(parent);
                 }
@@ -354,17 +352,17 @@ namespace UsbReadOnlyGuard
 
         private static byte[] ReadSecurityDescriptor(SafeFileHandle handle)
         {
-            int requested = InstalledServiceFileNative.OwnerSecurityInformation |
-                InstalledServiceFileNative.DaclSecurityInformation;
+            int requested = FileNativeMethods.OwnerSecurityInformation |
+                FileNativeMethods.DaclSecurityInformation;
             uint needed;
-            InstalledServiceFileNative.GetKernelObjectSecurity(handle, requested, null, 0, out needed);
+            FileNativeMethods.GetKernelObjectSecurity(handle, requested, null, 0, out needed);
             int error = Marshal.GetLastWin32Error();
-            if (error != InstalledServiceFileNative.ErrorInsufficientBuffer || needed == 0)
+            if (error != FileNativeMethods.ErrorInsufficientBuffer || needed == 0)
             {
                 throw new Win32Exception(error);
             }
             byte[] descriptor = new byte[needed];
-            if (!InstalledServiceFileNative.GetKernelObjectSecurity(handle, requested, descriptor, needed, out needed))
+            if (!FileNativeMethods.GetKernelObjectSecurity(handle, requested, descriptor, needed, out needed))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -373,9 +371,9 @@ namespace UsbReadOnlyGuard
 
         private static void RequireRegularIdentity(SafeFileHandle handle, ServiceFileIdentity expected)
         {
-            InstalledServiceFileNative.ByHandleFileInformation information = ReadInformation(handle);
-            if ((information.FileAttributes & InstalledServiceFileNative.FileAttributeDirectory) != 0 ||
-                (information.FileAttributes & InstalledServiceFileNative.FileAttributeReparsePoint) != 0 ||
+            FileNativeMethods.ByHandleFileInformation information = ReadInformation(handle);
+            if ((information.FileAttributes & FileNativeMethods.FileAttributeDirectory) != 0 ||
+                (information.FileAttributes & FileNativeMethods.FileAttributeReparsePoint) != 0 ||
                 information.NumberOfLinks != 1 ||
                 expected.Equals(default(ServiceFileIdentity)) ||
                 !ReadIdentity(handle).Equals(expected))
@@ -386,13 +384,13 @@ namespace UsbReadOnlyGuard
 
         private static void MarkForDeletion(SafeFileHandle handle)
         {
-            InstalledServiceFileNative.FileDispositionInfo disposition =
-                new InstalledServiceFileNative.FileDispositionInfo { DeleteFile = true };
-            if (!InstalledServiceFileNative.SetFileInformationByHandle(
+            FileNativeMethods.FileDispositionInfo disposition =
+                new FileNativeMethods.FileDispositionInfo { DeleteFile = true };
+            if (!FileNativeMethods.SetFileInformationByHandle(
                 handle,
-                InstalledServiceFileNative.FileDispositionInfoClass,
+                FileNativeMethods.FileDispositionInfoClass,
                 ref disposition,
-                Marshal.SizeOf(typeof(InstalledServiceFileNative.FileDispositionInfo))))
+                Marshal.SizeOf(typeof(FileNativeMethods.FileDispositionInfo))))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -412,10 +410,10 @@ namespace UsbReadOnlyGuard
             return buffer;
         }
 
-        private static InstalledServiceFileNative.ByHandleFileInformation ReadInformation(SafeFileHandle handle)
+        private static FileNativeMethods.ByHandleFileInformation ReadInformation(SafeFileHandle handle)
         {
-            InstalledServiceFileNative.ByHandleFileInformation information;
-            if (!InstalledServiceFileNative.GetFileInformationByHandle(handle, out information))
+            FileNativeMethods.ByHandleFileInformation information;
+            if (!FileNativeMethods.GetFileInformationByHandle(handle, out information))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -424,12 +422,12 @@ namespace UsbReadOnlyGuard
 
         private static ServiceFileIdentity ReadIdentity(SafeFileHandle handle)
         {
-            InstalledServiceFileNative.FileIdInfo information;
-            if (!InstalledServiceFileNative.GetFileInformationByHandleEx(
+            FileNativeMethods.FileIdInfo information;
+            if (!FileNativeMethods.GetFileInformationByHandleEx(
                 handle,
-                InstalledServiceFileNative.FileIdInfoClass,
+                FileNativeMethods.FileIdInfoClass,
                 out information,
-                Marshal.SizeOf(typeof(InstalledServiceFileNative.FileIdInfo))))
+                Marshal.SizeOf(typeof(FileNativeMethods.FileIdInfo))))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -440,21 +438,21 @@ namespace UsbReadOnlyGuard
 
         private static string ReadFinalPath(SafeFileHandle handle)
         {
-            char[] buffer = new char[512];
+            StringBuilder buffer = new StringBuilder(512);
             while (true)
             {
-                uint length = InstalledServiceFileNative.GetFinalPathNameByHandle(
+                uint length = NativeMethods.GetFinalPathNameByFileHandle(
                     handle,
                     buffer,
-                    (uint)buffer.Length,
-                    InstalledServiceFileNative.FileNameNormalized | InstalledServiceFileNative.VolumeNameDos);
+                    (uint)buffer.Capacity,
+                    FileNativeMethods.FileNameNormalized | FileNativeMethods.VolumeNameDos);
                 if (length == 0)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
-                if (length < buffer.Length)
+                if (length < buffer.Capacity)
                 {
-                    string value = new string(buffer, 0, (int)length);
+                    string value = buffer.ToString(0, (int)length);
                     const string LocalPrefix = @"\\?\";
                     if (!value.StartsWith(LocalPrefix, StringComparison.Ordinal) ||
                         value.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase))
@@ -463,7 +461,7 @@ namespace UsbReadOnlyGuard
                     }
                     return Path.GetFullPath(value.Substring(LocalPrefix.Length));
                 }
-                buffer = new char[length + 1];
+                buffer = new StringBuilder((int)length + 1);
             }
         }
 
@@ -480,22 +478,20 @@ namespace UsbReadOnlyGuard
         // Returns null when the path does not exist; never follows a final reparse point.
         private static SafeFileHandle TryOpen(string path, uint access, uint share)
         {
-            SafeFileHandle handle = InstalledServiceFileNative.CreateFile(
+            SafeFileHandle handle = FileNativeMethods.OpenHandle(
                 path,
                 access,
                 share,
-                IntPtr.Zero,
-                InstalledServiceFileNative.OpenExisting,
-                InstalledServiceFileNative.FileFlagBackupSemantics | InstalledServiceFileNative.FileFlagOpenReparsePoint,
-                IntPtr.Zero);
+                FileNativeMethods.OpenExisting,
+                FileNativeMethods.FileFlagBackupSemantics | FileNativeMethods.FileFlagOpenReparsePoint);
             if (!handle.IsInvalid)
             {
                 return handle;
             }
             int error = Marshal.GetLastWin32Error();
             handle.Dispose();
-            if (error == InstalledServiceFileNative.ErrorFileNotFound ||
-                error == InstalledServiceFileNative.ErrorPathNotFound)
+            if (error == FileNativeMethods.ErrorFileNotFound ||
+                error == FileNativeMethods.ErrorPathNotFound)
             {
                 return null;
             }

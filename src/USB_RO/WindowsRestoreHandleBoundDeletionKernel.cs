@@ -21,30 +21,18 @@ namespace UsbReadOnlyGuard
     /// </summary>
     internal sealed class WindowsRestoreHandleBoundDeletionKernel : IRestoreHandleBoundDeletionKernel
     {
-        private const uint Delete = 0x00010000;
-        private const uint ReadControl = 0x00020000;
-        private const uint Synchronize = 0x00100000;
-        private const uint FileListDirectory = 0x00000001;
-        private const uint FileReadAttributes = 0x00000080;
-        private const uint OpenAccess = Delete | ReadControl | Synchronize | FileListDirectory | FileReadAttributes;
+        private const uint OpenAccess = FileNativeMethods.Delete | FileNativeMethods.ReadControl |
+            FileNativeMethods.Synchronize | FileNativeMethods.FileListDirectory | FileNativeMethods.FileReadAttributes;
         // No FILE_SHARE_DELETE: nobody else may rename or delete a pinned object.
         private const uint ShareReadWrite = 0x00000001 | 0x00000002;
-        private const uint OpenExisting = 3;
-        private const uint FileFlagBackupSemantics = 0x02000000;
-        private const uint FileFlagOpenReparsePoint = 0x00200000;
         private const uint NtFileOpen = 1;
         private const uint NtFileOpenReparsePoint = 0x00200000;
         private const uint NtFileOpenForBackupIntent = 0x00004000;
         private const uint NtFileSynchronousIoNonAlert = 0x00000020;
         private const uint ObjCaseInsensitive = 0x00000040;
-        private const int FileDispositionInfoClass = 4;
         private const int FileIdBothDirectoryInfoClass = 10;
         private const int FileIdBothDirectoryRestartInfoClass = 11;
-        private const int ErrorFileNotFound = 2;
-        private const int ErrorPathNotFound = 3;
         private const int ErrorNoMoreFiles = 18;
-        private const uint FileAttributeDirectory = 0x00000010;
-        private const uint FileAttributeReparsePoint = 0x00000400;
         private const int SeFileObject = 1;
         private const uint OwnerGroupDaclSecurityInformation = 0x00000001 | 0x00000002 | 0x00000004;
         private const int WriteRights = 0x00000002 | 0x00000004 | 0x00000010 | 0x00000040 | 0x00000100 |
@@ -59,13 +47,13 @@ namespace UsbReadOnlyGuard
         public IRestoreDeletionHandle OpenRoot(string exactPath)
         {
             if (string.IsNullOrWhiteSpace(exactPath)) throw new ArgumentException("An exact root path is required.", "exactPath");
-            SafeFileHandle handle = CreateFileW(exactPath, OpenAccess, ShareReadWrite, IntPtr.Zero, OpenExisting,
-                FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
+            SafeFileHandle handle = FileNativeMethods.OpenHandle(exactPath, OpenAccess, ShareReadWrite, FileNativeMethods.OpenExisting,
+                FileNativeMethods.FileFlagBackupSemantics | FileNativeMethods.FileFlagOpenReparsePoint);
             if (handle.IsInvalid)
             {
                 int error = Marshal.GetLastWin32Error();
                 handle.Dispose();
-                if (error == ErrorFileNotFound || error == ErrorPathNotFound) return null;
+                if (error == FileNativeMethods.ErrorFileNotFound || error == FileNativeMethods.ErrorPathNotFound) return null;
                 throw new Win32Exception(error);
             }
             return new DeletionHandle(handle);
@@ -118,10 +106,11 @@ namespace UsbReadOnlyGuard
         public RestoreDeletionIdentity Inspect(IRestoreDeletionHandle handle)
         {
             SafeFileHandle file = Require(handle);
-            ByHandleFileInformation information;
-            if (!GetFileInformationByHandle(file, out information)) throw new Win32Exception(Marshal.GetLastWin32Error());
-            bool isDirectory = (information.FileAttributes & FileAttributeDirectory) != 0;
-            bool isReparsePoint = (information.FileAttributes & FileAttributeReparsePoint) != 0;
+            FileNativeMethods.ByHandleFileInformation information;
+            if (!FileNativeMethods.GetFileInformationByHandle(file, out information))
+                throw new Win32Exception(Marshal.GetLastWin32Error());
+            bool isDirectory = (information.FileAttributes & FileNativeMethods.FileAttributeDirectory) != 0;
+            bool isReparsePoint = (information.FileAttributes & FileNativeMethods.FileAttributeReparsePoint) != 0;
             ulong fileId = ((ulong)information.FileIndexHigh << 32) | information.FileIndexLow;
             byte[] descriptor = ReadSecurityDescriptor(file);
             return new RestoreDeletionIdentity(
@@ -146,7 +135,7 @@ namespace UsbReadOnlyGuard
                 int informationClass = FileIdBothDirectoryRestartInfoClass;
                 while (true)
                 {
-                    if (!GetFileInformationByHandleEx(file, informationClass, buffer, 64 * 1024))
+                    if (!FileNativeMethods.GetFileInformationByHandleEx(file, informationClass, buffer, 64 * 1024))
                     {
                         int error = Marshal.GetLastWin32Error();
                         if (error == ErrorNoMoreFiles) break;
@@ -165,8 +154,8 @@ namespace UsbReadOnlyGuard
                         if (!string.Equals(name, ".", StringComparison.Ordinal) && !string.Equals(name, "..", StringComparison.Ordinal))
                         {
                             entries.Add(new RestoreDeletionEntry(name, fileId,
-                                (attributes & FileAttributeDirectory) != 0,
-                                (attributes & FileAttributeReparsePoint) != 0));
+                                (attributes & FileNativeMethods.FileAttributeDirectory) != 0,
+                                (attributes & FileNativeMethods.FileAttributeReparsePoint) != 0));
                         }
                         if (next == 0) break;
                         offset += next;
@@ -183,7 +172,8 @@ namespace UsbReadOnlyGuard
         public void SetDeleteDisposition(IRestoreDeletionHandle handle)
         {
             SafeFileHandle file = Require(handle);
-            if (!SetFileInformationByHandle(file, FileDispositionInfoClass, new byte[] { 1 }, 1))
+            if (!FileNativeMethods.SetFileInformationByHandle(
+                file, FileNativeMethods.FileDispositionInfoClass, new byte[] { 1 }, 1))
                 throw new Win32Exception(Marshal.GetLastWin32Error());
         }
 
@@ -192,7 +182,7 @@ namespace UsbReadOnlyGuard
             StringBuilder path = new StringBuilder(1024);
             while (true)
             {
-                uint length = GetFinalPathNameByHandleW(file, path, (uint)path.Capacity, 0);
+                uint length = NativeMethods.GetFinalPathNameByFileHandle(file, path, (uint)path.Capacity, 0);
                 if (length == 0) throw new Win32Exception(Marshal.GetLastWin32Error());
                 if (length < path.Capacity) break;
                 path = new StringBuilder(checked((int)length + 1));
@@ -217,7 +207,7 @@ namespace UsbReadOnlyGuard
             }
             finally
             {
-                LocalFree(descriptor);
+                NativeMethods.LocalFree(descriptor);
             }
         }
 
@@ -281,21 +271,6 @@ namespace UsbReadOnlyGuard
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        private struct ByHandleFileInformation
-        {
-            public uint FileAttributes;
-            public System.Runtime.InteropServices.ComTypes.FILETIME CreationTime;
-            public System.Runtime.InteropServices.ComTypes.FILETIME LastAccessTime;
-            public System.Runtime.InteropServices.ComTypes.FILETIME LastWriteTime;
-            public uint VolumeSerialNumber;
-            public uint FileSizeHigh;
-            public uint FileSizeLow;
-            public uint NumberOfLinks;
-            public uint FileIndexHigh;
-            public uint FileIndexLow;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
         private struct UnicodeString
         {
             public ushort Length;
@@ -322,31 +297,9 @@ namespace UsbReadOnlyGuard
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
-        private static extern SafeFileHandle CreateFileW(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes,
-            uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
-
-        [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GetFileInformationByHandle(SafeFileHandle file, out ByHandleFileInformation information);
-
-        [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GetFileInformationByHandleEx(SafeFileHandle file, int informationClass, IntPtr information, uint bufferSize);
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
-        private static extern uint GetFinalPathNameByHandleW(SafeFileHandle file, StringBuilder path, uint pathLength, uint flags);
-
-        [DllImport("kernel32.dll", SetLastError = true, ExactSpelling = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool SetFileInformationByHandle(SafeFileHandle file, int informationClass, byte[] information, uint bufferSize);
-
-        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         private static extern bool GetVolumeInformationByHandleW(SafeFileHandle file, StringBuilder volumeName, uint volumeNameSize,
             out uint volumeSerialNumber, out uint maximumComponentLength, out uint fileSystemFlags, StringBuilder fileSystemName, uint fileSystemNameSize);
-
-        [DllImport("kernel32.dll", ExactSpelling = true)]
-        private static extern IntPtr LocalFree(IntPtr memory);
 
         [DllImport("advapi32.dll", ExactSpelling = true)]
         private static extern int GetSecurityInfo(SafeFileHandle handle, int objectType, uint securityInformation, out IntPtr owner,

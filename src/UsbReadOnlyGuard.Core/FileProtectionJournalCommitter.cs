@@ -8,19 +8,13 @@ namespace UsbReadOnlyGuard
     // rename is on disk, so a crash leaves either the old or the new journal, never neither.
     internal sealed class FileProtectionJournalCommitter : IProtectionJournalCommitter
     {
-        private const uint MoveFileReplaceExisting = 0x1;
-        private const uint MoveFileWriteThrough = 0x8;
-
-        [DllImport("kernel32.dll", EntryPoint = "MoveFileExW", CharSet = CharSet.Unicode, SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool MoveFileEx(string existingFileName, string newFileName, uint flags);
-
         public void Commit(string temporaryPath, string destinationPath, bool destinationExists)
         {
             if (string.IsNullOrWhiteSpace(temporaryPath)) throw new ArgumentException("Temporary journal path is required.", "temporaryPath");
             if (string.IsNullOrWhiteSpace(destinationPath)) throw new ArgumentException("Journal path is required.", "destinationPath");
-            uint flags = MoveFileWriteThrough | (destinationExists ? MoveFileReplaceExisting : 0u);
-            if (!MoveFileEx(temporaryPath, destinationPath, flags))
+            uint flags = FileNativeMethods.MoveFileWriteThrough |
+                (destinationExists ? FileNativeMethods.MoveFileReplaceExisting : 0u);
+            if (!FileNativeMethods.MoveFileEx(temporaryPath, destinationPath, flags))
             {
                 int code = Marshal.GetLastWin32Error();
                 throw new Win32Exception(code, "The protection journal could not be committed.");

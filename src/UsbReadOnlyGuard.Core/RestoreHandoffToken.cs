@@ -7,17 +7,6 @@ internal static class RestoreHandoffToken
 
     internal static bool IsValid(string value)
     {
-        if (value == null || value.Length != Length)
-        {
-            return false;
-        }
-        foreach (char character in value)
-        {
-            if ((character < '0' || character > '9') && (character < 'a' || character > 'f'))
-            {
-                return false;
-            }
-        }
-        return true;
+        return DevicePolicyConfigurationValidator.IsLowerHexKey(value);
     }
 }

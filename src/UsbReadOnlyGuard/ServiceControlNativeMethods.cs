@@ -5,7 +5,8 @@ using Microsoft.Win32.SafeHandles;
 
 namespace UsbReadOnlyGuard
 {
-    // advapi32 Service Control Manager calls shared by the SCM backend and the service discovery reader.
+    // advapi32 Service Control Manager calls shared by the SCM backend, the service discovery reader and the
+    // bootstrap mutation primitives.
     internal static class ServiceControlNativeMethods
     {
         internal const uint ScManagerConnect = 0x0001;
@@ -16,19 +17,19 @@ namespace UsbReadOnlyGuard
         internal const uint ServiceStart = 0x0010;
         internal const uint ServiceStop = 0x0020;
         internal const uint Delete = 0x00010000;
-        internal const uint ServiceAllAccess = 0x000F01FF;
         internal const uint ServiceWin32OwnProcess = 0x00000010;
         internal const uint ServiceAutoStart = 0x00000002;
         internal const uint ServiceErrorNormal = 0x00000001;
         internal const uint ServiceNoChange = 0xFFFFFFFF;
         internal const uint ServiceControlStop = 0x00000001;
+        internal const uint ServiceStopped = 0x00000001;
         internal const int ScStatusProcessInfo = 0;
         internal const int ErrorInsufficientBuffer = 122;
         internal const int ErrorServiceAlreadyRunning = 1056;
         internal const int ErrorServiceDoesNotExist = 1060;
+        internal const int ErrorServiceCannotAcceptControl = 1061;
         internal const int ErrorServiceNotActive = 1062;
         internal const int ErrorServiceMarkedForDelete = 1072;
-        internal const int ErrorServiceExists = 1073;
 
         [StructLayout(LayoutKind.Sequential)]
         internal struct QueryServiceConfig
@@ -68,6 +69,16 @@ namespace UsbReadOnlyGuard
             internal uint ServiceSpecificExitCode;
             internal uint CheckPoint;
             internal uint WaitHint;
+        }
+
+        internal sealed class ServiceConfiguration
+        {
+            internal uint ServiceType { get; set; }
+            internal uint StartType { get; set; }
+            internal uint ErrorControl { get; set; }
+            internal string BinaryPathName { get; set; }
+            internal string ServiceStartName { get; set; }
+            internal string DisplayName { get; set; }
         }
 
         internal sealed class SafeServiceHandle : SafeHandleZeroOrMinusOneIsInvalid
@@ -171,21 +182,20 @@ namespace UsbReadOnlyGuard
             {
                 return null;
             }
-            if (error == ErrorServiceMarkedForDelete)
-            {
-                throw new WindowsServiceMarkedForDeletionException();
-            }
-            throw new Win32Exception(error);
+            throw Failure(error);
         }
 
-        internal static void ReadConfig(
-            SafeServiceHandle service,
-            out uint serviceType,
-            out uint startType,
-            out uint errorControl,
-            out string binaryPath,
-            out string accountName,
-            out string displayName)
+        // ERROR_SERVICE_MARKED_FOR_DELETE has its own exception; any other SCM error is a Win32Exception.
+        internal static Exception Failure(int error)
+        {
+            if (error == ErrorServiceMarkedForDelete)
+            {
+                return new WindowsServiceMarkedForDeletionException();
+            }
+            return new Win32Exception(error);
+        }
+
+        internal static ServiceConfiguration ReadConfig(SafeServiceHandle service)
         {
             int needed;
             if (QueryServiceConfigNative(service, IntPtr.Zero, 0, out needed))
@@ -207,12 +217,15 @@ namespace UsbReadOnlyGuard
                 QueryServiceConfig config = (QueryServiceConfig)Marshal.PtrToStructure(
                     buffer,
                     typeof(QueryServiceConfig));
-                serviceType = config.ServiceType;
-                startType = config.StartType;
-                errorControl = config.ErrorControl;
-                binaryPath = config.BinaryPathName == IntPtr.Zero ? null : Marshal.PtrToStringUni(config.BinaryPathName);
-                accountName = config.ServiceStartName == IntPtr.Zero ? null : Marshal.PtrToStringUni(config.ServiceStartName);
-                displayName = config.DisplayName == IntPtr.Zero ? null : Marshal.PtrToStringUni(config.DisplayName);
+                return new ServiceConfiguration
+                {
+                    ServiceType = config.ServiceType,
+                    StartType = config.StartType,
+                    ErrorControl = config.ErrorControl,
+                    BinaryPathName = config.BinaryPathName == IntPtr.Zero ? null : Marshal.PtrToStringUni(config.BinaryPathName),
+                    ServiceStartName = config.ServiceStartName == IntPtr.Zero ? null : Marshal.PtrToStringUni(config.ServiceStartName),
+                    DisplayName = config.DisplayName == IntPtr.Zero ? null : Marshal.PtrToStringUni(config.DisplayName)
+                };
             }
             finally
             {

@@ -316,7 +316,7 @@ namespace UsbReadOnlyGuard
             }
         }
 
-        private static string QueryProcessImage(SafeKernelHandle process)
+        internal static string QueryProcessImage(SafeKernelHandle process)
         {
             StringBuilder path = new StringBuilder(32768);
             uint size = (uint)path.Capacity;

@@ -79,12 +79,7 @@ namespace UsbReadOnlyGuard
             {
                 if (service == null || service.IsInvalid)
                 {
-                    int error = Marshal.GetLastWin32Error();
-                    if (error == ServiceControlNativeMethods.ErrorServiceMarkedForDelete)
-                    {
-                        throw new WindowsServiceMarkedForDeletionException();
-                    }
-                    throw new Win32Exception(error);
+                    throw ServiceControlNativeMethods.Failure(Marshal.GetLastWin32Error());
                 }
             }
         }
@@ -94,12 +89,8 @@ namespace UsbReadOnlyGuard
             RequireExpected(expected);
             using (ServiceControlNativeMethods.SafeServiceHandle manager =
                 ServiceControlNativeMethods.OpenManager(ServiceControlNativeMethods.ScManagerConnect))
-            using (ServiceControlNativeMethods.SafeServiceHandle service = OpenExact(
-                manager,
-                expected,
-                ServiceControlNativeMethods.ServiceQueryConfig |
-                ServiceControlNativeMethods.ServiceQueryStatus |
-                ServiceControlNativeMethods.ServiceStart))
+            using (ServiceControlNativeMethods.SafeServiceHandle service =
+                OpenExact(manager, expected, ServiceControlNativeMethods.ServiceStart))
             {
                 if (!ServiceControlNativeMethods.StartService(service, 0, null))
                 {
@@ -118,12 +109,8 @@ namespace UsbReadOnlyGuard
             RequireExpected(expected);
             using (ServiceControlNativeMethods.SafeServiceHandle manager =
                 ServiceControlNativeMethods.OpenManager(ServiceControlNativeMethods.ScManagerConnect))
-            using (ServiceControlNativeMethods.SafeServiceHandle service = OpenExact(
-                manager,
-                expected,
-                ServiceControlNativeMethods.ServiceQueryConfig |
-                ServiceControlNativeMethods.ServiceQueryStatus |
-                ServiceControlNativeMethods.ServiceStop))
+            using (ServiceControlNativeMethods.SafeServiceHandle service =
+                OpenExact(manager, expected, ServiceControlNativeMethods.ServiceStop))
             {
                 ServiceControlNativeMethods.ServiceStatus status;
                 if (!ServiceControlNativeMethods.ControlService(
@@ -151,12 +138,8 @@ namespace UsbReadOnlyGuard
             capability.Demand(expected);
             using (ServiceControlNativeMethods.SafeServiceHandle manager =
                 ServiceControlNativeMethods.OpenManager(ServiceControlNativeMethods.ScManagerConnect))
-            using (ServiceControlNativeMethods.SafeServiceHandle service = OpenExact(
-                manager,
-                expected,
-                ServiceControlNativeMethods.ServiceQueryConfig |
-                ServiceControlNativeMethods.ServiceQueryStatus |
-                ServiceControlNativeMethods.Delete))
+            using (ServiceControlNativeMethods.SafeServiceHandle service =
+                OpenExact(manager, expected, ServiceControlNativeMethods.Delete))
             {
                 ServiceRecord fresh = ReadRecord(service, expected.ServiceName);
                 capability.Demand(fresh);
@@ -166,23 +149,22 @@ namespace UsbReadOnlyGuard
                 }
                 if (!ServiceControlNativeMethods.DeleteService(service))
                 {
-                    int error = Marshal.GetLastWin32Error();
-                    if (error == ServiceControlNativeMethods.ErrorServiceMarkedForDelete)
-                    {
-                        throw new WindowsServiceMarkedForDeletionException();
-                    }
-                    throw new Win32Exception(error);
+                    throw ServiceControlNativeMethods.Failure(Marshal.GetLastWin32Error());
                 }
             }
         }
 
+        // Opens with the query rights the re-read needs plus the action's own access right.
         private static ServiceControlNativeMethods.SafeServiceHandle OpenExact(
             ServiceControlNativeMethods.SafeServiceHandle manager,
             ServiceRecord expected,
-            uint access)
+            uint actionAccess)
         {
-            ServiceControlNativeMethods.SafeServiceHandle service =
-                ServiceControlNativeMethods.TryOpenService(manager, expected.ServiceName, access);
+            ServiceControlNativeMethods.SafeServiceHandle service = ServiceControlNativeMethods.TryOpenService(
+                manager,
+                expected.ServiceName,
+                ServiceControlNativeMethods.ServiceQueryConfig | ServiceControlNativeMethods.ServiceQueryStatus |
+                actionAccess);
             if (service == null)
             {
                 throw new SecurityException("The expected service no longer exists.");
@@ -207,32 +189,19 @@ namespace UsbReadOnlyGuard
             ServiceControlNativeMethods.SafeServiceHandle service,
             string serviceName)
         {
-            uint serviceType;
-            uint startType;
-            uint errorControl;
-            string binaryPath;
-            string accountName;
-            string displayName;
-            ServiceControlNativeMethods.ReadConfig(
-                service,
-                out serviceType,
-                out startType,
-                out errorControl,
-                out binaryPath,
-                out accountName,
-                out displayName);
+            ServiceControlNativeMethods.ServiceConfiguration config = ServiceControlNativeMethods.ReadConfig(service);
             ServiceControlNativeMethods.ServiceStatusProcess status =
                 ServiceControlNativeMethods.ReadStatus(service);
             return new ServiceRecord
             {
                 ServiceName = serviceName,
-                DisplayName = displayName,
-                BinaryPath = binaryPath,
-                AccountName = accountName,
-                AutomaticStart = startType == ServiceControlNativeMethods.ServiceAutoStart,
-                ServiceType = serviceType,
-                StartType = startType,
-                ErrorControl = errorControl,
+                DisplayName = config.DisplayName,
+                BinaryPath = config.BinaryPathName,
+                AccountName = config.ServiceStartName,
+                AutomaticStart = config.StartType == ServiceControlNativeMethods.ServiceAutoStart,
+                ServiceType = config.ServiceType,
+                StartType = config.StartType,
+                ErrorControl = config.ErrorControl,
                 ProcessId = status.ProcessId,
                 State = ToRunState(status.CurrentState)
             };

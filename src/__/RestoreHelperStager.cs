@@ -136,7 +136,7 @@ namespace UsbReadOnlyGuard
             return observation;
         }
 
-        private static void DemandProductFile(
+        internal static void DemandProductFile(
             ServiceFileObservation value,
             string expectedPath,
             string expectedHash,
@@ -240,7 +240,7 @@ namespace UsbReadOnlyGuard
                 candidate.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static bool SamePath(string left, string right)
+        internal static bool SamePath(string left, string right)
         {
             return string.Equals(left, right, StringComparison.OrdinalIgnoreCase);
         }

@@ -13,45 +13,9 @@ namespace UsbReadOnlyGuard
     // identity and the final (resolved) paths. The observation is evidence at load time only.
     internal sealed class FileSystemServiceUpdateJournalEvidenceInspector : IServiceUpdateJournalEvidenceInspector
     {
-        private const uint FileReadAttributes = 0x80;
         private const uint FileShareAll = 0x1 | 0x2 | 0x4;
-        private const uint OpenExisting = 3;
-        private const uint FileFlagBackupSemantics = 0x02000000;
-        private const uint FileFlagOpenReparsePoint = 0x00200000;
-        private const uint FileNameNormalized = 0x0;
         private const uint DriveFixed = 3;
-        private const int ErrorFileNotFound = 2;
-        private const int ErrorPathNotFound = 3;
         private const int MaximumPathLength = 32768;
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct ByHandleFileInformation
-        {
-            public uint FileAttributes;
-            public long CreationTime;
-            public long LastAccessTime;
-            public long LastWriteTime;
-            public uint VolumeSerialNumber;
-            public uint FileSizeHigh;
-            public uint FileSizeLow;
-            public uint NumberOfLinks;
-            public uint FileIndexHigh;
-            public uint FileIndexLow;
-        }
-
-        [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern SafeFileHandle CreateFile(string fileName, uint desiredAccess, uint shareMode,
-            IntPtr securityAttributes, uint creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GetFileInformationByHandle(SafeFileHandle file, out ByHandleFileInformation information);
-
-        [DllImport("kernel32.dll", EntryPoint = "GetFinalPathNameByHandleW", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern uint GetFinalPathNameByHandle(SafeFileHandle file, StringBuilder path, uint pathLength, uint flags);
-
-        [DllImport("kernel32.dll", EntryPoint = "GetDriveTypeW", CharSet = CharSet.Unicode)]
-        private static extern uint GetDriveType(string rootPathName);
 
         public ServiceUpdateJournalEvidenceObservation CaptureEphemeralJournalEvidence(
             string expectedDirectory,
@@ -74,7 +38,7 @@ namespace UsbReadOnlyGuard
             using (SafeFileHandle handle = Open(path))
             {
                 if (handle == null) return new ServiceUpdateJournalEvidenceDirectoryObservation { Exists = false };
-                ByHandleFileInformation information = Read(handle);
+                FileNativeMethods.ByHandleFileInformation information = Read(handle);
                 string finalPath = FinalPath(handle);
                 return new ServiceUpdateJournalEvidenceDirectoryObservation
                 {
@@ -90,7 +54,7 @@ namespace UsbReadOnlyGuard
 
         private static ServiceUpdateJournalEvidenceFileObservation ObserveFile(string path)
         {
-            ByHandleFileInformation information;
+            FileNativeMethods.ByHandleFileInformation information;
             string finalPath;
             using (SafeFileHandle handle = Open(path))
             {
@@ -103,7 +67,7 @@ namespace UsbReadOnlyGuard
             using (SafeFileHandle parent = Open(parentPath))
             {
                 if (parent == null) throw new IOException("The journal file parent directory disappeared.");
-                ByHandleFileInformation parentInformation = Read(parent);
+                FileNativeMethods.ByHandleFileInformation parentInformation = Read(parent);
                 return new ServiceUpdateJournalEvidenceFileObservation
                 {
                     Exists = true,
@@ -122,19 +86,19 @@ namespace UsbReadOnlyGuard
         // Null when the path does not exist; any other failure is a Win32Exception with the native code.
         private static SafeFileHandle Open(string path)
         {
-            SafeFileHandle handle = CreateFile(path, FileReadAttributes, FileShareAll, IntPtr.Zero, OpenExisting,
-                FileFlagBackupSemantics | FileFlagOpenReparsePoint, IntPtr.Zero);
+            SafeFileHandle handle = FileNativeMethods.OpenHandle(path, FileNativeMethods.FileReadAttributes, FileShareAll,
+                FileNativeMethods.OpenExisting, FileNativeMethods.FileFlagBackupSemantics | FileNativeMethods.FileFlagOpenReparsePoint);
             if (!handle.IsInvalid) return handle;
             int code = Marshal.GetLastWin32Error();
             handle.Dispose();
-            if (code == ErrorFileNotFound || code == ErrorPathNotFound) return null;
+            if (code == FileNativeMethods.ErrorFileNotFound || code == FileNativeMethods.ErrorPathNotFound) return null;
             throw new Win32Exception(code, "The journal path could not be opened.");
         }
 
-        private static ByHandleFileInformation Read(SafeFileHandle handle)
+        private static FileNativeMethods.ByHandleFileInformation Read(SafeFileHandle handle)
         {
-            ByHandleFileInformation information;
-            if (!GetFileInformationByHandle(handle, out information))
+            FileNativeMethods.ByHandleFileInformation information;
+            if (!FileNativeMethods.GetFileInformationByHandle(handle, out information))
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "The journal path identity could not be read.");
             return information;
         }
@@ -142,7 +106,8 @@ namespace UsbReadOnlyGuard
         private static string FinalPath(SafeFileHandle handle)
         {
             StringBuilder buffer = new StringBuilder(MaximumPathLength);
-            uint length = GetFinalPathNameByHandle(handle, buffer, (uint)buffer.Capacity, FileNameNormalized);
+            uint length = NativeMethods.GetFinalPathNameByFileHandle(
+                handle, buffer, (uint)buffer.Capacity, FileNativeMethods.FileNameNormalized);
             if (length == 0) throw new Win32Exception(Marshal.GetLastWin32Error(), "The journal path could not be resolved.");
             if (length >= buffer.Capacity) throw new PathTooLongException("The journal path is too long.");
             string path = buffer.ToString();
@@ -151,14 +116,14 @@ namespace UsbReadOnlyGuard
             return path;
         }
 
-        private static ServiceUpdateJournalEvidenceFileIdentity Identity(ByHandleFileInformation information)
+        private static ServiceUpdateJournalEvidenceFileIdentity Identity(FileNativeMethods.ByHandleFileInformation information)
         {
             return new ServiceUpdateJournalEvidenceFileIdentity(
                 information.VolumeSerialNumber, information.FileIndexHigh, information.FileIndexLow);
         }
 
         // A journal lives on a local fixed volume that reports real file identities.
-        private static bool IsPlausible(ByHandleFileInformation information, string finalPath)
+        private static bool IsPlausible(FileNativeMethods.ByHandleFileInformation information, string finalPath)
         {
             if (information.VolumeSerialNumber == 0
                 || (information.FileIndexHigh == 0 && information.FileIndexLow == 0)
@@ -166,7 +131,7 @@ namespace UsbReadOnlyGuard
                 || string.IsNullOrEmpty(finalPath))
                 return false;
             string root = Path.GetPathRoot(finalPath);
-            return !string.IsNullOrEmpty(root) && GetDriveType(root) == DriveFixed;
+            return !string.IsNullOrEmpty(root) && SecureStatePathNative.GetDriveType(root) == DriveFixed;
         }
     }
 }

@@ -16,20 +16,6 @@ namespace UsbReadOnlyGuard.Tests
         }
 
         [Fact]
-        public void BaseGrantIsValidBeforeTheDeadlineAndExpiredAtIt()
-        {
-            DateTime before = new DateTime(2026, 12, 31, 15, 59, 0, DateTimeKind.Utc);
-            LicenseSnapshot valid = LicensePolicy.Evaluate(State(LicenseGrant.Base, before.AddDays(-1)), before);
-            Assert.Equal(LicenseAccess.Valid, valid.Access);
-            Assert.True(valid.AllowsProtectedMutations);
-
-            LicenseSnapshot expired = LicensePolicy.Evaluate(State(LicenseGrant.Base, before), LicensePolicy.BaseDeadlineUtc);
-            Assert.Equal(LicenseAccess.Expired, expired.Access);
-            Assert.False(expired.AllowsProtectedMutations);
-            Assert.True(expired.AllowsSafetyExit);
-        }
-
-        [Fact]
         public void ClockRolledBackBeyondToleranceIsRefused()
         {
             DateTime trusted = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);

@@ -569,7 +569,7 @@ internal sealed class AuthoritativeRestoreHandoff
             : new AggregateException(failures);
     }
 
-    private static string RestoreRootTarget(string path)
+    internal static string RestoreRootTarget(string path)
     {
         if (string.Equals(path, ProductIdentity.RuntimeRoot, StringComparison.OrdinalIgnoreCase))
         {
@@ -654,7 +654,7 @@ internal sealed class AuthoritativeRestoreHandoff
         return false;
     }
 
-    private static bool IsReportId(string value)
+    internal static bool IsReportId(string value)
     {
         if (string.IsNullOrWhiteSpace(value) ||
             !value.StartsWith(ReportPrefix, StringComparison.Ordinal) ||

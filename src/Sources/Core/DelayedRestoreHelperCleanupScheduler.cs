@@ -12,8 +12,6 @@ namespace UsbReadOnlyGuard;
 /// </summary>
 internal sealed class DelayedRestoreHelperCleanupScheduler : IRestoreHandoffCleanupScheduler
 {
-    private const uint MoveFileDelayUntilReboot = 0x00000004;
-
     private readonly IInstalledServiceFileBackend files;
     private readonly IRestoreHelperProofVerifier helperProof;
 
@@ -65,13 +63,9 @@ internal sealed class DelayedRestoreHelperCleanupScheduler : IRestoreHandoffClea
 
     private static void DeleteAtRestart(string path)
     {
-        if (!MoveFileExW(path, null, MoveFileDelayUntilReboot))
+        if (!FileNativeMethods.MoveFileEx(path, null, FileNativeMethods.MoveFileDelayUntilReboot))
         {
             throw new Win32Exception(Marshal.GetLastWin32Error());
         }
     }
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true, ExactSpelling = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool MoveFileExW(string existingFileName, string newFileName, uint flags);
 }

@@ -15,8 +15,6 @@ internal sealed class RestoreHandoffProtocolStateStore
       IRestoreHandoffResultWriter,
       IRestoreHandoffJournalStore
 {
-    private const string ReportPrefix = "TALRANO_TalveDex_USBRO_";
-
     private static readonly TimeSpan MaximumReceiptAge =
         RestoreHandoff.MaximumManifestAge + RestoreHandoff.ParentExitTimeout;
 
@@ -195,7 +193,7 @@ internal sealed class RestoreHandoffProtocolStateStore
         {
             throw new ArgumentNullException("manifest");
         }
-        if (!RestoreHandoffToken.IsValid(manifest.Token) || !IsReportId(manifest.ReportId))
+        if (!RestoreHandoffToken.IsValid(manifest.Token) || !AuthoritativeRestoreHandoff.IsReportId(manifest.ReportId))
         {
             throw new SecurityException("The restore handoff manifest identity is invalid.");
         }
@@ -211,17 +209,10 @@ internal sealed class RestoreHandoffProtocolStateStore
         }
     }
 
+    // Throws for any path but the runtime and install roots.
     private static bool IsRuntimeRoot(string path)
     {
-        if (string.Equals(path, ProductIdentity.RuntimeRoot, StringComparison.OrdinalIgnoreCase))
-        {
-            return true;
-        }
-        if (string.Equals(path, ProductIdentity.InstallRoot, StringComparison.OrdinalIgnoreCase))
-        {
-            return false;
-        }
-        throw new SecurityException("The restore journal path is not an owned root.");
+        return AuthoritativeRestoreHandoff.RestoreRootTarget(path) == "runtime-root";
     }
 
     private SecureAtomicStateFile<RestoreParentReadyReceipt> ReceiptFile(string token)
@@ -259,7 +250,7 @@ internal sealed class RestoreHandoffProtocolStateStore
         if (receipt == null ||
             receipt.SchemaVersion != RestoreParentReadyReceipt.CurrentSchemaVersion ||
             !RestoreHandoffToken.IsValid(receipt.Token) ||
-            !IsReportId(receipt.ReportId) ||
+            !AuthoritativeRestoreHandoff.IsReportId(receipt.ReportId) ||
             receipt.ParentProcessId <= 0 ||
             !IsUtc(receipt.CreatedUtc) ||
             !IsUtc(receipt.ParentProcessStartedUtc))
@@ -274,7 +265,7 @@ internal sealed class RestoreHandoffProtocolStateStore
         if (result == null ||
             result.SchemaVersion != RestoreHandoffResult.CurrentSchemaVersion ||
             !RestoreHandoffToken.IsValid(result.Token) ||
-            (result.ReportId != null && !IsReportId(result.ReportId)) ||
+            (result.ReportId != null && !AuthoritativeRestoreHandoff.IsReportId(result.ReportId)) ||
             !IsUtc(result.CompletedUtc) ||
             !Enum.IsDefined(typeof(RestoreHandoffResultOutcome), result.Outcome))
         {
@@ -288,7 +279,7 @@ internal sealed class RestoreHandoffProtocolStateStore
         if (journal == null ||
             journal.SchemaVersion != RestoreHandoffJournal.CurrentSchemaVersion ||
             !RestoreHandoffToken.IsValid(journal.Token) ||
-            !IsReportId(journal.ReportId) ||
+            !AuthoritativeRestoreHandoff.IsReportId(journal.ReportId) ||
             !IsUtc(journal.UpdatedUtc))
         {
             return "Restore handoff journal is invalid.";
@@ -299,24 +290,5 @@ internal sealed class RestoreHandoffProtocolStateStore
     private static bool IsUtc(DateTime value)
     {
         return value.Kind == DateTimeKind.Utc && value.Ticks > 0;
-    }
-
-    private static bool IsReportId(string value)
-    {
-        if (value == null ||
-            value.Length != ReportPrefix.Length + 32 ||
-            !value.StartsWith(ReportPrefix, StringComparison.Ordinal))
-        {
-            return false;
-        }
-        for (int index = ReportPrefix.Length; index < value.Length; index++)
-        {
-            char character = value[index];
-            if ((character < '0' || character > '9') && (character < 'a' || character > 'f'))
-            {
-                return false;
-            }
-        }
-        return true;
     }
 }

@@ -17,14 +17,7 @@ namespace UsbReadOnlyGuard
 
         public bool IsElevatedAdministrator
         {
-            get
-            {
-                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
-                {
-                    return new WindowsPrincipal(identity)
-                        .IsInRole(WindowsBuiltInRole.Administrator);
-                }
-            }
+            get { return AdministratorStartup.IsElevated; }
         }
     }
 }

@@ -6,7 +6,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 using System.Security;
-using System.Security.AccessControl;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
 
@@ -26,6 +25,7 @@ namespace UsbReadOnlyGuard
         private const string TemporarySuffix = ".tmp";
         private const string LicenseStateFileName = "license-state.json";
         private static readonly TimeSpan MutexTimeout = TimeSpan.FromSeconds(15);
+        private static readonly FileSystemStatePathInspector PathInspector = new FileSystemStatePathInspector();
 
         private readonly object seal = new object();
         private readonly string legacyRoot;
@@ -234,7 +234,7 @@ namespace UsbReadOnlyGuard
 
             string stagingPath = Path.Combine(current.RequestedPath, RuntimeStatePaths.StagingDirectoryName);
             FileAttributes attributes;
-            if (!TryGetAttributes(stagingPath, out attributes))
+            if (!PathInspector.TryGetAttributes(stagingPath, out attributes))
             {
                 return null;
             }
@@ -324,7 +324,7 @@ namespace UsbReadOnlyGuard
                     temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
                 {
                     created = true;
-                    File.SetAccessControl(temporary, SecureStateFile.CreateRequiredSecurity());
+                    PathInspector.SetFileSecurity(temporary, SecureStateFile.CreateRequiredSecurity());
                     stream.Write(snapshot.Document, 0, snapshot.Document.Length);
                     stream.Flush(true);
                 }
@@ -406,8 +406,7 @@ namespace UsbReadOnlyGuard
             RequireContent(sourcePath, snapshot);
             File.Move(sourcePath, destinationPath);
             securityMigrator.MigrateFile(destinationPath);
-            SecureStateFile.ValidateRequiredSecurity(File.GetAccessControl(
-                destinationPath, AccessControlSections.Access | AccessControlSections.Owner));
+            SecureStateFile.ValidateRequiredSecurity(PathInspector.GetFileSecurity(destinationPath));
             RequireParent(destinationPath, expectedDestinationParentObjectIdentity);
             RequireContent(destinationPath, snapshot);
         }
@@ -529,7 +528,7 @@ namespace UsbReadOnlyGuard
             string fullPath = Normalize(path);
             string identity = SecureAtomicStateFile<object>.GetStableDirectoryIdentity(fullPath);
             FileAttributes attributes;
-            if (!TryGetAttributes(fullPath, out attributes))
+            if (!PathInspector.TryGetAttributes(fullPath, out attributes))
             {
                 return new RuntimeStateDirectoryObservation(fullPath, identity, string.Empty, false, false);
             }
@@ -651,7 +650,7 @@ namespace UsbReadOnlyGuard
         private void EnsureSecureDirectory(string path, bool requireStateSecurity)
         {
             FileAttributes attributes;
-            if (!TryGetAttributes(path, out attributes))
+            if (!PathInspector.TryGetAttributes(path, out attributes))
             {
                 Directory.CreateDirectory(path, SecureStateDirectory.CreateRequiredSecurity());
                 attributes = File.GetAttributes(path);
@@ -667,8 +666,7 @@ namespace UsbReadOnlyGuard
             if (requireStateSecurity)
             {
                 securityMigrator.MigrateDirectory(path);
-                SecureStateDirectory.ValidateRequiredSecurity(Directory.GetAccessControl(
-                    path, AccessControlSections.Access | AccessControlSections.Owner));
+                SecureStateDirectory.ValidateRequiredSecurity(PathInspector.GetDirectorySecurity(path));
             }
         }
 
@@ -678,7 +676,7 @@ namespace UsbReadOnlyGuard
             try
             {
                 FileAttributes attributes;
-                if (!TryGetAttributes(stagingPath, out attributes) ||
+                if (!PathInspector.TryGetAttributes(stagingPath, out attributes) ||
                     (attributes & (FileAttributes.ReparsePoint)) != 0 ||
                     (attributes & FileAttributes.Directory) == 0)
                 {
@@ -736,7 +734,7 @@ namespace UsbReadOnlyGuard
             document = null;
             fileIdentity = null;
             FileAttributes attributes;
-            if (!TryGetAttributes(path, out attributes))
+            if (!PathInspector.TryGetAttributes(path, out attributes))
             {
                 return false;
             }
@@ -778,32 +776,25 @@ namespace UsbReadOnlyGuard
 
         private static string OpenObjectIdentity(string path)
         {
-            IntPtr handle = SecureStatePathNative.CreateFile(
+            using (SafeFileHandle handle = FileNativeMethods.OpenHandle(
                 path,
-                FileReadAttributes,
-                7u,
-                IntPtr.Zero,
-                3u,
-                0x02000000u | 0x00200000u,
-                IntPtr.Zero);
-            if (handle == new IntPtr(-1))
+                FileNativeMethods.FileReadAttributes,
+                FileNativeMethods.FileShareRead | FileNativeMethods.FileShareWrite | FileNativeMethods.FileShareDelete,
+                FileNativeMethods.OpenExisting,
+                FileNativeMethods.FileFlagBackupSemantics | FileNativeMethods.FileFlagOpenReparsePoint))
             {
-                throw new Win32Exception(Marshal.GetLastWin32Error(), "无法打开运行状态目录以验证身份：" + path);
-            }
-            try
-            {
-                return HandleIdentity(new SafeFileHandle(handle, false));
-            }
-            finally
-            {
-                SecureStatePathNative.CloseHandle(handle);
+                if (handle.IsInvalid)
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error(), "无法打开运行状态目录以验证身份：" + path);
+                }
+                return HandleIdentity(handle);
             }
         }
 
         private static string HandleIdentity(SafeFileHandle handle)
         {
-            ByHandleFileInformation information;
-            if (!GetFileInformationByHandle(handle, out information))
+            FileNativeMethods.ByHandleFileInformation information;
+            if (!FileNativeMethods.GetFileInformationByHandle(handle, out information))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "无法读取文件系统对象身份。");
             }
@@ -812,35 +803,16 @@ namespace UsbReadOnlyGuard
                 information.FileIndexLow.ToString("x8", CultureInfo.InvariantCulture);
         }
 
-        private static bool TryGetAttributes(string path, out FileAttributes attributes)
-        {
-            try
-            {
-                attributes = File.GetAttributes(path);
-                return true;
-            }
-            catch (FileNotFoundException)
-            {
-                attributes = 0;
-                return false;
-            }
-            catch (DirectoryNotFoundException)
-            {
-                attributes = 0;
-                return false;
-            }
-        }
-
         private static bool EntryExists(string path)
         {
             FileAttributes attributes;
-            return TryGetAttributes(path, out attributes);
+            return PathInspector.TryGetAttributes(path, out attributes);
         }
 
         private static bool RegularFileExists(string path)
         {
             FileAttributes attributes;
-            if (!TryGetAttributes(path, out attributes))
+            if (!PathInspector.TryGetAttributes(path, out attributes))
             {
                 return false;
             }
@@ -945,28 +917,5 @@ namespace UsbReadOnlyGuard
         {
             return string.Equals(first, second, StringComparison.OrdinalIgnoreCase);
         }
-
-        private const uint FileReadAttributes = 0x80u;
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct ByHandleFileInformation
-        {
-            internal uint FileAttributes;
-            internal System.Runtime.InteropServices.ComTypes.FILETIME CreationTime;
-            internal System.Runtime.InteropServices.ComTypes.FILETIME LastAccessTime;
-            internal System.Runtime.InteropServices.ComTypes.FILETIME LastWriteTime;
-            internal uint VolumeSerialNumber;
-            internal uint FileSizeHigh;
-            internal uint FileSizeLow;
-            internal uint NumberOfLinks;
-            internal uint FileIndexHigh;
-            internal uint FileIndexLow;
-        }
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GetFileInformationByHandle(
-            SafeFileHandle file,
-            out ByHandleFileInformation information);
     }
 }

@@ -5,6 +5,7 @@ using System.Runtime.Serialization.Json;
 using System.Security;
 using System.Text;
 using Xunit;
+using static UsbReadOnlyGuard.Tests.AuditStoreTestRoot;
 
 namespace UsbReadOnlyGuard.Tests
 {
@@ -14,28 +15,22 @@ namespace UsbReadOnlyGuard.Tests
         private static readonly DateTime Day2 = Day1.AddDays(1);
         private static readonly DateTime Day3 = Day1.AddDays(2);
 
-        private static UsbAuditEvent E(DateTime utc, string device, string process, string account,
-            UsbAuditOperation operation, UsbAuditResult result, string name)
-        {
-            return AuditStoreTestRoot.Event(utc, device, process, account, operation, result, @"E:\" + name);
-        }
-
         // Day 1 in a closed segment, day 2 in a closed segment, day 3 (with a gap record) in the live active segment.
         private static SegmentedAuditLogStore WriteThreeDays(AuditStoreTestRoot root)
         {
             using (var store = root.OpenStore())
-                store.Commit(AuditStoreTestRoot.Batch(
-                    E(Day1.AddHours(8), "USBSTOR\\usb-a", @"C:\Windows\explorer.exe", "PC\\alice", UsbAuditOperation.Read, UsbAuditResult.Success, "e1"),
-                    E(Day1.AddHours(9), "USBSTOR\\usb-a", @"C:\Windows\explorer.exe", "PC\\bob", UsbAuditOperation.Write, UsbAuditResult.Success, "e2")));
+                store.Commit(Batch(
+                    Event(Day1.AddHours(8), "e1", UsbAuditOperation.Read, UsbAuditResult.Success, "USBSTOR\\usb-a", @"C:\Windows\explorer.exe"),
+                    Event(Day1.AddHours(9), "e2", UsbAuditOperation.Write, UsbAuditResult.Success, "USBSTOR\\usb-a", @"C:\Windows\explorer.exe", "PC\\bob")));
             using (var store = root.OpenStore())
-                store.Commit(AuditStoreTestRoot.Batch(
-                    E(Day2.AddHours(8), "USBSTOR\\usb-b", @"C:\Windows\notepad.exe", "PC\\alice", UsbAuditOperation.Write, UsbAuditResult.Failure, "e3"),
-                    E(Day2.AddHours(9), "USBSTOR\\usb-b", @"C:\Windows\notepad.exe", "PC\\bob", UsbAuditOperation.Delete, UsbAuditResult.Success, "e4")));
+                store.Commit(Batch(
+                    Event(Day2.AddHours(8), "e3", UsbAuditOperation.Write, UsbAuditResult.Failure, "USBSTOR\\usb-b", @"C:\Windows\notepad.exe"),
+                    Event(Day2.AddHours(9), "e4", UsbAuditOperation.Delete, UsbAuditResult.Success, "USBSTOR\\usb-b", @"C:\Windows\notepad.exe", "PC\\bob")));
             var live = root.OpenStore();
             live.Commit(new UsbAuditBatch(new[]
             {
-                E(Day3.AddHours(8), "USBSTOR\\usb-a", @"C:\Windows\explorer.exe", "PC\\alice", UsbAuditOperation.Read, UsbAuditResult.Success, "e5"),
-                E(Day3.AddHours(9), "USBSTOR\\usb-b", @"C:\Windows\notepad.exe", "PC\\alice", UsbAuditOperation.Write, UsbAuditResult.Failure, "e6")
+                Event(Day3.AddHours(8), "e5", UsbAuditOperation.Read, UsbAuditResult.Success, "USBSTOR\\usb-a", @"C:\Windows\explorer.exe"),
+                Event(Day3.AddHours(9), "e6", UsbAuditOperation.Write, UsbAuditResult.Failure, "USBSTOR\\usb-b", @"C:\Windows\notepad.exe")
             }, new[] { new AuditGapRecord { DroppedSuccessfulReads = 3, TimeRangeComplete = true, FirstAffectedUtc = Day3.AddHours(8), LastAffectedUtc = Day3.AddHours(8) } }, 0));
             Assert.Single(Directory.GetFiles(root.Root, "active-*.jsonl.tmp"));
             return live;
@@ -97,10 +92,10 @@ namespace UsbReadOnlyGuard.Tests
         {
             using (var root = new AuditStoreTestRoot())
             {
-                var events = Enumerable.Range(0, 150).Select(index => E(Day1.AddMinutes(index), "USBSTOR\\usb-a", @"C:\tool.exe", "PC\\alice",
-                    UsbAuditOperation.Write, UsbAuditResult.Success, index == 0 ? "a,\"b\".txt" : "f" + index)).ToList();
-                events.Add(E(Day1.AddHours(5), "USBSTOR\\usb-other", @"C:\tool.exe", "PC\\alice", UsbAuditOperation.Write, UsbAuditResult.Success, "skip"));
-                using (var store = root.OpenStore()) store.Commit(AuditStoreTestRoot.Batch(events.ToArray()));
+                var events = Enumerable.Range(0, 150).Select(index => Event(Day1.AddMinutes(index), index == 0 ? "a,\"b\".txt" : "f" + index,
+                    process: @"C:\tool.exe")).ToList();
+                events.Add(Event(Day1.AddHours(5), "skip", device: "USBSTOR\\usb-other", process: @"C:\tool.exe"));
+                using (var store = root.OpenStore()) store.Commit(Batch(events.ToArray()));
                 var service = root.OpenQueryService();
                 var query = new AuditQuery { DeviceId = "usb-a" };
                 Assert.Equal(100, query.Take);
@@ -136,9 +131,9 @@ namespace UsbReadOnlyGuard.Tests
                 var day1 = new AuditDateRange(Day1, Day2);
 
                 var stale = service.PreviewDelete(day1);
-                writer.Commit(AuditStoreTestRoot.Batch(E(Day3.AddHours(10), "USBSTOR\\usb-a", @"C:\x.exe", "PC\\alice", UsbAuditOperation.Write, UsbAuditResult.Success, "e7")));
+                writer.Commit(Batch(Event(Day3.AddHours(10), "e7")));
                 Assert.Throws<InvalidOperationException>(() => service.Delete(stale, "PC\\admin"));
-                writer.Commit(AuditStoreTestRoot.Batch(E(Day3.AddHours(11), "USBSTOR\\usb-a", @"C:\x.exe", "PC\\alice", UsbAuditOperation.Write, UsbAuditResult.Success, "e8")));
+                writer.Commit(Batch(Event(Day3.AddHours(11), "e8")));
 
                 var plan = service.PreviewDelete(day1);
                 Assert.Equal(2, plan.EstimatedDeletedRecordCount);
@@ -147,7 +142,7 @@ namespace UsbReadOnlyGuard.Tests
                 Assert.True(result.Succeeded, result.Diagnostic + AuditLogText.DeleteFailures(result));
                 Assert.Equal(2, result.DeletedRecordCount);
 
-                writer.Commit(AuditStoreTestRoot.Batch(E(Day3.AddHours(12), "USBSTOR\\usb-a", @"C:\x.exe", "PC\\alice", UsbAuditOperation.Write, UsbAuditResult.Success, "e9")));
+                writer.Commit(Batch(Event(Day3.AddHours(12), "e9")));
                 Assert.Equal(new[] { "e9", "e8", "e7", "e6", "e5", "e4", "e3" }, Names(service.Query(new AuditQuery())));
             }
         }

@@ -9,17 +9,8 @@ namespace UsbReadOnlyGuard.Tests
     {
         private static readonly DateTime T0 = new DateTime(2026, 5, 18, 8, 0, 0, DateTimeKind.Utc);
 
-        private static UsbAuditEvent Read(int second, string name)
-        {
-            return AuditStoreTestRoot.Event(T0.AddSeconds(second), "USBSTOR\\usb-a", @"C:\x.exe", "PC\\alice",
-                UsbAuditOperation.Read, UsbAuditResult.Success, @"E:\" + name);
-        }
-
-        private static UsbAuditEvent Write(int second, string name)
-        {
-            return AuditStoreTestRoot.Event(T0.AddSeconds(second), "USBSTOR\\usb-a", @"C:\x.exe", "PC\\alice",
-                UsbAuditOperation.Write, UsbAuditResult.Success, @"E:\" + name);
-        }
+        private static UsbAuditEvent Read(int second, string name) { return AuditStoreTestRoot.Event(T0.AddSeconds(second), name, UsbAuditOperation.Read); }
+        private static UsbAuditEvent Write(int second, string name) { return AuditStoreTestRoot.Event(T0.AddSeconds(second), name); }
 
         [Fact]
         public void FullLaneEvictsTheOldestReadAndAccountsForItInAGapRecord()

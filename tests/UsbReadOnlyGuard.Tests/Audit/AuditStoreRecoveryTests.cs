@@ -11,11 +11,7 @@ namespace UsbReadOnlyGuard.Tests
     {
         private static readonly DateTime Day1 = new DateTime(2026, 5, 18, 8, 0, 0, DateTimeKind.Utc);
 
-        private static UsbAuditBatch One(string name, DateTime utc)
-        {
-            return AuditStoreTestRoot.Batch(AuditStoreTestRoot.Event(utc, "USBSTOR\\usb-a", @"C:\x.exe", "PC\\alice",
-                UsbAuditOperation.Write, UsbAuditResult.Success, @"E:\" + name));
-        }
+        private static UsbAuditBatch One(string name, DateTime utc) { return AuditStoreTestRoot.Batch(AuditStoreTestRoot.Event(utc, name)); }
 
         private static string[] Stored(AuditStoreTestRoot root)
         {

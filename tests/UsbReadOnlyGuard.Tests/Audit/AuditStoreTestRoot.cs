@@ -34,14 +34,14 @@ namespace UsbReadOnlyGuard.Tests
             return new AuditLogQueryService(Root, this, this, new SegmentedAuditLogDeletionBackend(Root, this, this));
         }
 
-        internal static UsbAuditEvent Event(DateTime utc, string device, string process, string account,
-            UsbAuditOperation operation, UsbAuditResult result, string objectPath)
+        internal static UsbAuditEvent Event(DateTime utc, string name, UsbAuditOperation operation = UsbAuditOperation.Write,
+            UsbAuditResult result = UsbAuditResult.Success, string device = "USBSTOR\\usb-a", string process = @"C:\x.exe", string account = "PC\\alice")
         {
             return new UsbAuditEvent
             {
                 TimestampUtc = utc, FirstOccurrenceUtc = utc, LastOccurrenceUtc = utc, EventId = 4663,
                 DeviceId = device, ProcessPath = process, Account = account, Operation = operation, Result = result,
-                ObjectPath = objectPath, ProcessId = 100, AccessMask = "0x2", ParseSucceeded = true
+                ObjectPath = @"E:\" + name, ProcessId = 100, AccessMask = "0x2", ParseSucceeded = true
             };
         }
 

@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -13,7 +13,7 @@ namespace UsbReadOnlyGuard.Tests
         [Fact]
         public void ActionButtonDispatchesEnableThenPauseThroughTheControllers()
         {
-            FakeCoordinator coordinator = new FakeCoordinator(ProtectionMode.Off);
+            SvcCore coordinator = new SvcCore();
             int pauses = 0;
             Func<Action<PauseProgress>, PauseResult> pause = progress =>
             {
@@ -32,7 +32,7 @@ namespace UsbReadOnlyGuard.Tests
                 }
                 else if (stage == 1 && action.Enabled && action.Text == "暂停保护")
                 {
-                    Assert.Equal(new[] { ProtectionMode.AllReadOnly }, coordinator.Switched.ToArray());
+                    Assert.Equal(new[] { "SwitchMode AllReadOnly 0" }, Switches(coordinator));
                     action.PerformClick();
                     stage = 2;
                 }
@@ -48,7 +48,7 @@ namespace UsbReadOnlyGuard.Tests
         [Fact]
         public void ExpiredLicenceRefusesEnableAndSaysSo()
         {
-            FakeCoordinator coordinator = new FakeCoordinator(ProtectionMode.Off);
+            SvcCore coordinator = new SvcCore();
             LicenseSnapshot expired = new LicenseSnapshot(LicenseAccess.Expired, LicenseGrant.Base, LicensePolicy.BaseDeadlineUtc);
             bool clicked = false;
             RunWindow(Services(coordinator, progress => new PauseResult()), expired, form =>
@@ -61,10 +61,15 @@ namespace UsbReadOnlyGuard.Tests
                     return false;
                 }
                 if (!clicked) return false;
-                Assert.Empty(coordinator.Switched);
+                Assert.Empty(Switches(coordinator));
                 Assert.True(ContainsText(form, LicenseTextPresenter.Maintenance().Message));
                 return true;
             });
+        }
+
+        private static string[] Switches(SvcCore coordinator)
+        {
+            return coordinator.Calls.Where(call => call.StartsWith("SwitchMode", StringComparison.Ordinal)).ToArray();
         }
 
         private static LicenseSnapshot Valid()
@@ -73,25 +78,25 @@ namespace UsbReadOnlyGuard.Tests
         }
 
         private static MainWindowServices Services(
-            FakeCoordinator coordinator,
+            SvcCore coordinator,
             Func<Action<PauseProgress>, PauseResult> pause)
         {
             Func<Action<PauseProgress>, FullRestoreResult> fullRestore = progress => { throw new NotSupportedException(); };
             DevicePolicyManagementController policies = new DevicePolicyManagementController(coordinator);
             return new MainWindowServices(
                 new ProtectionController(coordinator),
-                new FakeStartup(),
-                new FakeStartup(),
-                new AutomaticInstallStartupGuard(new NoMarkers(), ProcessFullRestoreSessionLatch.Instance),
-                new PausedIntent(),
+                new TestStartupRunner(),
+                new TestStartupRunner(),
+                new AutomaticInstallStartupGuard(new TestMarkers(), ProcessFullRestoreSessionLatch.Instance),
+                new TestIntent { Intent = ProtectionIntent.Paused },
                 new RestoreUiController(pause, fullRestore),
                 policies,
-                new DeviceApprovalUiController(new NormalApprovals(), policies, new NoApprovals()),
+                new DeviceApprovalUiController(new CoreApprovals(), policies, new TestApprovalCoordinator()),
                 new ServiceManagementController(new AbsentService()),
                 () => { throw new NotSupportedException(); },
-                new ApplicationUpdateService(new NoReleases(), "0.9.29.0"),
-                new LicenseController(new NoLicenceStore(), new FixedClock()),
-                new NoDeviceChanges(),
+                new ApplicationUpdateService(new TestReleaseClient(), "0.9.29.0"),
+                new LicenseController(new TestLicenceStore(), new TestClock(Now)),
+                new TestDeviceChanges(),
                 false);
         }
 
@@ -165,69 +170,6 @@ namespace UsbReadOnlyGuard.Tests
             public override SynchronizationContext CreateCopy() { return this; }
         }
 
-        private sealed class FakeCoordinator : IProtectionModeCoordinator
-        {
-            internal FakeCoordinator(ProtectionMode mode) { Mode = mode; }
-            internal ProtectionMode Mode { get; set; }
-            internal List<ProtectionMode> Switched { get; } = new List<ProtectionMode>();
-
-            public DevicePolicyStatus Inspect()
-            {
-                return new DevicePolicyStatus(
-                    Mode, 7, new ServiceHealthSnapshot { Version = string.Empty },
-                    new List<DeviceRuleResult>(), new List<AllowedDeviceRecord>(), new List<ProtectionError>(),
-                    Mode == ProtectionMode.RecoveryRequired, VerificationEvidence.Verified, VerificationEvidence.Verified);
-            }
-
-            public DevicePolicyStatus SwitchMode(ProtectionMode target, long expectedVersion)
-            {
-                Switched.Add(target);
-                Mode = target;
-                return Inspect();
-            }
-
-            public DevicePolicyStatus AddAllowedDevice(string deviceKey, long expectedVersion) { throw new NotSupportedException(); }
-            public DevicePolicyStatus RemoveAllowedDevice(string deviceKey, long expectedVersion) { throw new NotSupportedException(); }
-            public DevicePolicyStatus Recover() { throw new NotSupportedException(); }
-            public DevicePolicyStatus Recover(long expectedVersion) { throw new NotSupportedException(); }
-            public DevicePolicyStatus PrepareUpdate(long expectedVersion) { throw new NotSupportedException(); }
-            public DevicePolicyStatus PrepareUninstall(long expectedVersion) { throw new NotSupportedException(); }
-        }
-
-        private sealed class FakeStartup : IStartupSelfHealingRunner
-        {
-            public StartupResult Run(Action<StartupProgress> publishProgress) { return StartupResult.Paused(null); }
-        }
-
-        private sealed class PausedIntent : IProtectionIntentReader
-        {
-            public ProtectionIntentState Load()
-            {
-                return new ProtectionIntentState { SchemaVersion = 1, Intent = ProtectionIntent.Paused, UpdatedUtc = Now };
-            }
-        }
-
-        private sealed class NoMarkers : IFullRestoreCompletionStore
-        {
-            public bool TryLoad(out FullRestoreCompletionMarker marker) { marker = null; return false; }
-            public void Save(FullRestoreCompletionMarker marker) { throw new NotSupportedException(); }
-            public void Delete(FullRestoreCompletionMarker expected) { throw new NotSupportedException(); }
-        }
-
-        private sealed class NormalApprovals : IDeviceApprovalStateStore
-        {
-            public DeviceApprovalState LoadOrCreate() { return new DeviceApprovalState(); }
-            public bool TryLoad(out DeviceApprovalState state) { state = new DeviceApprovalState(); return true; }
-            public void Save(DeviceApprovalState state) { throw new NotSupportedException(); }
-            public void Delete() { throw new NotSupportedException(); }
-        }
-
-        private sealed class NoApprovals : IDeviceApprovalCoordinator
-        {
-            public DeviceApprovalState InspectApprovalState() { return new DeviceApprovalState(); }
-            public DevicePolicyStatus CompleteApproval(string approvalToken, long expectedConfigurationVersion) { throw new NotSupportedException(); }
-        }
-
         private sealed class AbsentService : IWindowsServiceManager
         {
             public ServiceLifecycleStatus Inspect() { return new ServiceLifecycleStatus(); }
@@ -239,29 +181,5 @@ namespace UsbReadOnlyGuard.Tests
             public void DeleteOwned() { throw new NotSupportedException(); }
         }
 
-        private sealed class NoReleases : IApplicationReleaseClient
-        {
-            public ApplicationReleaseManifest FetchLatest() { throw new NotSupportedException(); }
-            public void Download(ApplicationReleaseManifest manifest, string destinationPath) { throw new NotSupportedException(); }
-        }
-
-        private sealed class NoLicenceStore : ILicenseStateStore
-        {
-            public bool TryLoad(out LicenseState state) { state = null; return false; }
-            public void Save(LicenseState state) { throw new NotSupportedException(); }
-        }
-
-        private sealed class FixedClock : IClock
-        {
-            public DateTime UtcNow { get { return Now; } }
-        }
-
-        private sealed class NoDeviceChanges : IDeviceChangeSource
-        {
-            public event EventHandler Changed { add { } remove { } }
-            public void Start() { }
-            public void Stop() { }
-            public void Dispose() { }
-        }
     }
 }

@@ -53,7 +53,7 @@ namespace UsbReadOnlyGuard.Tests
             };
             foreach (DiskRecord record in usb.Values)
             {
-                disks.Add(Copy(record));
+                disks.Add(TestCopy.Shallow(record));
                 partitions.Add(new PartitionRecord
                 {
                     DiskNumber = record.Number, PartitionNumber = 1, DriveLetter = Letter(record.Number),
@@ -116,12 +116,6 @@ namespace UsbReadOnlyGuard.Tests
         private static string Volume(int number)
         {
             return @"\\?\Volume{00000000-0000-0000-0000-" + number.ToString("x12", CultureInfo.InvariantCulture) + @"}\";
-        }
-
-        private static DiskRecord Copy(DiskRecord source)
-        {
-            return (DiskRecord)typeof(object).GetMethod("MemberwiseClone",
-                System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(source, null);
         }
     }
 
@@ -261,63 +255,6 @@ namespace UsbReadOnlyGuard.Tests
         public void Delete() { document = null; }
     }
 
-    internal sealed class CoreIntent : IProtectionIntentStore, IReloadableProtectionIntentReader
-    {
-        internal ProtectionIntent Intent = ProtectionIntent.Protect;
-
-        public ProtectionIntentState Load()
-        {
-            return new ProtectionIntentState { SchemaVersion = 1, Intent = Intent, UpdatedUtc = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc) };
-        }
-
-        public void Save(ProtectionIntent intent) { Intent = intent; }
-        public void Invalidate() { }
-    }
-
-    internal sealed class CoreGate : IProtectionOperationGate
-    {
-        internal bool Busy;
-        internal int Held;
-
-        public IProtectionOperationLease TryAcquire() { return new Lease(this, !Busy); }
-
-        private sealed class Lease : IProtectionOperationLease
-        {
-            private CoreGate gate;
-            internal Lease(CoreGate gate, bool acquired) { Acquired = acquired; if (acquired) { this.gate = gate; gate.Held++; } }
-            public bool Acquired { get; private set; }
-            public bool WasAbandoned { get { return false; } }
-            public void Dispose() { if (gate != null) gate.Held--; gate = null; }
-        }
-    }
-
-    internal sealed class CoreEnforcer : IDeviceControlEnforcer
-    {
-        internal bool Unsupported;
-        internal readonly List<string> Calls = new List<string>();
-        internal IList<UsbDisk> Approved = new List<UsbDisk>();
-
-        public void FreezeAll()
-        {
-            if (Unsupported) throw new PlatformNotSupportedException("Defender for Endpoint is not available.");
-            Calls.Add("FreezeAll");
-        }
-
-        public void ApplyApproved(IList<UsbDisk> approvedDevices)
-        {
-            if (Unsupported) throw new PlatformNotSupportedException("Defender for Endpoint is not available.");
-            Calls.Add("ApplyApproved");
-            Approved = new List<UsbDisk>(approvedDevices);
-        }
-
-        public void RestoreOwnedSettings() { Calls.Add("RestoreOwnedSettings"); }
-    }
-
-    internal sealed class CoreClock : IClock
-    {
-        public DateTime UtcNow { get { return new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Utc); } }
-    }
-
     internal sealed class CorePlatform : IPlatformInfo
     {
         public bool IsHomeEdition { get { return false; } }
@@ -335,9 +272,10 @@ namespace UsbReadOnlyGuard.Tests
         internal readonly CoreJournal Journal = new CoreJournal();
         internal readonly CorePolicies Policies = new CorePolicies();
         internal readonly CoreApprovals Approvals = new CoreApprovals();
-        internal readonly CoreIntent Intent = new CoreIntent();
-        internal readonly CoreGate Gate = new CoreGate();
-        internal readonly CoreEnforcer Enforcer = new CoreEnforcer();
+        internal readonly TestIntent Intent = new TestIntent();
+        internal readonly TestGate Gate = new TestGate();
+        internal readonly TestEnforcer Enforcer = new TestEnforcer();
+        internal readonly TestClock Clock = new TestClock(new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Utc));
         internal readonly IUsbDiskInventory Inventory;
         internal readonly RegistryPolicyGateway PolicyGateway;
         internal readonly IProtectionModeCoordinator Coordinator;
@@ -348,15 +286,14 @@ namespace UsbReadOnlyGuard.Tests
         {
             Inventory = new UsbDiskInventory(Disks, Disks, Disks);
             PolicyGateway = new RegistryPolicyGateway(Registry);
-            IClock clock = new CoreClock();
             IPlatformInfo platform = new CorePlatform();
             Coordinator = new DeviceControlSynchronizedProtectionModeCoordinator(
                 new ProtectionModeCoordinator(PolicyGateway, Inventory, Disks, Journal, Policies,
-                    new RunningServiceHealth("0.9.29.0"), Gate, clock, platform, new CoreNoUpdateInspector(), Intent),
+                    new RunningServiceHealth("0.9.29.0"), Gate, Clock, platform, new CoreNoUpdateInspector(), Intent),
                 Enforcer, Approvals, Policies, Inventory);
             Reconciler = new UsbDeviceRuleReconciler(Inventory, Disks, Journal, Policies,
                 new GlobalWritePolicyProbe(PolicyGateway, platform), Gate, Intent,
-                new DeviceArrivalFailSafe(Approvals, Enforcer, PolicyGateway, clock));
+                new DeviceArrivalFailSafe(Approvals, Enforcer, PolicyGateway, Clock));
             ApprovalCoordinator = new DeviceApprovalCoordinator(Approvals, Policies, Inventory, Enforcer, Gate, Coordinator);
         }
 

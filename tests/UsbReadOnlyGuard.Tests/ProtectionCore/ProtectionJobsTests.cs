@@ -150,7 +150,7 @@ namespace UsbReadOnlyGuard.Tests
                 new DeviceControlAwareProtectionReleaseBackend(
                     new WindowsProtectionReleaseBackend(rig.PolicyGateway, rig.Inventory, rig.Disks, rig.Journal),
                     rig.Enforcer),
-                service, rig.Intent, log, new CoreClock());
+                service, rig.Intent, log, rig.Clock);
 
             PauseResult result = pause.Pause(null);
 

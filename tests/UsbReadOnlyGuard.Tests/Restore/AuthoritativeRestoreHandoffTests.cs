@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Security;
 using Xunit;
 
@@ -8,23 +7,22 @@ namespace UsbReadOnlyGuard.Tests
     public sealed class AuthoritativeRestoreHandoffTests
     {
         private readonly RestoreManifestFiles files = new RestoreManifestFiles();
-        private readonly RestoreMarkers markers = new RestoreMarkers(null);
+        private readonly TestMarkers markers = new TestMarkers();
         private readonly RestoreProtocolMemory protocol = new RestoreProtocolMemory();
         private readonly RestoreParentKernel parent = new RestoreParentKernel();
-        private readonly RestoreClock clock = new RestoreClock(RestoreSamples.Now);
+        private readonly TestClock clock = new TestClock(RestoreSamples.Now);
 
         private AuthoritativeRestoreHandoff Handoff()
         {
-            IList<string> roots = RestoreSamples.OwnedRoots();
             return new AuthoritativeRestoreHandoff(
-                new RestoreGate(null, "execution"),
-                new RestoreHandoffManifestClaimer(new RestoreGate(null, "claim"), files, files),
+                new TestGate(),
+                new RestoreHandoffManifestClaimer(new TestGate(), files, files),
                 protocol,
-                new RestoreHandoffPathGuard(roots[0], roots[1], Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), new FileSystemRestoreHandoffPathInspector()),
+                RestoreSamples.PathGuard(),
                 new IdentityBoundRestoreParentProcessWaiter(parent),
                 protocol,
                 protocol,
-                new RestoreCompletionAuthority(markers, new RestoreGate(null, "operation")),
+                new RestoreCompletionAuthority(markers, new TestGate()),
                 protocol,
                 protocol,
                 protocol,

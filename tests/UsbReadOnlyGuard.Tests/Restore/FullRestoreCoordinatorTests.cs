@@ -13,9 +13,9 @@ namespace UsbReadOnlyGuard.Tests
 
         private FullRestoreCoordinator Coordinator()
         {
-            return new FullRestoreCoordinator(new RestoreGate(log, "gate"), new RestoreGate(log, "barrier"), new Latch(log),
-                new PauseCoordinator(this), new Audit(this), new Services(log), new Cleaner(log), new RestoreMarkers(log), new Reports(this),
-                new Preparation(log), new RestoreClock(RestoreSamples.Now));
+            return new FullRestoreCoordinator(new TestGate(log, "gate"), new TestGate(log, "barrier"), new TestLatch(log),
+                new PauseCoordinator(this), new Audit(this), new Services(log), new Cleaner(log), new TestMarkers(log), new Reports(this),
+                new Preparation(log), new TestClock(RestoreSamples.Now));
         }
 
         [WindowsFoldersFact]
@@ -65,14 +65,6 @@ namespace UsbReadOnlyGuard.Tests
             Assert.Contains("abort", log);
             Assert.Equal("TALRANO-FULL-RESTORE-AUDIT-CONFLICT", Assert.Single(result.Issues).ErrorCode);
             Assert.Equal(FullRestoreStage.HandoffPrepared, result.LastStage);
-        }
-
-        private sealed class Latch : IFullRestoreSessionLatch
-        {
-            private readonly IList<string> log;
-            internal Latch(IList<string> log) { this.log = log; }
-            public bool PreventAutomaticInstall { get; private set; }
-            public void PreventAutomaticInstallation() { PreventAutomaticInstall = true; log.Add("latch"); }
         }
 
         private sealed class PauseCoordinator : IProtectionPauseCoordinator

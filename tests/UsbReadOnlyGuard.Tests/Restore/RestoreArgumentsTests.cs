@@ -17,24 +17,26 @@ namespace UsbReadOnlyGuard.Tests
             Assert.Equal(RestoreSamples.Token, parsed.Token);
         }
 
-        [Theory]
-        [InlineData("--complete-restore-recovery", "4242", null)]
-        [InlineData("--complete-restore-handoff", "+4242", null)]
-        [InlineData("--complete-restore-handoff", "0", null)]
-        [InlineData("--complete-restore-handoff", "4242", "relative")]
-        [InlineData("--complete-restore-handoff", "4242", "upper")]
-        [InlineData("--complete-restore-handoff", "4242", "dotdot")]
-        public void MalformedHandoffArgumentsAreRejected(string operation, string processId, string pathKind)
+        [Fact]
+        public void MalformedHandoffArgumentsAreRejected()
         {
             string name = "full-restore-handoff-" + RestoreSamples.Token + ".json";
-            string path = pathKind == "relative" ? name
-                : pathKind == "upper" ? RestoreSamples.ManifestPath(RestoreSamples.Token.ToUpperInvariant())
-                : pathKind == "dotdot" ? Path.Combine(RestoreSamples.ReportsRoot, "..", "Reports", name)
-                : RestoreSamples.ManifestPath(RestoreSamples.Token);
-            RestoreHandoffArguments parsed;
-
-            Assert.False(RestoreHandoffArguments.TryParse(new[] { operation, processId, path }, out parsed));
-            Assert.Null(parsed);
+            string path = RestoreSamples.ManifestPath(RestoreSamples.Token);
+            string[][] rejected =
+            {
+                new[] { "--complete-restore-recovery", "4242", path },
+                new[] { "--complete-restore-handoff", "+4242", path },
+                new[] { "--complete-restore-handoff", "0", path },
+                new[] { "--complete-restore-handoff", "4242", name },
+                new[] { "--complete-restore-handoff", "4242", RestoreSamples.ManifestPath(RestoreSamples.Token.ToUpperInvariant()) },
+                new[] { "--complete-restore-handoff", "4242", Path.Combine(RestoreSamples.ReportsRoot, "..", "Reports", name) }
+            };
+            foreach (string[] args in rejected)
+            {
+                RestoreHandoffArguments parsed;
+                Assert.False(RestoreHandoffArguments.TryParse(args, out parsed));
+                Assert.Null(parsed);
+            }
         }
 
         [Fact]

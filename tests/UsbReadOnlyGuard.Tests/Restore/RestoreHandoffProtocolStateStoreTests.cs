@@ -8,7 +8,7 @@ namespace UsbReadOnlyGuard.Tests
     public sealed class RestoreHandoffProtocolStateStoreTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "restore-tests-protocol-" + Guid.NewGuid().ToString("N"));
-        private readonly RestoreClock clock = new RestoreClock(RestoreSamples.Now);
+        private readonly TestClock clock = new TestClock(RestoreSamples.Now);
 
         public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
 

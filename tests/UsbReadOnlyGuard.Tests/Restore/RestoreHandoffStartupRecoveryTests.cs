@@ -8,21 +8,20 @@ namespace UsbReadOnlyGuard.Tests
     public sealed class RestoreHandoffStartupRecoveryTests
     {
         private readonly RestoreManifestFiles files = new RestoreManifestFiles();
-        private readonly RestoreMarkers markers = new RestoreMarkers(null);
+        private readonly TestMarkers markers = new TestMarkers();
         private readonly RestoreProtocolMemory protocol = new RestoreProtocolMemory();
         private readonly Listing listing = new Listing();
         private readonly Launcher launcher = new Launcher();
 
         private RestoreHandoffStartupRecovery Recovery()
         {
-            IList<string> roots = RestoreSamples.OwnedRoots();
             return new RestoreHandoffStartupRecovery(
                 new RestoreHandoffProcessingDiscovery(RestoreSamples.ReportsRoot, listing),
-                new RestoreHandoffManifestClaimer(new RestoreGate(null, "claim"), files, files),
-                new RestoreCompletionAuthority(markers, new RestoreGate(null, "operation")),
+                new RestoreHandoffManifestClaimer(new TestGate(), files, files),
+                new RestoreCompletionAuthority(markers, new TestGate()),
                 protocol,
-                new RestoreHandoffPathGuard(roots[0], roots[1], Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), new FileSystemRestoreHandoffPathInspector()),
-                protocol, protocol, protocol, launcher, new RestoreClock(RestoreSamples.Now));
+                RestoreSamples.PathGuard(),
+                protocol, protocol, protocol, launcher, new TestClock(RestoreSamples.Now));
         }
 
         [Fact]

@@ -6,16 +6,6 @@ using Xunit;
 
 namespace UsbReadOnlyGuard.Tests
 {
-    /// <summary>Runs only on Windows: the restore roots need the Program Files folder (ProductIdentity.InstallRoot) and the state files drive-letter paths.</summary>
-    public sealed class WindowsFoldersFactAttribute : FactAttribute
-    {
-        public WindowsFoldersFactAttribute()
-        {
-            if (Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).Length == 0)
-                Skip = "Needs Windows: Mono on Linux reports no Program Files folder (ProductIdentity.InstallRoot) and SecureAtomicStateFile takes only drive-letter paths.";
-        }
-    }
-
     internal static class RestoreSamples
     {
         internal const string Token = "0123456789abcdef0123456789abcdef0123456789abcdef0123456789abcdef";
@@ -31,9 +21,15 @@ namespace UsbReadOnlyGuard.Tests
 
         internal static IList<string> OwnedRoots()
         {
-            if (Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).Length == 0)
+            if (WindowsFoldersFactAttribute.Missing)
                 return new List<string> { Path.Combine(Path.GetTempPath(), "restore-tests", "Runtime"), Path.Combine(Path.GetTempPath(), "restore-tests", "Install") };
             return new List<string> { ProductIdentity.RuntimeRoot, ProductIdentity.InstallRoot };
+        }
+
+        internal static RestoreHandoffPathGuard PathGuard()
+        {
+            IList<string> roots = OwnedRoots();
+            return new RestoreHandoffPathGuard(roots[0], roots[1], Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), new FileSystemRestoreHandoffPathInspector());
         }
 
         internal static RestoreHandoffManifest Manifest(DateTime createdUtc)
@@ -63,43 +59,6 @@ namespace UsbReadOnlyGuard.Tests
         {
             return new FullRestoreCompletionMarker { SchemaVersion = 1, ProductIdentity = "TALRANO_TalveDex_USBRO_", ProductVersion = "0.9.29.0", CompletedUtc = Now.AddMinutes(-1), Status = status, FinalReportId = ReportId };
         }
-    }
-
-    internal sealed class RestoreClock : IClock
-    {
-        internal RestoreClock(DateTime utcNow) { UtcNow = utcNow; }
-        public DateTime UtcNow { get; set; }
-    }
-
-    internal sealed class RestoreGate : IProtectionOperationGate
-    {
-        private readonly IList<string> log;
-        private readonly string name;
-        internal RestoreGate(IList<string> log, string name) { this.log = log; this.name = name; }
-        internal bool Busy { get; set; }
-        public IProtectionOperationLease TryAcquire()
-        {
-            if (log != null) log.Add(name);
-            return new Lease(Busy ? null : log, name, !Busy);
-        }
-        private sealed class Lease : IProtectionOperationLease
-        {
-            private readonly IList<string> log; private readonly string name;
-            internal Lease(IList<string> log, string name, bool acquired) { this.log = log; this.name = name; Acquired = acquired; }
-            public bool Acquired { get; private set; }
-            public bool WasAbandoned { get { return false; } }
-            public void Dispose() { if (log != null) log.Add("release-" + name); }
-        }
-    }
-
-    internal sealed class RestoreMarkers : IFullRestoreCompletionStore
-    {
-        private readonly IList<string> log;
-        internal RestoreMarkers(IList<string> log) { this.log = log; }
-        internal FullRestoreCompletionMarker Current { get; set; }
-        public bool TryLoad(out FullRestoreCompletionMarker marker) { marker = Current; return marker != null; }
-        public void Save(FullRestoreCompletionMarker marker) { if (log != null) log.Add("marker:" + marker.Status); Current = marker; }
-        public void Delete(FullRestoreCompletionMarker expected) { Current = null; }
     }
 
     /// <summary>In-memory file table for the claimer: the manifest travels with its file identity.</summary>

@@ -7,15 +7,13 @@ namespace UsbReadOnlyGuard.Tests
 {
     public sealed class ServiceStartupFailureRecorderTests
     {
-        private static readonly DateTime Now = new DateTime(2026, 7, 1, 8, 0, 0, DateTimeKind.Utc);
-
         [Fact]
         public void FailedServiceStartIsWrittenAsOneSanitizedDiagnosticReport()
         {
             string directory = Path.Combine(Path.GetTempPath(), "restore-tests-diagnostics-" + Guid.NewGuid().ToString("N"));
             try
             {
-                var store = new DiagnosticReportStore(directory, () => Now, () => 7, new FileSystemDiagnosticReportStorage(false));
+                var store = new DiagnosticReportStore(directory, () => RestoreSamples.Now, () => 7, new FileSystemDiagnosticReportStorage(false));
 
                 ServiceStartupFailureRecord record = new ServiceStartupFailureRecorder(store).Record(
                     "TALRANO-SERVICE-START", "service-composition", "windows-service",

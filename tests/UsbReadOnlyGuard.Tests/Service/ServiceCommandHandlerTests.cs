@@ -108,7 +108,7 @@ namespace UsbReadOnlyGuard.Tests
         {
             using (SvcHarness service = new SvcHarness())
             {
-                service.Enforcer.FreezeFailure = new PlatformNotSupportedException("no\r\nDefender");
+                service.Enforcer.Failure = new PlatformNotSupportedException("no\r\nDefender");
                 DevicePolicyStatus status = service.ModeClient().SwitchMode(ProtectionMode.AllReadOnly, 4);
                 ProtectionError notice = Assert.Single(status.Errors);
                 Assert.Equal("TALRANO-DEVICE-CONTROL-UNAVAILABLE", notice.Code);

@@ -12,11 +12,11 @@ namespace UsbReadOnlyGuard.Tests
         internal const string Version = "1.2.3.4";
         internal static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
         internal readonly SvcCore Core = new SvcCore();
-        internal readonly SvcEnforcer Enforcer = new SvcEnforcer();
+        internal readonly TestEnforcer Enforcer = new TestEnforcer();
         internal readonly SvcReconciler Reconciler = new SvcReconciler();
-        internal readonly SvcDeviceChanges Changes = new SvcDeviceChanges();
-        internal readonly SvcIntentReader Intent = new SvcIntentReader();
-        internal readonly SvcApprovalCoordinator Approval = new SvcApprovalCoordinator();
+        internal readonly TestDeviceChanges Changes = new TestDeviceChanges();
+        internal readonly TestIntent Intent = new TestIntent();
+        internal readonly TestApprovalCoordinator Approval = new TestApprovalCoordinator();
         internal readonly SvcPauseKernel PauseKernel = new SvcPauseKernel();
         internal readonly UsbProtectionServiceWorker Worker;
         internal readonly ServiceCommandHandler Handler;
@@ -25,7 +25,7 @@ namespace UsbReadOnlyGuard.Tests
         internal SvcHarness(bool start = true)
         {
             IProtectionModeCoordinator coordinator = new DeviceControlSynchronizedProtectionModeCoordinator(
-                Core, Enforcer, new SvcApprovalStore(), new SvcPolicyStore(), new SvcInventory());
+                Core, Enforcer, new CoreApprovals(), new CorePolicies(), new SvcInventory());
             Worker = new UsbProtectionServiceWorker(coordinator, Reconciler, new SvcPipeHost(), Changes,
                 new SvcTimer(), new SingleConsumerServiceWorkQueue(), TimeSpan.FromSeconds(10), null,
                 new SystemClock(), Intent, PauseKernel, SystemServiceBackgroundThreadStarter.Instance,
@@ -48,6 +48,14 @@ namespace UsbReadOnlyGuard.Tests
         internal NamedPipeProtectionPauseServiceCoordinator PauseClient()
         {
             return new NamedPipeProtectionPauseServiceCoordinator(Client, new SvcRunningOwnedService(), Version, Timeout, PauseKernel);
+        }
+
+        // A WMI device arrival; true once it reconciled on the work queue.
+        internal bool ArrivalReconciles(TimeSpan wait)
+        {
+            Reconciler.Forget();
+            Changes.Raise();
+            return Reconciler.WaitForRun(wait);
         }
 
         public void Dispose()
@@ -129,44 +137,9 @@ namespace UsbReadOnlyGuard.Tests
         }
     }
 
-    internal sealed class SvcEnforcer : IDeviceControlEnforcer
-    {
-        internal Exception FreezeFailure;
-        public void FreezeAll() { if (FreezeFailure != null) throw FreezeFailure; }
-        public void ApplyApproved(IList<UsbDisk> approvedDevices) { }
-        public void RestoreOwnedSettings() { }
-    }
-
-    internal sealed class SvcApprovalStore : IDeviceApprovalStateStore
-    {
-        public DeviceApprovalState LoadOrCreate() { return new DeviceApprovalState(); }
-        public bool TryLoad(out DeviceApprovalState state) { state = new DeviceApprovalState(); return true; }
-        public void Save(DeviceApprovalState state) { }
-        public void Delete() { }
-    }
-
-    internal sealed class SvcPolicyStore : IDevicePolicyStore
-    {
-        public bool TryLoad(out DevicePolicyConfiguration configuration) { configuration = LoadOrCreate(); return true; }
-        public DevicePolicyConfiguration LoadOrCreate() { return new DevicePolicyConfiguration { Mode = ProtectionMode.Off }; }
-        public void Save(DevicePolicyConfiguration expected, DevicePolicyConfiguration replacement) { }
-        public void Delete() { }
-    }
-
     internal sealed class SvcInventory : IUsbDiskInventory
     {
         public IList<UsbDisk> GetUsbDisks() { return new List<UsbDisk>(); }
-    }
-
-    internal sealed class SvcApprovalCoordinator : IDeviceApprovalCoordinator
-    {
-        internal readonly List<string> Calls = new List<string>();
-        public DeviceApprovalState InspectApprovalState() { return new DeviceApprovalState(); }
-        public DevicePolicyStatus CompleteApproval(string approvalToken, long expectedConfigurationVersion)
-        {
-            Calls.Add("Complete " + approvalToken + " " + expectedConfigurationVersion);
-            return new SvcCore().Status();
-        }
     }
 
     internal sealed class SvcReconciler : IUsbDeviceRuleReconciler
@@ -188,15 +161,6 @@ namespace UsbReadOnlyGuard.Tests
         internal void Forget() { while (ran.Wait(0)) { } }
     }
 
-    internal sealed class SvcDeviceChanges : IDeviceChangeSource
-    {
-        public event EventHandler Changed;
-        public void Start() { }
-        public void Stop() { }
-        public void Dispose() { }
-        internal void Raise() { EventHandler changed = Changed; if (changed != null) changed(this, EventArgs.Empty); }
-    }
-
     internal sealed class SvcTimer : IPeriodicReconciliationTimer
     {
 #pragma warning disable 67
@@ -213,16 +177,6 @@ namespace UsbReadOnlyGuard.Tests
         public void RequestStop() { }
         public bool WaitForStopped(TimeSpan timeout) { return true; }
         public void Dispose() { }
-    }
-
-    internal sealed class SvcIntentReader : IReloadableProtectionIntentReader
-    {
-        internal ProtectionIntent Intent = ProtectionIntent.Protect;
-        public ProtectionIntentState Load()
-        {
-            return new ProtectionIntentState { SchemaVersion = 1, Intent = Intent, UpdatedUtc = DateTime.UtcNow };
-        }
-        public void Invalidate() { }
     }
 
     // In-process named mutexes stand in for the Global\ pause lifetime.

@@ -24,10 +24,7 @@ namespace UsbReadOnlyGuard.Tests
                 Assert.True(Admits(service.Worker, ServiceCommandKind.Ping));
                 Assert.True(Admits(service.Worker, ServiceCommandKind.SwitchMode));
 
-                // A WMI device arrival reconciles on the work queue.
-                service.Reconciler.Forget();
-                service.Changes.Raise();
-                Assert.True(service.Reconciler.WaitForRun(Wait));
+                Assert.True(service.ArrivalReconciles(Wait));
 
                 service.Worker.BeginStop();
                 Assert.True(service.Worker.WaitForStopped(Wait));
@@ -61,9 +58,7 @@ namespace UsbReadOnlyGuard.Tests
                 Assert.True(Admits(worker, ServiceCommandKind.Recover));
 
                 // A drained service ignores device arrivals.
-                service.Reconciler.Forget();
-                service.Changes.Raise();
-                Assert.False(service.Reconciler.WaitForRun(TimeSpan.FromMilliseconds(300)));
+                Assert.False(service.ArrivalReconciles(TimeSpan.FromMilliseconds(300)));
             }
         }
 
@@ -73,9 +68,7 @@ namespace UsbReadOnlyGuard.Tests
             using (SvcHarness service = new SvcHarness())
             {
                 IProtectionPauseServiceLease lease = service.PauseClient().PauseAndDrain("transaction");
-                service.Reconciler.Forget();
-                service.Changes.Raise();
-                Assert.False(service.Reconciler.WaitForRun(TimeSpan.FromMilliseconds(300)));
+                Assert.False(service.ArrivalReconciles(TimeSpan.FromMilliseconds(300)));
                 Assert.False(Admits(service.Worker, ServiceCommandKind.AddAllowedDevice));
                 Assert.False(Admits(service.Worker, ServiceCommandKind.PrepareUpdate));
 

@@ -7,16 +7,6 @@ namespace UsbReadOnlyGuard.Tests
 {
     public sealed class ApplicationUpdateServiceTests
     {
-        private sealed class ReleaseClient : IApplicationReleaseClient
-        {
-            internal ApplicationReleaseManifest Manifest;
-            internal int Downloads;
-
-            public ApplicationReleaseManifest FetchLatest() { return Manifest; }
-
-            public void Download(ApplicationReleaseManifest manifest, string destinationPath) { Downloads++; }
-        }
-
         private static ApplicationReleaseManifest Manifest(string fileVersion = "0.9.30.0")
         {
             return new ApplicationReleaseManifest
@@ -36,7 +26,7 @@ namespace UsbReadOnlyGuard.Tests
         [Fact]
         public void CheckReportsANewerOfficialRelease()
         {
-            ReleaseClient client = new ReleaseClient { Manifest = Manifest() };
+            TestReleaseClient client = new TestReleaseClient { Manifest = Manifest() };
             ApplicationUpdateService service = new ApplicationUpdateService(client, "0.9.29.0");
             Assert.True(service.Check().UpdateAvailable);
             client.Manifest = Manifest("0.9.29.0");
@@ -46,7 +36,7 @@ namespace UsbReadOnlyGuard.Tests
         [Fact]
         public void RejectedManifestIsNeitherOfferedNorDownloaded()
         {
-            ReleaseClient client = new ReleaseClient();
+            TestReleaseClient client = new TestReleaseClient();
             ApplicationUpdateService service = new ApplicationUpdateService(client, "0.9.29.0");
             Action<ApplicationReleaseManifest>[] tamper =
             {

@@ -13,24 +13,12 @@ namespace UsbReadOnlyGuard.Tests
         internal const string PublishedSha256 = "b39508025ac84417e774fe2e40e2c65954347856b4f78894556a049f6ac36768";
         internal const string CurrentSha256 = "1111111111111111111111111111111111111111111111111111111111111111";
 
-        internal static string CurrentPath
-        {
-            get { return new ProductServicePathProvider(ProgramFiles).GetExpectedExecutablePath(ProductIdentity.CurrentService); }
-        }
+        internal static string CurrentPath { get { return new ProductServicePathProvider(ProgramFiles).GetExpectedExecutablePath(ProductIdentity.CurrentService); } }
+        internal static string LegacyPath { get { return new ProductServicePathProvider(ProgramFiles).GetExpectedExecutablePath(ProductIdentity.LegacyService); } }
 
-        internal static string LegacyPath
-        {
-            get { return new ProductServicePathProvider(ProgramFiles).GetExpectedExecutablePath(ProductIdentity.LegacyService); }
-        }
-
-        // Mono on Linux reports no Program Files folder; the Windows-only tests are skipped there.
         internal static string ProgramFiles
         {
-            get
-            {
-                string value = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                return value.Length == 0 ? "/sm-program-files" : value;
-            }
+            get { return WindowsFoldersFactAttribute.Missing ? "/sm-program-files" : Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles); }
         }
 
         internal static ServiceDiscoveryRecord Current(
@@ -41,53 +29,40 @@ namespace UsbReadOnlyGuard.Tests
             string account = "LocalSystem",
             ServicePathEvidence path = ServicePathEvidence.Canonical,
             ServiceBinaryEvidence binary = ServiceBinaryEvidence.VerifiedCurrent,
-            string displayName = null)
+            string displayName = null,
+            bool fileExists = true,
+            string sha256 = CurrentSha256)
         {
-            return Present(ProductIdentity.CurrentService, CurrentPath, state, processId, version, startMode,
-                account, path, binary, displayName, CurrentSha256);
+            return Record(ProductIdentity.CurrentService, CurrentPath, state, processId, version, startMode,
+                account, fileExists, path, binary, displayName, sha256);
         }
 
         internal static ServiceDiscoveryRecord CurrentWithoutFile()
         {
-            return new ServiceDiscoveryRecord(ProductIdentity.CurrentService.ServiceName,
-                ProductIdentity.CurrentService.DisplayName, DiscoveredServiceType.Win32OwnProcess,
-                ServiceStartMode.Automatic, "LocalSystem", Command(CurrentPath), CurrentPath, new[] { "--service" },
-                ServiceDiscoveryState.Stopped, 0, null, false, ServicePathEvidence.CanonicalMissing,
-                ServiceBinaryEvidence.NotChecked);
-        }
-
-        internal static ServiceDiscoveryRecord Legacy(
-            ServiceBinaryEvidence binary = ServiceBinaryEvidence.VerifiedLegacy,
-            ServiceDiscoveryState state = ServiceDiscoveryState.Stopped,
-            int processId = 0,
-            string version = "0.1.0.0")
-        {
-            return Present(ProductIdentity.LegacyService, LegacyPath, state, processId, version,
-                ServiceStartMode.Automatic, "LocalSystem", ServicePathEvidence.Canonical, binary, null,
-                "7df613a661bc81e1794a55526ccacdf2900343b4902a63c10e1f4a9f6c4e82f8");
+            return Current(ServiceDiscoveryState.Stopped, 0, null, fileExists: false,
+                path: ServicePathEvidence.CanonicalMissing, binary: ServiceBinaryEvidence.NotChecked, sha256: null);
         }
 
         internal static ServiceDiscoveryRecord FromBootstrapFile(WindowsBootstrapFileObservation file)
         {
-            return new ServiceDiscoveryRecord(ProductIdentity.CurrentService.ServiceName,
-                ProductIdentity.CurrentService.DisplayName, DiscoveredServiceType.Win32OwnProcess,
-                ServiceStartMode.Automatic, "LocalSystem", Command(CurrentPath), CurrentPath, new[] { "--service" },
-                ServiceDiscoveryState.Stopped, 0, file.FileVersion, file.FileExists, file.PathEvidence,
-                file.BinaryEvidence, file.FileSha256);
+            return Current(ServiceDiscoveryState.Stopped, 0, file.FileVersion, fileExists: file.FileExists,
+                path: file.PathEvidence, binary: file.BinaryEvidence, sha256: file.FileSha256);
         }
 
-        private static ServiceDiscoveryRecord Present(KnownServiceIdentity identity, string path,
+        internal static ServiceDiscoveryRecord Legacy(ServiceBinaryEvidence binary = ServiceBinaryEvidence.VerifiedLegacy)
+        {
+            return Record(ProductIdentity.LegacyService, LegacyPath, ServiceDiscoveryState.Stopped, 0, "0.1.0.0",
+                ServiceStartMode.Automatic, "LocalSystem", true, ServicePathEvidence.Canonical, binary, null,
+                "7df613a661bc81e1794a55526ccacdf2900343b4902a63c10e1f4a9f6c4e82f8");
+        }
+
+        private static ServiceDiscoveryRecord Record(KnownServiceIdentity identity, string path,
             ServiceDiscoveryState state, int processId, string version, ServiceStartMode startMode, string account,
-            ServicePathEvidence pathEvidence, ServiceBinaryEvidence binary, string displayName, string sha256)
+            bool fileExists, ServicePathEvidence pathEvidence, ServiceBinaryEvidence binary, string displayName, string sha256)
         {
             return new ServiceDiscoveryRecord(identity.ServiceName, displayName ?? identity.DisplayName,
-                DiscoveredServiceType.Win32OwnProcess, startMode, account, Command(path), path,
-                new[] { "--service" }, state, processId, version, true, pathEvidence, binary, sha256);
-        }
-
-        private static string Command(string path)
-        {
-            return "\"" + path + "\" --service";
+                DiscoveredServiceType.Win32OwnProcess, startMode, account, "\"" + path + "\" --service", path,
+                new[] { "--service" }, state, processId, version, fileExists, pathEvidence, binary, sha256);
         }
     }
 
@@ -227,7 +202,7 @@ namespace UsbReadOnlyGuard.Tests
         public ServiceRecord Read(string serviceName)
         {
             ServiceRecord record;
-            return Services.TryGetValue(serviceName, out record) ? Copy(record) : null;
+            return Services.TryGetValue(serviceName, out record) ? TestCopy.Shallow(record) : null;
         }
 
         public void Create(ServiceDefinition definition)
@@ -270,23 +245,6 @@ namespace UsbReadOnlyGuard.Tests
             Calls.Add("delete");
             capability.Demand(expected);
             Services.Remove(expected.ServiceName);
-        }
-
-        private static ServiceRecord Copy(ServiceRecord value)
-        {
-            return new ServiceRecord
-            {
-                ServiceName = value.ServiceName,
-                DisplayName = value.DisplayName,
-                BinaryPath = value.BinaryPath,
-                AccountName = value.AccountName,
-                AutomaticStart = value.AutomaticStart,
-                ServiceType = value.ServiceType,
-                StartType = value.StartType,
-                ErrorControl = value.ErrorControl,
-                ProcessId = value.ProcessId,
-                State = value.State
-            };
         }
     }
 
@@ -350,14 +308,6 @@ namespace UsbReadOnlyGuard.Tests
                 new ServiceHealthSnapshot { Installed = true, Running = true, AutomaticStart = true, Version = Version, VersionCompatible = true, Communicating = true },
                 new List<DeviceRuleResult>(), new List<AllowedDeviceRecord>(), new List<ProtectionError>(), false);
         }
-    }
-
-    internal sealed class SmGate : IProtectionOperationGate, IProtectionOperationLease
-    {
-        public IProtectionOperationLease TryAcquire() { return this; }
-        public bool Acquired { get { return true; } }
-        public bool WasAbandoned { get { return false; } }
-        public void Dispose() { }
     }
 
     internal sealed class SmNoPaths : IStatePathInspector, IServiceGuidSource, ILocalUpdateSafetyVerifier, IClock

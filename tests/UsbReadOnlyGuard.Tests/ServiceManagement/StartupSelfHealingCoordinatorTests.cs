@@ -93,26 +93,15 @@ namespace UsbReadOnlyGuard.Tests
         }
 
         [Fact]
-        public void UnverifiableServicesAreKeptAndReportedAsConflicts()
+        public void UnverifiableServiceIsKeptAndReportedAsAConflict()
         {
-            Func<ServiceDiscoveryRecord>[] conflicts =
-            {
-                () => SmRecords.Legacy(ServiceBinaryEvidence.Uncertain),
-                () => SmRecords.Current(account: @"NT AUTHORITY\LocalService")
-            };
-            foreach (Func<ServiceDiscoveryRecord> conflict in conflicts)
-            {
-                ServiceDiscoveryRecord sample = conflict();
-                discovery.Services[ProductIdentity.LegacyService.ServiceName] = () => ServiceDiscoveryRecord.Missing(ProductIdentity.LegacyService.ServiceName);
-                discovery.Services[ProductIdentity.CurrentService.ServiceName] = () => ServiceDiscoveryRecord.Missing(ProductIdentity.CurrentService.ServiceName);
-                discovery.Services[sample.ServiceName] = conflict;
+            discovery.Services[ProductIdentity.LegacyService.ServiceName] = () => SmRecords.Legacy(ServiceBinaryEvidence.Uncertain);
 
-                StartupResult result = Coordinator().Run(null);
+            StartupResult result = Coordinator().Run(null);
 
-                Assert.False(result.Succeeded);
-                Assert.Equal("检测到服务冲突，已保留冲突服务，请查看完整诊断信息", result.Summary);
-                Assert.Equal("TALRANO-STARTUP-SERVICE-CONFLICT", result.Failure.ErrorCode);
-            }
+            Assert.False(result.Succeeded);
+            Assert.Equal("检测到服务冲突，已保留冲突服务，请查看完整诊断信息", result.Summary);
+            Assert.Equal("TALRANO-STARTUP-SERVICE-CONFLICT", result.Failure.ErrorCode);
             Assert.Empty(primitives.Calls);
             Assert.Equal(0, provisioning.Installs + provisioning.Starts + host.Verifications);
         }

@@ -26,7 +26,7 @@ namespace UsbReadOnlyGuard.Tests
         {
             SmNoPaths host = new SmNoPaths();
             manager = new WindowsServiceManager(scm, new InstalledServiceFiles(disk, ownership, host), ownership,
-                journal, installJournal, runtime, host, new SmGate(), host, Version, host,
+                journal, installJournal, runtime, host, new TestGate(), host, Version, host,
                 new FileSystemServiceUpdateJournalEvidenceInspector());
             source = Path.Combine(Path.GetPathRoot(disk.ProgramFilesPath), "sm-source", WindowsServiceManager.InstalledExecutableName);
             disk.AddFile(source, InstalledServiceFiles.RequiredProductName, Version, SmRecords.CurrentSha256);

@@ -6,33 +6,16 @@ namespace UsbReadOnlyGuard.Tests
 {
     public sealed class LicenseControllerTests
     {
-        private sealed class MemoryLicenseStore : ILicenseStateStore
-        {
-            internal readonly List<LicenseState> Saved = new List<LicenseState>();
-
-            public bool TryLoad(out LicenseState state)
-            {
-                state = Saved.Count == 0 ? null : Saved[Saved.Count - 1];
-                return state != null;
-            }
-
-            public void Save(LicenseState state) { Saved.Add(state); }
-        }
-
-        private sealed class ManualClock : IClock
-        {
-            public DateTime UtcNow { get; set; }
-        }
-
         [Fact]
         public void ChecksCreateTheBaseGrantRefreshTheTrustedTimeAndExpireAtTheDeadline()
         {
-            MemoryLicenseStore store = new MemoryLicenseStore();
-            ManualClock clock = new ManualClock { UtcNow = new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Utc) };
+            TestLicenceStore store = new TestLicenceStore();
+            TestClock clock = new TestClock(new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Utc));
             LicenseController controller = new LicenseController(store, clock);
 
             LicenseSnapshot first = controller.Check();
             Assert.Equal(LicenseAccess.Valid, first.Access);
+            Assert.True(first.AllowsProtectedMutations);
             Assert.Equal(LicenseGrant.Base, first.Grant);
             Assert.Equal(LicensePolicy.BaseDeadlineUtc, first.DeadlineUtc);
             Assert.Single(store.Saved);
@@ -58,8 +41,8 @@ namespace UsbReadOnlyGuard.Tests
         [Fact]
         public void ALocalClockOrAFailingStoreNeverYieldsAValidLicence()
         {
-            ManualClock clock = new ManualClock { UtcNow = new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Local) };
-            Assert.Equal(LicenseAccess.InvalidState, new LicenseController(new MemoryLicenseStore(), clock).Check().Access);
+            TestClock clock = new TestClock(new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Local));
+            Assert.Equal(LicenseAccess.InvalidState, new LicenseController(new TestLicenceStore(), clock).Check().Access);
 
             clock.UtcNow = new DateTime(2026, 6, 1, 8, 0, 0, DateTimeKind.Utc);
             LicenseSnapshot failed = new LicenseController(new ThrowingStore(), clock).Check();

@@ -10,6 +10,19 @@ namespace UsbReadOnlyGuard.Tests
 
         private static byte[] Bytes(string text) { return Encoding.UTF8.GetBytes(text); }
 
+        // A stop journal that will restart the current service.
+        private static RuntimeStateServiceStopTransaction StopJournal(RuntimeStateServiceStopStage stage, string migrationId)
+        {
+            return new RuntimeStateServiceStopTransaction
+            {
+                SchemaVersion = RuntimeStateServiceStopTransaction.CurrentSchemaVersion,
+                TransactionId = Guid.NewGuid().ToString("D"), Stage = stage, ExpectedMigrationId = migrationId,
+                CurrentRestartIntent = RuntimeStateServiceRestartIntent.Start,
+                CurrentStableFingerprint = StateFakeServices.Fingerprint(ProductIdentity.CurrentService),
+                LegacyRestartIntent = RuntimeStateServiceRestartIntent.None, LegacyStableFingerprint = string.Empty
+            };
+        }
+
         [Fact]
         public void FreshInstallActivatesAnEmptyCurrentRoot()
         {
@@ -93,17 +106,7 @@ namespace UsbReadOnlyGuard.Tests
         {
             StateMigrationHarness harness = new StateMigrationHarness();
             harness.Services.Set(ProductIdentity.CurrentService, ServiceDiscoveryState.Stopped);
-            harness.Journal.Stored = new RuntimeStateServiceStopTransaction
-            {
-                SchemaVersion = RuntimeStateServiceStopTransaction.CurrentSchemaVersion,
-                TransactionId = Guid.NewGuid().ToString("D"),
-                Stage = RuntimeStateServiceStopStage.CurrentStopped,
-                ExpectedMigrationId = new string('a', 64),
-                CurrentRestartIntent = RuntimeStateServiceRestartIntent.Start,
-                CurrentStableFingerprint = StateFakeServices.Fingerprint(ProductIdentity.CurrentService),
-                LegacyRestartIntent = RuntimeStateServiceRestartIntent.None,
-                LegacyStableFingerprint = string.Empty
-            };
+            harness.Journal.Stored = StopJournal(RuntimeStateServiceStopStage.CurrentStopped, new string('a', 64));
 
             RuntimeStateMigrationResult result = harness.Migrate();
 
@@ -119,17 +122,7 @@ namespace UsbReadOnlyGuard.Tests
             StateMigrationHarness harness = new StateMigrationHarness();
             harness.Backend.CurrentExists = true;
             harness.Backend.ActiveMigrationId = new string('b', 64);
-            harness.Journal.Stored = new RuntimeStateServiceStopTransaction
-            {
-                SchemaVersion = RuntimeStateServiceStopTransaction.CurrentSchemaVersion,
-                TransactionId = Guid.NewGuid().ToString("D"),
-                Stage = RuntimeStateServiceStopStage.DoNotRestore,
-                ExpectedMigrationId = new string('b', 64),
-                CurrentRestartIntent = RuntimeStateServiceRestartIntent.Start,
-                CurrentStableFingerprint = StateFakeServices.Fingerprint(ProductIdentity.CurrentService),
-                LegacyRestartIntent = RuntimeStateServiceRestartIntent.None,
-                LegacyStableFingerprint = string.Empty
-            };
+            harness.Journal.Stored = StopJournal(RuntimeStateServiceStopStage.DoNotRestore, new string('b', 64));
             harness.Services.Set(ProductIdentity.CurrentService, ServiceDiscoveryState.Stopped);
 
             Assert.Equal(RuntimeStateMigrationStatus.NotNeeded, harness.Migrate().Status);

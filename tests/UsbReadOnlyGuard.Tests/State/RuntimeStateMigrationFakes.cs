@@ -262,8 +262,8 @@ namespace UsbReadOnlyGuard.Tests
         }
     }
 
-    internal sealed class StateMigrationHarness : IProtectionOperationGate, IProtectionOperationLease,
-        IRuntimeStateWriterQuiescence, IRuntimeStateMigrationAuthorization, IRuntimeStateLegacySecurityPreparer
+    internal sealed class StateMigrationHarness : IRuntimeStateWriterQuiescence, IRuntimeStateMigrationAuthorization,
+        IRuntimeStateLegacySecurityPreparer
     {
         internal readonly StateFakeBackend Backend = new StateFakeBackend();
         internal readonly StateFakeServices Services = new StateFakeServices();
@@ -273,16 +273,12 @@ namespace UsbReadOnlyGuard.Tests
         internal RuntimeStateMigrationResult Migrate()
         {
             return new RuntimeStateMigrationCoordinator(
-                Backend, new StateFakeValidator(), this, this, quiescence, this, this,
+                Backend, new StateFakeValidator(), new TestGate(), this, quiescence, this, this,
                 new RuntimeStateKnownServiceStopCoordinator(Services, Services, Journal, Services),
                 new LegacyStateProofAuthority(),
                 StateFakeBackend.LegacyPath, StateFakeBackend.CurrentPath).Migrate();
         }
 
-        public IProtectionOperationLease TryAcquire() { return this; }
-        public bool Acquired { get { return true; } }
-        public bool WasAbandoned { get { return false; } }
-        public void Dispose() { }
         public RuntimeStateQuiescenceProof ProveStopped() { return quiescence.Issue(); }
         public bool AllowsMigration(RuntimeStateRootProof legacy, RuntimeStateRootProof current) { return true; }
         public void Prepare(string legacyRoot, string[] knownStateFileNames) { }

@@ -15,19 +15,8 @@ internal static class FullRestoreCompletionMarkerValidator
         if (!string.Equals(marker.ProductVersion, ProductIdentity.FileVersion, StringComparison.Ordinal)) return "Full restore completion marker product version is invalid.";
         if (marker.CompletedUtc.Kind != DateTimeKind.Utc || marker.CompletedUtc.Ticks <= 0 || marker.CompletedUtc > latestUtc) return "Full restore completion marker time is invalid.";
         if (!Enum.IsDefined(typeof(FullRestoreCompletionStatus), marker.Status)) return "Full restore completion marker status is invalid.";
-        if (!IsReportId(marker.FinalReportId)) return "Full restore completion marker report identity is invalid.";
+        if (!AuthoritativeRestoreHandoff.IsReportId(marker.FinalReportId)) return "Full restore completion marker report identity is invalid.";
         return null;
-    }
-
-    private static bool IsReportId(string value)
-    {
-        if (value == null || value.Length != ReportPrefix.Length + 32 || !value.StartsWith(ReportPrefix, StringComparison.Ordinal)) return false;
-        for (int index = ReportPrefix.Length; index < value.Length; index++)
-        {
-            char character = value[index];
-            if ((character < '0' || character > '9') && (character < 'a' || character > 'f')) return false;
-        }
-        return true;
     }
 }
 }

@@ -4,8 +4,9 @@ using Microsoft.Win32.SafeHandles;
 
 namespace UsbReadOnlyGuard
 {
-    // kernel32/advapi32 calls for handle-bound service file operations.
-    internal static class InstalledServiceFileNative
+    // kernel32/advapi32 file calls: handle-bound service file operations, restore deletion, state and journal identities,
+    // physical disk handles and MoveFileExW renames.
+    internal static class FileNativeMethods
     {
         internal const uint GenericRead = 0x80000000;
         internal const uint Delete = 0x00010000;
@@ -34,8 +35,10 @@ namespace UsbReadOnlyGuard
         internal const int DaclSecurityInformation = 0x00000004;
         internal const int ErrorFileNotFound = 2;
         internal const int ErrorPathNotFound = 3;
-        internal const int ErrorInvalidName = 123;
         internal const int ErrorInsufficientBuffer = 122;
+        internal const uint MoveFileReplaceExisting = 0x1;
+        internal const uint MoveFileDelayUntilReboot = 0x4;
+        internal const uint MoveFileWriteThrough = 0x8;
 
         [StructLayout(LayoutKind.Sequential)]
         internal struct ByHandleFileInformation
@@ -67,27 +70,17 @@ namespace UsbReadOnlyGuard
             internal bool DeleteFile;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
-        internal struct SecurityAttributes
+        // CreateFileW (declared once, in SecureStatePathNative) without security attributes or template, as an owned handle.
+        internal static SafeFileHandle OpenHandle(string fileName, uint access, uint share, uint disposition, uint flags)
         {
-            internal int Length;
-            internal IntPtr SecurityDescriptor;
-            internal int InheritHandle;
+            return new SafeFileHandle(
+                SecureStatePathNative.CreateFile(fileName, access, share, IntPtr.Zero, disposition, flags, IntPtr.Zero),
+                true);
         }
-
-        [DllImport("kernel32.dll", EntryPoint = "CreateFileW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
-        internal static extern SafeFileHandle CreateFile(
-            string fileName,
-            uint desiredAccess,
-            uint shareMode,
-            IntPtr securityAttributes,
-            uint creationDisposition,
-            uint flagsAndAttributes,
-            IntPtr templateFile);
 
         [DllImport("kernel32.dll", EntryPoint = "CreateDirectoryW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool CreateDirectory(string pathName, ref SecurityAttributes securityAttributes);
+        internal static extern bool CreateDirectory(string pathName, ref NativeMethods.SecurityAttributes securityAttributes);
 
         [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
@@ -99,14 +92,19 @@ namespace UsbReadOnlyGuard
 
         [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool GetFileInformationByHandleEx(SafeFileHandle file, int informationClass, IntPtr information, int bufferSize);
+
+        [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
         internal static extern bool SetFileInformationByHandle(SafeFileHandle file, int informationClass, ref FileDispositionInfo information, int bufferSize);
 
         [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         internal static extern bool SetFileInformationByHandle(SafeFileHandle file, int informationClass, byte[] information, int bufferSize);
 
-        [DllImport("kernel32.dll", EntryPoint = "GetFinalPathNameByHandleW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
-        internal static extern uint GetFinalPathNameByHandle(SafeFileHandle file, [Out] char[] filePath, uint filePathLength, uint flags);
+        [DllImport("kernel32.dll", EntryPoint = "MoveFileExW", CharSet = CharSet.Unicode, ExactSpelling = true, SetLastError = true)]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        internal static extern bool MoveFileEx(string existingFileName, string newFileName, uint flags);
 
         [DllImport("advapi32.dll", ExactSpelling = true, SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
