@@ -17,8 +17,7 @@ internal sealed class DeviceApprovalUiSnapshot
     {
         get
         {
-            return State.Phase != DeviceApprovalPhase.Complete
-                && Policy.Mode == ProtectionMode.DeviceManaged;
+            return State.Phase == DeviceApprovalPhase.FreezePendingApproval;
         }
     }
 }

@@ -139,6 +139,29 @@ namespace UsbReadOnlyGuard.Tests
         }
 
         [Fact]
+        public void ApprovalPanelShowsForANewDiskAndConfirmOpensTheTickedDisk()
+        {
+            CoreRig rig = new CoreRig();
+            rig.Coordinator.SwitchMode(ProtectionMode.DeviceManaged, 0);
+            rig.Disks.Plug(1, "AA11");
+            rig.Reconciler.Reconcile();
+            DevicePolicyManagementController policies = new DevicePolicyManagementController(rig.Coordinator);
+            DeviceApprovalUiController ui = new DeviceApprovalUiController(rig.Approvals, policies, rig.ApprovalCoordinator);
+
+            DeviceApprovalUiSnapshot snapshot = ui.Inspect();
+            Assert.True(snapshot.RequiresConfirmation);
+            DeviceAccessRow row = Assert.Single(snapshot.Policy.Devices);
+
+            DevicePolicyManagementSnapshot confirmed = ui.Confirm(snapshot, new HashSet<string> { row.DeviceKey });
+
+            Assert.Equal(DeviceApprovalPhase.Normal, rig.Approvals.Current.Phase);
+            Assert.Equal(ProtectionMode.DeviceManaged, confirmed.Mode);
+            Assert.False(rig.Disks.ReadOnly(1));
+            Assert.Equal(rig.KeyOf(1), DeviceAuthorizationKey.Build(Assert.Single(rig.Enforcer.Approved)));
+            Assert.False(ui.Inspect().RequiresConfirmation);
+        }
+
+        [Fact]
         public void PauseReleasesProtectionAndBlocksModeChanges()
         {
             CoreRig rig = new CoreRig();
