@@ -27,6 +27,9 @@ namespace UsbReadOnlyGuard
             if (service == null)
                 throw new InvalidOperationException("后台服务状态检查未返回结果。");
             DevicePolicyStatus policy = protection.Inspect();
+            // The startup turns protection on: a stored Off is switched to AllReadOnly before the check.
+            if (policy != null && policy.Mode == ProtectionMode.Off)
+                policy = protection.SwitchMode(ProtectionMode.AllReadOnly, policy.ConfigurationVersion);
             if (policy == null)
                 throw new InvalidOperationException("USB 保护状态检查未返回结果。");
 

@@ -326,8 +326,17 @@ namespace UsbReadOnlyGuard
                     }
                     if (installState.Exists)
                     {
-                        throw new SecurityException(
-                            "Service installation ownership already exists.");
+                        // A removed service whose owned directory is gone leaves only a stale ownership.
+                        ServiceInstallState stale = installState.Load();
+                        FileAttributes ignored;
+                        if (ServiceInstallStateValidator.GetError(stale, installStatePathInspector) != null ||
+                            installStatePathInspector.TryGetAttributes(
+                                Path.GetDirectoryName(stale.InstalledExecutablePath), out ignored))
+                        {
+                            throw new SecurityException(
+                                "Service installation ownership already exists.");
+                        }
+                        installState.Delete(stale);
                     }
 
                     PlannedServiceInstall plan = files.PlanInstall(

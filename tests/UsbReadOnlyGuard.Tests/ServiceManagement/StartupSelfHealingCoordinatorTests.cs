@@ -38,12 +38,14 @@ namespace UsbReadOnlyGuard.Tests
         {
             internal readonly List<string> Calls = new List<string>();
             internal Action<ServiceDiscoveryRecord> OnDelete = record => { };
+            internal Action<ServiceDiscoveryRecord> OnStop = record => { };
+            internal Action<VerifiedOwnedFilesProof> OnRemoveFiles = proof => { };
 
-            public void StopFresh(ServiceDiscoveryRecord record) { Calls.Add("stop " + record.ServiceName); }
+            public void StopFresh(ServiceDiscoveryRecord record) { Calls.Add("stop " + record.ServiceName); OnStop(record); }
             public void TerminateExactProcessFresh(ServiceDiscoveryRecord record) { Calls.Add("terminate " + record.ServiceName); }
             public void DeleteVerifiedLegacyFresh(ServiceDiscoveryRecord record) { Calls.Add("delete-legacy " + record.ServiceName); OnDelete(record); }
             public void DeleteVerifiedServiceFresh(ServiceDiscoveryRecord record) { Calls.Add("delete " + record.ServiceName); OnDelete(record); }
-            public void RemoveOwnedFilesFresh(VerifiedOwnedFilesProof proof) { Calls.Add("remove-files"); }
+            public void RemoveOwnedFilesFresh(VerifiedOwnedFilesProof proof) { Calls.Add("remove-files"); OnRemoveFiles(proof); }
         }
 
         private sealed class NoProof : IServiceOwnedFilesProofReader
@@ -62,7 +64,7 @@ namespace UsbReadOnlyGuard.Tests
             public void StartCurrentService() { Starts++; Start(); }
         }
 
-        private sealed class Host : IStartupProtectionVerifier, IStartupWaiter, IStartupClock
+        private sealed class Host : IStartupProtectionVerifier, IStartupWaiter, IStartupClock, ISuccessfulStartupReceipt
         {
             internal int Verifications;
             public StartupProtectionVerification VerifyProtection()
@@ -72,24 +74,61 @@ namespace UsbReadOnlyGuard.Tests
             }
             public void Wait(TimeSpan duration) { }
             public DateTime UtcNow { get { return new DateTime(2026, 7, 1, 8, 0, 0, DateTimeKind.Utc); } }
+            public void CompleteSuccessfulStartup() { }
         }
 
         private readonly Discovery discovery = new Discovery();
         private readonly Primitives primitives = new Primitives();
         private readonly Provisioning provisioning = new Provisioning();
         private readonly Host host = new Host();
+        private readonly SmServiceControl scm = new SmServiceControl();
+        private readonly SmFileSystem disk = new SmFileSystem();
+        private readonly SmInstallState ownership = new SmInstallState();
+        private IServiceOwnedFilesProofReader proofs = new NoProof();
 
         private StartupSelfHealingCoordinator Coordinator()
         {
+            return Coordinator(provisioning, host);
+        }
+
+        private StartupSelfHealingCoordinator Coordinator(IStartupProvisioningPort port, IStartupProtectionVerifier verifier)
+        {
             ServiceClassifier classifier = new ServiceClassifier(new ProductServicePathProvider(SmRecords.ProgramFiles));
-            VerifiedOwnedFilesAuthority files = new VerifiedOwnedFilesAuthority(new NoProof());
+            VerifiedOwnedFilesAuthority files = new VerifiedOwnedFilesAuthority(proofs);
             return new StartupSelfHealingCoordinator(
                 new StartupServiceObserver(classifier, discovery),
                 new StartupAuthorizedMutationGateway(
                     new ServiceBootstrapMutationAuthorizer(classifier, discovery),
                     new ServiceBootstrapAuthorizedMutationExecutor(classifier, discovery, files, primitives),
                     files),
-                provisioning, host, host, host);
+                port, verifier, host, host);
+        }
+
+        // The service manager and the owned-file proofs as MainWindowComposition joins them, over the faked
+        // SCM, disk and stores; the bootstrap observes and changes what the faked SCM and disk hold.
+        private WindowsServiceManager ComposedManager(out string source)
+        {
+            string name = ProductIdentity.CurrentService.ServiceName;
+            WindowsServiceBootstrapFiles bootstrapFiles = new WindowsServiceBootstrapFiles(disk, ownership);
+            proofs = bootstrapFiles;
+            discovery.Services[name] = delegate
+            {
+                ServiceRecord service = scm.Read(name);
+                ServiceFileObservation file = disk.Observe(SmRecords.CurrentPath);
+                if (service == null) return ServiceDiscoveryRecord.Missing(name);
+                if (!file.Exists) return SmRecords.CurrentWithoutFile();
+                return SmRecords.Current(service.State == ServiceRunState.Running ? ServiceDiscoveryState.Running : ServiceDiscoveryState.Stopped,
+                    (int)service.ProcessId, file.ProductVersion, sha256: file.Sha256);
+            };
+            primitives.OnStop = record => scm.Stop(scm.Read(name));
+            primitives.OnRemoveFiles = bootstrapFiles.RemoveOwnedFilesExact;
+            primitives.OnDelete = record => scm.Services.Remove(name);
+            source = Path.Combine(Path.GetPathRoot(disk.ProgramFilesPath), "sm-source", WindowsServiceManager.InstalledExecutableName);
+            disk.AddFile(source, InstalledServiceFiles.RequiredProductName, "0.9.29.0", SmRecords.CurrentSha256);
+            SmNoPaths paths = new SmNoPaths();
+            return new WindowsServiceManager(scm, new InstalledServiceFiles(disk, ownership, paths), ownership,
+                new SmJournal(), new SmJournal(), new SmRuntime(), paths, new TestGate(), paths, "0.9.29.0", paths,
+                new FileSystemServiceUpdateJournalEvidenceInspector());
         }
 
         [Fact]
@@ -141,6 +180,53 @@ namespace UsbReadOnlyGuard.Tests
             Assert.Equal(1, provisioning.Installs);
             Assert.Equal(1, provisioning.Starts);
             Assert.Equal(1, host.Verifications);
+        }
+
+        [WindowsFoldersFact]
+        public void FirstStartInstallsTheServiceAndTurnsReadOnlyProtectionOn()
+        {
+            string source;
+            WindowsServiceManager manager = ComposedManager(out source);
+            CoreRig service = new CoreRig();
+            service.Disks.Plug(1, "AA11");
+            service.Intent.Intent = ProtectionIntent.Fresh;
+            StartupSelfHealingCoordinator selfHealing = Coordinator(
+                new WindowsStartupProvisioningPort(manager, source),
+                new WindowsStartupProtectionVerifier(manager, service.Coordinator));
+
+            StartupResult result = new ProtectionIntentStartupCoordinator(service.Intent, selfHealing, selfHealing, host).Run(null);
+
+            Assert.True(result.Succeeded, result.Failure == null ? null : result.Failure.ToTechnicalText());
+            Assert.Equal("只读保护已开启", result.Summary);
+            Assert.Equal(ProtectionMode.AllReadOnly, service.Coordinator.Inspect().Mode);
+            Assert.True(service.Disks.ReadOnly(1));
+            Assert.Equal(ProtectionIntent.Protect, service.Intent.Intent);
+        }
+
+        [WindowsFoldersFact]
+        public void StartupUpdateReplacesTheOldServiceAndItsOwnershipWithTheNewService()
+        {
+            const string oldSha256 = "2222222222222222222222222222222222222222222222222222222222222222";
+            string name = ProductIdentity.CurrentService.ServiceName;
+            string source;
+            WindowsServiceManager manager = ComposedManager(out source);
+            disk.AddFile(SmRecords.CurrentPath, InstalledServiceFiles.RequiredProductName, "0.9.28.0", oldSha256);
+            scm.Services[name] = new ServiceRecord { ServiceName = name, State = ServiceRunState.Running, ProcessId = 42 };
+            ownership.State = new ServiceInstallState
+            {
+                SchemaVersion = 1, InstallationId = "6f1d3c2a-8b4e-4f7a-9c0d-1e2f3a4b5c6d", ServiceName = name,
+                InstalledExecutablePath = SmRecords.CurrentPath, InstalledSha256 = oldSha256, ProductVersion = "0.9.28.0",
+                InstalledUtc = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc)
+            };
+
+            StartupResult result = Coordinator(new WindowsStartupProvisioningPort(manager, source), host).Run(null);
+
+            Assert.True(result.Succeeded, result.Failure == null ? null : result.Failure.ToTechnicalText());
+            Assert.Equal(new[] { "stop " + name, "remove-files", "delete " + name }, primitives.Calls.ToArray());
+            Assert.Equal(new[] { "stop", "create", "start" }, scm.Calls.ToArray());
+            Assert.Equal(ServiceRunState.Running, scm.Read(name).State);
+            Assert.Equal("0.9.29.0", ownership.State.ProductVersion);
+            Assert.Equal(SmRecords.CurrentSha256, disk.Observe(SmRecords.CurrentPath).Sha256);
         }
 
         [WindowsFoldersFact]
