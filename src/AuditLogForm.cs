@@ -126,8 +126,8 @@ namespace UsbReadOnlyGuard
             fromDate.Checked = false; toDate.Checked = false; deviceFilter.Clear(); processFilter.Clear(); accountFilter.Clear(); operationFilter.SelectedIndex = 0; resultFilter.SelectedIndex = 0;
             RequestQuery(true, true);
         }
-        private void OnPrevious(object sender, EventArgs eventArgs) { if (pageIndex <= 0) { return; } pageIndex--; RequestQuery(false, true); }
-        private void OnNext(object sender, EventArgs eventArgs) { if (!hasMore) { return; } pageIndex++; RequestQuery(false, true); }
+        private void OnPrevious(object sender, EventArgs eventArgs) { if (pageIndex <= 0) { return; } pageIndex--; lastQueryStartedUtc = default(DateTime); RequestQuery(false, true); }
+        private void OnNext(object sender, EventArgs eventArgs) { if (!hasMore) { return; } pageIndex++; lastQueryStartedUtc = default(DateTime); RequestQuery(false, true); }
 
         private void RequestQuery(bool resetPage, bool userRequested)
         {

@@ -6,6 +6,7 @@ namespace UsbReadOnlyGuard
 {
     // Maps a Security event's object path (\Device\HarddiskVolumeN\... or X:\...) to the USB device that held the
     // volume: the newest trusted device snapshot taken at or before the event is searched through its drive roots.
+    // The source takes snapshots only when an event is resolved, so with none at or before it the earliest one after it is used.
     internal sealed class UsbAuditDeviceResolver : IUsbAuditDeviceResolver
     {
         internal const int MaximumSnapshots = 64;
@@ -53,7 +54,7 @@ namespace UsbReadOnlyGuard
             if (snapshot == null)
             {
                 return UsbAuditDeviceResolution.Unconfirmed(
-                    "USB-AUDIT-DEVICE-SNAPSHOT-MISSING", "事件发生前没有可信的 USB 设备快照。");
+                    "USB-AUDIT-DEVICE-SNAPSHOT-MISSING", "没有可信的 USB 设备快照。");
             }
             foreach (UsbAuditDeviceMapping mapping in snapshot.Mappings)
             {
@@ -80,17 +81,20 @@ namespace UsbReadOnlyGuard
             DateTime eventUtc)
         {
             if (history == null) throw new InvalidOperationException("USB audit snapshot history was not returned.");
-            UsbAuditDeviceMappingSnapshot newest = null;
+            UsbAuditDeviceMappingSnapshot newest = null, earliestAfter = null;
             foreach (UsbAuditDeviceMappingSnapshot candidate in history)
             {
-                if (candidate == null || !candidate.Trusted || candidate.CapturedUtc > eventUtc ||
-                    !candidate.HasValidState())
+                if (candidate == null || !candidate.Trusted || !candidate.HasValidState())
                 {
                     continue;
                 }
-                if (newest == null || candidate.CapturedUtc > newest.CapturedUtc) newest = candidate;
+                if (candidate.CapturedUtc > eventUtc)
+                {
+                    if (earliestAfter == null || candidate.CapturedUtc < earliestAfter.CapturedUtc) earliestAfter = candidate;
+                }
+                else if (newest == null || candidate.CapturedUtc > newest.CapturedUtc) newest = candidate;
             }
-            return newest;
+            return newest ?? earliestAfter;
         }
 
         private bool IsUnderDevicePath(string objectPath, string driveRoot)

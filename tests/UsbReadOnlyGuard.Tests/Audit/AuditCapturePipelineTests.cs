@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace UsbReadOnlyGuard.Tests
@@ -34,22 +35,9 @@ namespace UsbReadOnlyGuard.Tests
                     new DateTime(2026, 5, 20, 11, 59, 0, DateTimeKind.Utc), true,
                     new[] { new UsbAuditDeviceMapping("E:\\", @"\\?\Volume{6f0e4c1a-2b3d-4e5f-8a9b-0c1d2e3f4a5b}\",
                         @"\\.\PhysicalDrive3", DeviceKey, "USB 存储设备", UsbAuditDeviceBusType.Usb, "SN-0001") }));
-                string runtimeRoot = Path.Combine(root.Parent, "Data");
-                AuditCaptureWatcherFactory watchers = new AuditCaptureWatcherFactory();
-                AuditCaptureBookmarkStore bookmarks = new AuditCaptureBookmarkStore(
-                    Path.Combine(runtimeRoot, "Runtime", SecurityEventSubscription.CanonicalBookmarkFileName), null);
-                SecurityEventSubscription subscription = new SecurityEventSubscription(runtimeRoot, watchers, new AuditCaptureScheduler(), bookmarks,
-                    new AuditCaptureTail(AuditCaptureXml.Bookmark(1000)));
-                SegmentedAuditLogStore store = root.OpenStore();
-                ProductionWindowsAuditCaptureSession session = new ProductionWindowsAuditCaptureSession(
-                    store,
-                    new UsbAuditService(new BoundedAuditQueue(8192, 2048), store, NullUsbAuditObserver.Instance, root),
-                    subscription,
-                    new UsbAuditEventParser(),
-                    new UsbAuditDeviceResolver(snapshots, new DevicePaths()));
-
-                session.StartWriter();
-                session.StartSubscription();
+                AuditCaptureWatcherFactory watchers;
+                AuditCaptureBookmarkStore bookmarks;
+                ProductionWindowsAuditCaptureSession session = StartSession(root, snapshots, out watchers, out bookmarks);
                 watchers.Last.Deliver(AuditCaptureXml.Event4663(1001, "2026-05-20T12:00:01.5000000Z",
                     @"\Device\HarddiskVolume7\报告\q2.docx", "0x2"), AuditCaptureXml.Bookmark(1001));
                 watchers.Last.Deliver(AuditCaptureXml.Event4663(1002, "2026-05-20T12:00:02.0000000Z",
@@ -68,6 +56,59 @@ namespace UsbReadOnlyGuard.Tests
                 Assert.Equal(UsbAuditOperation.Write, stored.Operation);
                 Assert.Equal(UsbAuditResult.Success, stored.Result);
                 Assert.Equal(496, stored.ProcessId);
+            }
+        }
+
+        // The session as ProductionWindowsAuditCaptureSessionFactory.Open joins it, over a temp store and scripted wevtapi.
+        private static ProductionWindowsAuditCaptureSession StartSession(AuditStoreTestRoot root, IUsbAuditDeviceSnapshotSource snapshots,
+            out AuditCaptureWatcherFactory watchers, out AuditCaptureBookmarkStore bookmarks)
+        {
+            string runtimeRoot = Path.Combine(root.Parent, "Data");
+            watchers = new AuditCaptureWatcherFactory();
+            bookmarks = new AuditCaptureBookmarkStore(
+                Path.Combine(runtimeRoot, "Runtime", SecurityEventSubscription.CanonicalBookmarkFileName), null);
+            SecurityEventSubscription subscription = new SecurityEventSubscription(runtimeRoot, watchers, new AuditCaptureScheduler(), bookmarks,
+                new AuditCaptureTail(AuditCaptureXml.Bookmark(1000)));
+            SegmentedAuditLogStore store = root.OpenStore();
+            ProductionWindowsAuditCaptureSession session = new ProductionWindowsAuditCaptureSession(
+                store,
+                new UsbAuditService(new BoundedAuditQueue(8192, 2048), store, NullUsbAuditObserver.Instance, root),
+                subscription,
+                new UsbAuditEventParser(),
+                new UsbAuditDeviceResolver(snapshots, new DevicePaths()));
+            session.StartWriter();
+            session.StartSubscription();
+            return session;
+        }
+
+        // The snapshot source takes a snapshot only when an event is resolved, and keeps ten minutes of them: the first
+        // events after a quiet spell are resolved against the snapshot taken just after them.
+        [Fact]
+        public void EveryEventOfABurstAfterAQuietSpellIsStored()
+        {
+            using (AuditStoreTestRoot root = new AuditStoreTestRoot())
+            {
+                CoreDisks disks = new CoreDisks();
+                disks.Plug(1, "SN-0001");
+                TestClock clock = new TestClock(new DateTime(2026, 5, 20, 12, 0, 0, DateTimeKind.Utc));
+                AuditCaptureWatcherFactory watchers;
+                AuditCaptureBookmarkStore bookmarks;
+                ProductionWindowsAuditCaptureSession session = StartSession(root,
+                    new CurrentUsbAuditDeviceSnapshotSource(new UsbDiskInventory(disks, disks, disks), disks, clock), out watchers, out bookmarks);
+                watchers.Last.Deliver(AuditCaptureXml.Event4663(1001, "2026-05-20T12:00:00.0000000Z",
+                    @"\Device\HarddiskVolume7\a.txt", "0x2"), AuditCaptureXml.Bookmark(1001));
+                clock.UtcNow = new DateTime(2026, 5, 20, 12, 15, 2, DateTimeKind.Utc);
+                for (int second = 0; second < 3; second++)
+                {
+                    watchers.Last.Deliver(AuditCaptureXml.Event4663(1002 + second, "2026-05-20T12:15:0" + second + ".0000000Z",
+                        @"\Device\HarddiskVolume7\b" + second + ".txt", "0x2"), AuditCaptureXml.Bookmark(1002 + second));
+                }
+                AuditLifecycleStopEvidence evidence = session.StopAndFinalize();
+                session.Dispose();
+
+                Assert.True(evidence.QueueDrained && evidence.BookmarkSaved, evidence.Diagnostic);
+                Assert.Equal(new[] { @"\Device\HarddiskVolume7\b2.txt", @"\Device\HarddiskVolume7\b1.txt", @"\Device\HarddiskVolume7\b0.txt",
+                    @"\Device\HarddiskVolume7\a.txt" }, root.OpenQueryService().Query(new AuditQuery()).Events.Select(item => item.ObjectPath));
             }
         }
 

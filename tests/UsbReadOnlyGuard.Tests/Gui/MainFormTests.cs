@@ -67,6 +67,33 @@ namespace UsbReadOnlyGuard.Tests
             });
         }
 
+        // 130 stored events, newest first: one 下一页 click shows rows 101-130 (e30 down to e1).
+        [Fact]
+        public void AuditLogNextPageShowsTheRowsAfterTheFirstHundred()
+        {
+            using (AuditStoreTestRoot root = new AuditStoreTestRoot())
+            {
+                using (SegmentedAuditLogStore store = root.OpenStore())
+                    store.Commit(AuditStoreTestRoot.Batch(Enumerable.Range(1, 130)
+                        .Select(i => AuditStoreTestRoot.Event(root.UtcNow.AddMinutes(i - 130), "e" + i)).ToArray()));
+                bool clicked = false;
+                RunWindow(() => new AuditLogForm(root.OpenQueryService()), form => form.LogGrid.Rows.Count + " rows, clicked " + clicked, form =>
+                {
+                    Button next = (Button)WithText(form, "下一页");
+                    if (!clicked)
+                    {
+                        if (next.Enabled && form.LogGrid.Rows.Count == 100) { next.PerformClick(); clicked = true; }
+                        return false;
+                    }
+                    if (form.LogGrid.Rows.Count != 30) return false;
+                    Assert.True(ContainsText(form, "第 2 页"));
+                    Assert.Equal(@"E:\e30", ((UsbAuditEvent)form.LogGrid.Rows[0].Tag).ObjectPath);
+                    Assert.Equal(@"E:\e1", ((UsbAuditEvent)form.LogGrid.Rows[29].Tag).ObjectPath);
+                    return true;
+                });
+            }
+        }
+
         private static string[] Switches(SvcCore coordinator)
         {
             return coordinator.Calls.Where(call => call.StartsWith("SwitchMode", StringComparison.Ordinal)).ToArray();
@@ -104,19 +131,23 @@ namespace UsbReadOnlyGuard.Tests
         // until it reports done; the window then closes.
         private static void RunWindow(MainWindowServices services, LicenseSnapshot licence, Func<MainForm, bool> script)
         {
+            RunWindow(() => new MainForm(services, licence), form => ActionButton(form).Text + "/" + ActionButton(form).Enabled, script);
+        }
+
+        private static void RunWindow<TForm>(Func<TForm> create, Func<TForm, string> describe, Func<TForm, bool> script) where TForm : Form
+        {
             Exception failure = null;
             bool done = false;
             string lastSeen = "not shown";
             Thread thread = new Thread(() =>
             {
-                MainForm form = new MainForm(services, licence);
+                TForm form = create();
                 System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
                 timer.Tick += delegate
                 {
                     try
                     {
-                        Button shown = ActionButton(form);
-                        lastSeen = shown.Text + "/" + shown.Enabled;
+                        lastSeen = describe(form);
                         if (script(form))
                         {
                             done = true;
@@ -141,7 +172,7 @@ namespace UsbReadOnlyGuard.Tests
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "The main window did not finish; the action button last showed " + lastSeen + ".");
+            Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "The window did not finish; it last showed " + lastSeen + ".");
             if (failure != null) throw new Xunit.Sdk.XunitException(failure.ToString());
             Assert.True(done);
         }
@@ -149,6 +180,12 @@ namespace UsbReadOnlyGuard.Tests
         private static Button ActionButton(Form form)
         {
             return (Button)form.Controls.Find("actionButton", true)[0];
+        }
+
+        private static Control WithText(Control root, string text)
+        {
+            if (root.Text == text) return root;
+            return root.Controls.Cast<Control>().Select(child => WithText(child, text)).FirstOrDefault(found => found != null);
         }
 
         private static bool ContainsText(Control root, string text)
