@@ -111,6 +111,7 @@ namespace UsbReadOnlyGuard
             actionButton.BackColor = UiTheme.Busy;
             actionButton.ForeColor = UiTheme.ButtonText;
             actionButton.Click += OnAction;
+            interaction.Changed += delegate { AllowOperations(); };
             lastChecked = NewLabel(string.Empty, UiTheme.Muted);
             lastChecked.Margin = new Padding(8, 10, 16, 0);
             updateStatus = NewLabel(string.Empty, UiTheme.Muted);
@@ -432,13 +433,26 @@ namespace UsbReadOnlyGuard
             technicalDetail.Text = JoinTechnical(model.TechnicalDetail, sessionTechnical);
             actionButton.Text = model.ActionText;
             actionButton.AccessibleName = model.ActionText;
-            actionButton.Enabled = model.ActionEnabled;
+            AllowOperations();
             deviceGrid.Rows.Clear();
             foreach (DashboardDeviceRow row in model.Devices)
             {
                 int index = deviceGrid.Rows.Add(row.Device, row.Drives, row.Capacity, row.Status);
                 deviceGrid.Rows[index].Cells[3].Style.ForeColor = row.StatusColor;
             }
+        }
+
+        // A click while the interaction guard is held would be refused without a word, so the
+        // controls that start an operation are clickable only while the guard is free.
+        private void AllowOperations()
+        {
+            if (IsDisposed) return;
+            bool free = interaction.CanStart;
+            actionButton.Enabled = free && view != null && view.ActionEnabled;
+            applyModeButton.Enabled = free;
+            policyGrid.Enabled = free;
+            confirmApprovalButton.Enabled = free;
+            installServiceButton.Parent.Enabled = free; // the service row keeps each button's own state
         }
 
         private void ShowPolicy(DevicePolicyManagementSnapshot snapshot)

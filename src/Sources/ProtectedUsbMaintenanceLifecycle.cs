@@ -80,19 +80,30 @@ namespace UsbReadOnlyGuard
         private const int Mutation = 2;
         private int operation;
 
+        // Raised when the guard is taken or released, so a window offers only the clicks that can act.
+        internal event EventHandler Changed;
+
         internal bool TryBeginInspection()
         {
-            return System.Threading.Interlocked.CompareExchange(ref operation, Inspection, Idle) == Idle;
+            return Notify(System.Threading.Interlocked.CompareExchange(ref operation, Inspection, Idle) == Idle);
         }
 
         internal bool TryBeginMutation()
         {
-            return System.Threading.Interlocked.CompareExchange(ref operation, Mutation, Idle) == Idle;
+            return Notify(System.Threading.Interlocked.CompareExchange(ref operation, Mutation, Idle) == Idle);
         }
 
         internal void End()
         {
             System.Threading.Interlocked.Exchange(ref operation, Idle);
+            Notify(true);
+        }
+
+        private bool Notify(bool changed)
+        {
+            EventHandler handler = Changed;
+            if (changed && handler != null) handler(this, EventArgs.Empty);
+            return changed;
         }
 
         internal bool CanStart

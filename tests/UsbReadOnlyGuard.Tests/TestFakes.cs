@@ -92,10 +92,13 @@ namespace UsbReadOnlyGuard.Tests
     internal sealed class TestIntent : IProtectionIntentStore, IReloadableProtectionIntentReader
     {
         internal ProtectionIntent Intent = ProtectionIntent.Protect;
+        internal byte[] Document;
         internal readonly List<ProtectionIntent> Saved = new List<ProtectionIntent>();
 
+        // A stored document is read through the store's own validation, as the intent file is.
         public ProtectionIntentState Load()
         {
+            if (Document != null) return ProtectionIntentStore.ValidateDocument(Document);
             return new ProtectionIntentState { SchemaVersion = 1, Intent = Intent, UpdatedUtc = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc) };
         }
 

@@ -487,7 +487,7 @@ namespace UsbReadOnlyGuard {
                 ProtectionIntentStoreException typed =
                     exception as ProtectionIntentStoreException;
                 string code = typed != null
-                        && string.Equals(typed.ErrorCode, "XZKS-INTENT-CORRUPT",
+                        && string.Equals(typed.ErrorCode, "TALRANO-INTENT-CORRUPT",
                             StringComparison.Ordinal)
                     ? "XZKS-INTENT-CORRUPT"
                     : "XZKS-INTENT-READ";
@@ -504,6 +504,14 @@ namespace UsbReadOnlyGuard {
                 return InspectCore(configuration, Error("XZKS-INTENT-RESTORED", operation,
                     "protection-intent", "Protection was fully restored; conflicting mutations are rejected.", false));
             return null;
+        }
+
+        // An unreadable intent is reported by the mutations that read it.
+        private bool IsPaused() {
+            try {
+                ProtectionIntentState intent = intentReader.Load();
+                return intent != null && intent.Intent == ProtectionIntent.Paused;
+            } catch (Exception) { return false; }
         }
 
         private static string ValidateProtectionIntent(ProtectionIntentState intent) {
@@ -1200,9 +1208,16 @@ namespace UsbReadOnlyGuard {
                         || journal.SourceConfigurationVersion != configuration.Version)
                         return InspectCore(configuration, Error("USB-JOURNAL-CONFLICT", "recover",
                             "protection-state", "Configuration and journal state disagree.", true));
-                    return InspectCore(configuration, null);
-                }
-                if (journal.SchemaVersion != 1) {
+                    if (journal.SchemaVersion == 1 || journal.Mode == ProtectionMode.Off)
+                        return InspectCore(configuration, null);
+                    // An agreeing active journal is re-applied as a device reconciliation
+                    // checkpoint, so recovery converges on the stored mode.
+                    journal.Stage = TransactionStage.Preparing;
+                    journal.Operation = ProtectionTransitionOperation.ReconcileDevices;
+                    ProtectionError checkpointError;
+                    if (!SaveJournal(journal, out checkpointError))
+                        return InspectCore(configuration, checkpointError);
+                } else if (journal.SchemaVersion != 1) {
                     // The protected journal is turned into a restore toward Off
                     // and durably saved as the recovery checkpoint.
                     if (configuration.Version == Int64.MaxValue) {
@@ -1497,6 +1512,14 @@ namespace UsbReadOnlyGuard {
             } catch (Exception exception) {
                 errors.Add(FromException("USB-JOURNAL-LOAD", "inspect", "protection-state", exception));
                 recovery = true;
+            }
+            // A committed pause released the stored mode's protection on purpose: while
+            // the intent is Paused the machine is inspected as unprotected, not as drift.
+            if (IsPaused()) {
+                configuration = CopyConfiguration(configuration);
+                configuration.Mode = ProtectionMode.Off;
+                errors.Add(Error("XZKS-INTENT-PAUSED", "inspect", "protection-intent",
+                    "Protection is paused by the user; the stored mode is not enforced.", false));
             }
 
             IList<UsbDisk> disks;

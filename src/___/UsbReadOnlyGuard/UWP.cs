@@ -25,16 +25,36 @@ namespace UsbReadOnlyGuard
     internal sealed class ProtectionController
     {
         private readonly IProtectionModeCoordinator coordinator;
+        private readonly IProtectionIntentStore intents;
+        private readonly IProtectionPauseServiceCoordinator service;
 
-        internal ProtectionController(IProtectionModeCoordinator coordinator)
+        internal ProtectionController(
+            IProtectionModeCoordinator coordinator,
+            IProtectionIntentStore intents,
+            IProtectionPauseServiceCoordinator service)
         {
             if (coordinator == null) throw new ArgumentNullException("coordinator");
+            if (intents == null) throw new ArgumentNullException("intents");
+            if (service == null) throw new ArgumentNullException("service");
             this.coordinator = coordinator;
+            this.intents = intents;
+            this.service = service;
         }
 
         internal ProtectionReport Enable()
         {
             DevicePolicyStatus snapshot = coordinator.Inspect();
+            if (HasError(snapshot.Errors, "XZKS-INTENT-PAUSED"))
+            {
+                // While paused, Enable is the user's explicit resume: the Protect intent is saved and a
+                // running service told under a pause lease, as the pause does; recovery re-applies the stored mode.
+                using (IProtectionPauseServiceLease lease = service.PauseAndDrain(Guid.NewGuid().ToString("D")))
+                {
+                    intents.Save(ProtectionIntent.Protect);
+                    lease.NotifyIntentChanged();
+                }
+                return Recover();
+            }
             return Map(coordinator.SwitchMode(ProtectionMode.AllReadOnly, snapshot.ConfigurationVersion));
         }
 

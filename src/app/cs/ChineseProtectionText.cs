@@ -51,6 +51,9 @@ internal static class ChineseProtectionText {
     if (code.StartsWith("TALRANO-DEVICE-", StringComparison.Ordinal)) {
       return "USB 设备放行需要检查";
     }
+    if (code == "XZKS-INTENT-PAUSED") {
+      return "保护已暂停";
+    }
     if (code == "USB-PLATFORM-UNSUPPORTED") {
       return "当前 Windows 系统不受支持";
     }
@@ -161,6 +164,8 @@ internal static class ChineseProtectionText {
         return "检测到重复的 USB 即插即用身份，无法安全区分设备，未开放写入。";
       case "TALRANO-DEVICE-APPROVAL-REQUIRED":
         return "USB 设备集合已发生变化；系统已切换为全局只读，等待用户重新确认可写设备。";
+      case "XZKS-INTENT-PAUSED":
+        return "USB 设备可正常读写；读写审计仍在运行。";
       case "USB-CLIENT-UNAUTHORIZED":
         return "当前程序未通过保护服务身份验证。";
       case "USB-CONFIG-CAS":

@@ -84,7 +84,7 @@ namespace UsbReadOnlyGuard.Tests
             Func<Action<PauseProgress>, FullRestoreResult> fullRestore = progress => { throw new NotSupportedException(); };
             DevicePolicyManagementController policies = new DevicePolicyManagementController(coordinator);
             return new MainWindowServices(
-                new ProtectionController(coordinator),
+                new ProtectionController(coordinator, new TestIntent(), new CorePauseService()),
                 new TestStartupRunner(),
                 new TestStartupRunner(),
                 new AutomaticInstallStartupGuard(new TestMarkers(), ProcessFullRestoreSessionLatch.Instance),

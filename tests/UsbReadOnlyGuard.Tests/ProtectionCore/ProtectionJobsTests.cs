@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using System.Linq;
 using Xunit;
 
@@ -167,6 +168,57 @@ namespace UsbReadOnlyGuard.Tests
             rig.Coordinator.SwitchMode(ProtectionMode.Off, 1);
             Assert.Equal(ProtectionMode.AllReadOnly, rig.Policies.Current.Mode);
             Assert.Equal(1L, rig.Version);
+        }
+
+        [Fact]
+        public void EnableWhilePausedResumesTheStoredModeFromThePausedDashboard()
+        {
+            CoreRig rig = new CoreRig();
+            rig.Disks.Plug(1, "AA11");
+            CorePauseService service = new CorePauseService();
+            ProtectionController controller = new ProtectionController(rig.Coordinator, rig.Intent, service);
+            DashboardProtectionActionDispatcher actions = new DashboardProtectionActionDispatcher(controller);
+            actions.Execute(DashboardActionKind.Enable);
+            PauseProtectionCoordinator pause = new PauseProtectionCoordinator(rig.Gate,
+                new DeviceControlAwareProtectionReleaseBackend(
+                    new WindowsProtectionReleaseBackend(rig.PolicyGateway, rig.Inventory, rig.Disks, rig.Journal),
+                    rig.Enforcer),
+                service, rig.Intent, new CoreMaintenanceLog(), rig.Clock);
+
+            DashboardViewModel paused = DashboardPresenter.CreateAfterPause(pause.Pause(null), controller.InspectCurrent(), false);
+            ProtectionInspection later = controller.InspectCurrent();
+            DashboardViewModel refreshed = DashboardPresenter.Create(later.Report, later.Mode);
+
+            Assert.Equal("保护已暂停", paused.Title);
+            Assert.Equal(DashboardActionKind.Enable, paused.ActionKind);
+            Assert.Equal("保护已暂停", refreshed.Title);
+            Assert.Equal(DashboardActionKind.Enable, refreshed.ActionKind);
+            Assert.False(rig.Disks.ReadOnly(1));
+
+            service.Notified = false;
+            rig.Enforcer.Calls.Clear();
+            actions.Execute(paused.ActionKind);
+            ProtectionInspection resumed = controller.InspectCurrent();
+
+            Assert.Equal(OverallState.Protected, resumed.Report.State);
+            Assert.Equal(DashboardActionKind.Pause, DashboardPresenter.Create(resumed.Report, resumed.Mode).ActionKind);
+            Assert.True(rig.Disks.ReadOnly(1));
+            Assert.Equal(1, rig.Official);
+            Assert.Equal(1, rig.Compatibility);
+            Assert.Equal(ProtectionIntent.Protect, rig.Intent.Intent);
+            Assert.True(service.Notified);
+            Assert.Contains("FreezeAll", rig.Enforcer.Calls);
+        }
+
+        [Fact]
+        public void CorruptIntentFileIsReportedAsCorruptNotAsAReadFailure()
+        {
+            CoreRig rig = new CoreRig();
+            rig.Intent.Document = Encoding.UTF8.GetBytes("{\"SchemaVersion\":");
+
+            DevicePolicyStatus status = rig.Coordinator.Recover();
+
+            Assert.Equal("XZKS-INTENT-CORRUPT", status.Errors[0].Code);
         }
     }
 
