@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -46,6 +47,8 @@ namespace UsbReadOnlyGuard
         private string sessionTechnical;
         private int refreshTicks;
         private bool startupFinished;
+        private string offeredUpdate;
+        private bool downloadingUpdate;
 
         internal MainForm(MainWindowServices services, LicenseSnapshot licence)
         {
@@ -231,7 +234,11 @@ namespace UsbReadOnlyGuard
             FormClosing += OnFormClosing;
             FormClosed += OnFormClosed;
             KeyPress += OnLicenceKey;
+            ChooseUpdateFolder = AskUpdateFolder;
         }
+
+        // Asks once where a found release is saved; null declines. Tests answer it without dialogs.
+        internal Func<ApplicationReleaseManifest, string> ChooseUpdateFolder { get; set; }
 
         private static ToolStripMenuItem MenuItem(string text, EventHandler click)
         {
@@ -757,6 +764,11 @@ namespace UsbReadOnlyGuard
                 {
                     updateStatus.ForeColor = UiTheme.Warning;
                     updateStatus.Text = "发现新版本：" + result.Manifest.DisplayVersion;
+                    if (!downloadingUpdate && (manual || offeredUpdate != result.Manifest.FileVersion))
+                    {
+                        offeredUpdate = result.Manifest.FileVersion;
+                        await DownloadUpdateAsync(result.Manifest);
+                    }
                 }
                 else if (manual)
                 {
@@ -774,6 +786,69 @@ namespace UsbReadOnlyGuard
                 }
             }
         }
+
+        // Downloads the found release off the UI thread and shows the saved path or the failure;
+        // nothing is started afterwards.
+        private async Task DownloadUpdateAsync(ApplicationReleaseManifest manifest)
+        {
+            downloadingUpdate = true;
+            try
+            {
+                string folder = ChooseUpdateFolder(manifest);
+                if (folder == null || IsDisposed) return;
+                updateStatus.ForeColor = UiTheme.Muted;
+                updateStatus.Text = "正在下载新版本：" + manifest.DisplayVersion + "…";
+                string path = await Task.Run(() => services.Updates.Download(manifest, folder));
+                if (IsDisposed) return;
+                updateStatus.Text = "新版本已下载到：" + path;
+            }
+            catch (Exception exception)
+            {
+                if (StartupExceptionPolicy.IsCriticalException(exception)) throw;
+                if (IsDisposed) return;
+                updateStatus.ForeColor = UiTheme.Error;
+                updateStatus.Text = "下载新版本失败：" + DiagnosticReportSanitizer.Sanitize(exception.Message);
+            }
+            finally
+            {
+                downloadingUpdate = false;
+            }
+        }
+
+        private string AskUpdateFolder(ApplicationReleaseManifest manifest)
+        {
+            string downloads = DownloadsFolder();
+            DialogResult answer = MessageBox.Show(this,
+                "发现新版本 " + manifest.DisplayVersion + "，是否下载？下载后不会自动运行。\r\n\r\n是：保存到“下载”文件夹（" + downloads + "）\r\n否：选择其他文件夹\r\n取消：暂不下载",
+                "下载新版本", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+            if (answer != DialogResult.No) return answer == DialogResult.Yes ? downloads : null;
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog())
+            {
+                dialog.Description = "选择新版本的保存文件夹";
+                dialog.SelectedPath = downloads;
+                return dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
+            }
+        }
+
+        // The user's Downloads known folder (FOLDERID_Downloads), wherever it has been moved.
+        private static string DownloadsFolder()
+        {
+            Guid downloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
+            IntPtr path;
+            int result = SHGetKnownFolderPath(ref downloads, 0, IntPtr.Zero, out path);
+            try
+            {
+                Marshal.ThrowExceptionForHR(result);
+                return Marshal.PtrToStringUni(path);
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(path);
+            }
+        }
+
+        [DllImport("shell32.dll", ExactSpelling = true)]
+        private static extern int SHGetKnownFolderPath(ref Guid folderId, uint flags, IntPtr token, out IntPtr path);
 
         private void OnLicenceKey(object sender, KeyPressEventArgs eventArgs)
         {
@@ -809,6 +884,10 @@ namespace UsbReadOnlyGuard
             }
             if (startupFinished && refresh.TryTakeDueRefresh(now, !interaction.CanStart))
             {
+                // The licence is re-checked as at start, so protected mutations are refused from the
+                // deadline on and the trusted time is saved during the run.
+                licence = services.Licence.Check();
+                ApplyLicence();
                 await RefreshAsync();
             }
         }

@@ -145,8 +145,9 @@ namespace UsbReadOnlyGuard.Tests
     {
         internal ApplicationReleaseManifest Manifest;
         internal int Downloads;
+        internal string Destination;
         public ApplicationReleaseManifest FetchLatest() { return Manifest; }
-        public void Download(ApplicationReleaseManifest manifest, string destinationPath) { Downloads++; }
+        public void Download(ApplicationReleaseManifest manifest, string destinationPath) { Downloads++; Destination = destinationPath; }
     }
 
     internal sealed class TestApprovalCoordinator : IDeviceApprovalCoordinator

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -51,7 +52,7 @@ namespace UsbReadOnlyGuard.Tests
             SvcCore coordinator = new SvcCore();
             LicenseSnapshot expired = new LicenseSnapshot(LicenseAccess.Expired, LicenseGrant.Base, LicensePolicy.BaseDeadlineUtc);
             bool clicked = false;
-            RunWindow(Services(coordinator, progress => new PauseResult()), expired, form =>
+            RunWindow(Services(coordinator, progress => new PauseResult(), new TestClock(LicensePolicy.BaseDeadlineUtc)), expired, form =>
             {
                 Button action = ActionButton(form);
                 if (!clicked && action.Enabled && action.Text == "开启只读保护")
@@ -63,6 +64,52 @@ namespace UsbReadOnlyGuard.Tests
                 if (!clicked) return false;
                 Assert.Empty(Switches(coordinator));
                 Assert.True(ContainsText(form, LicenseTextPresenter.Maintenance().Message));
+                return true;
+            });
+        }
+
+        [Fact]
+        public void FoundUpdateIsDownloadedIntoTheChosenFolderAndItsPathShown()
+        {
+            TestReleaseClient releases = new TestReleaseClient { Manifest = ApplicationUpdateServiceTests.Manifest() };
+            string folder = Path.GetTempPath().TrimEnd(Path.DirectorySeparatorChar);
+            int asked = 0;
+            bool clicked = false;
+            RunWindow(Services(new SvcCore(), progress => new PauseResult(), releases: releases), Valid(), form =>
+            {
+                if (!clicked)
+                {
+                    form.ChooseUpdateFolder = manifest => { asked++; return folder; };
+                    form.MainMenuStrip.Items.Cast<ToolStripItem>().Single(item => item.Text == "检查更新").PerformClick();
+                    clicked = true;
+                }
+                if (releases.Destination == null || !ContainsText(form, "新版本已下载到：" + releases.Destination)) return false;
+                Assert.Equal(folder, Path.GetDirectoryName(releases.Destination));
+                Assert.Equal(1, asked);
+                return true;
+            });
+        }
+
+        [Fact]
+        public void LicenceDeadlinePassedDuringARunRefusesEnableAfterwards()
+        {
+            SvcCore coordinator = new SvcCore();
+            TestClock clock = new TestClock(Now);
+            MainWindowServices services = Services(coordinator, progress => new PauseResult(), clock);
+            RunWindow(services, Valid(), form =>
+            {
+                Button action = ActionButton(form);
+                if (!action.Enabled || action.Text != "开启只读保护") return false;
+                if (clock.UtcNow == Now)
+                {
+                    clock.UtcNow = LicensePolicy.BaseDeadlineUtc;
+                    ((TestDeviceChanges)services.DeviceChanges).Raise();
+                    return false;
+                }
+                if (!ContainsText(form, LicenseTextPresenter.Maintenance().Message)) return false;
+                action.PerformClick();
+                Assert.Empty(Switches(coordinator));
+                Assert.True(ContainsText(form, "当前授权不允许开启或更改保护"));
                 return true;
             });
         }
@@ -79,7 +126,9 @@ namespace UsbReadOnlyGuard.Tests
 
         private static MainWindowServices Services(
             SvcCore coordinator,
-            Func<Action<PauseProgress>, PauseResult> pause)
+            Func<Action<PauseProgress>, PauseResult> pause,
+            TestClock clock = null,
+            TestReleaseClient releases = null)
         {
             Func<Action<PauseProgress>, FullRestoreResult> fullRestore = progress => { throw new NotSupportedException(); };
             DevicePolicyManagementController policies = new DevicePolicyManagementController(coordinator);
@@ -94,8 +143,8 @@ namespace UsbReadOnlyGuard.Tests
                 new DeviceApprovalUiController(new CoreApprovals(), policies, new TestApprovalCoordinator()),
                 new ServiceManagementController(new AbsentService()),
                 () => { throw new NotSupportedException(); },
-                new ApplicationUpdateService(new TestReleaseClient(), "0.9.29.0"),
-                new LicenseController(new TestLicenceStore(), new TestClock(Now)),
+                new ApplicationUpdateService(releases ?? new TestReleaseClient(), "0.9.29.0"),
+                new LicenseController(new TestLicenceStore(), clock ?? new TestClock(Now)),
                 new TestDeviceChanges(),
                 false);
         }

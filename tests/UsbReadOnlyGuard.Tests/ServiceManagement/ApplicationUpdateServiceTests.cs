@@ -7,7 +7,7 @@ namespace UsbReadOnlyGuard.Tests
 {
     public sealed class ApplicationUpdateServiceTests
     {
-        private static ApplicationReleaseManifest Manifest(string fileVersion = "0.9.30.0")
+        internal static ApplicationReleaseManifest Manifest(string fileVersion = "0.9.30.0")
         {
             return new ApplicationReleaseManifest
             {
