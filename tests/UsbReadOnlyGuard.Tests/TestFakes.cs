@@ -172,4 +172,18 @@ namespace UsbReadOnlyGuard.Tests
         public void Dispose() { }
         internal void Raise() { EventHandler changed = Changed; if (changed != null) changed(this, EventArgs.Empty); }
     }
+
+    // A service manager that only reports the given status.
+    internal sealed class InspectedService : IWindowsServiceManager
+    {
+        private readonly ServiceLifecycleStatus status;
+        internal InspectedService(ServiceLifecycleStatus status) { this.status = status; }
+        public ServiceLifecycleStatus Inspect() { return status; }
+        public ServiceLifecycleStatus Install(string sourceExecutable) { throw new NotSupportedException(); }
+        public ServiceLifecycleStatus Update(string sourceExecutable, long expectedConfigurationVersion) { throw new NotSupportedException(); }
+        public ServiceLifecycleStatus Uninstall(long expectedConfigurationVersion) { throw new NotSupportedException(); }
+        public void StartOwned() { throw new NotSupportedException(); }
+        public void StopOwned() { throw new NotSupportedException(); }
+        public void DeleteOwned() { throw new NotSupportedException(); }
+    }
 }

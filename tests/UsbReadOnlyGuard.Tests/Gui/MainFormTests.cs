@@ -168,7 +168,7 @@ namespace UsbReadOnlyGuard.Tests
                 new RestoreUiController(pause, fullRestore),
                 policies,
                 new DeviceApprovalUiController(new CoreApprovals(), policies, new TestApprovalCoordinator()),
-                new ServiceManagementController(new AbsentService()),
+                new ServiceManagementController(new InspectedService(new ServiceLifecycleStatus())),
                 () => { throw new NotSupportedException(); },
                 new ApplicationUpdateService(releases ?? new TestReleaseClient(), "0.9.29.0"),
                 new LicenseController(new TestLicenceStore(), clock ?? new TestClock(Now)),
@@ -255,17 +255,5 @@ namespace UsbReadOnlyGuard.Tests
             public override void Send(SendOrPostCallback callback, object state) { window.Invoke(callback, state); }
             public override SynchronizationContext CreateCopy() { return this; }
         }
-
-        private sealed class AbsentService : IWindowsServiceManager
-        {
-            public ServiceLifecycleStatus Inspect() { return new ServiceLifecycleStatus(); }
-            public ServiceLifecycleStatus Install(string sourceExecutable) { throw new NotSupportedException(); }
-            public ServiceLifecycleStatus Update(string sourceExecutable, long expectedConfigurationVersion) { throw new NotSupportedException(); }
-            public ServiceLifecycleStatus Uninstall(long expectedConfigurationVersion) { throw new NotSupportedException(); }
-            public void StartOwned() { throw new NotSupportedException(); }
-            public void StopOwned() { throw new NotSupportedException(); }
-            public void DeleteOwned() { throw new NotSupportedException(); }
-        }
-
     }
 }

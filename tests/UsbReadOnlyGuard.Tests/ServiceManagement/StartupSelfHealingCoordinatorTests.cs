@@ -182,6 +182,25 @@ namespace UsbReadOnlyGuard.Tests
             Assert.Equal(1, host.Verifications);
         }
 
+        // The part of the first start that runs without Windows folders: the verifier switches a stored Off on.
+        [Fact]
+        public void StartupVerificationTurnsAStoredOffOnBeforeItChecksProtection()
+        {
+            CoreRig rig = new CoreRig();
+            rig.Disks.Plug(1, "AA11");
+            ServiceLifecycleStatus running = new ServiceLifecycleStatus
+            {
+                Installed = true, Owned = true, Running = true, AutomaticStart = true, InstalledVersion = "0.9.29.0"
+            };
+
+            StartupProtectionVerification verification =
+                new WindowsStartupProtectionVerifier(new InspectedService(running), rig.Coordinator).VerifyProtection();
+
+            Assert.True(verification.AllChecksPassed);
+            Assert.Equal(ProtectionMode.AllReadOnly, rig.Coordinator.Inspect().Mode);
+            Assert.True(rig.Disks.ReadOnly(1));
+        }
+
         [WindowsFoldersFact]
         public void FirstStartInstallsTheServiceAndTurnsReadOnlyProtectionOn()
         {
