@@ -6,7 +6,8 @@ namespace UsbReadOnlyGuard
 {
     // Maps a Security event's object path (\Device\HarddiskVolumeN\... or X:\...) to the USB device that held the
     // volume: the newest trusted device snapshot taken at or before the event is searched through its drive roots.
-    // The source takes snapshots only when an event is resolved, so with none at or before it the earliest one after it is used.
+    // The source takes snapshots only when an event is resolved, so when none at or before it holds the event's volume
+    // (none taken yet, or one taken before a new stick arrived) the earliest one after it is tried.
     internal sealed class UsbAuditDeviceResolver : IUsbAuditDeviceResolver
     {
         internal const int MaximumSnapshots = 64;
@@ -40,10 +41,10 @@ namespace UsbReadOnlyGuard
                 return UsbAuditDeviceResolution.Unconfirmed(
                     "USB-AUDIT-DEVICE-TIME-INVALID", "审核事件时间无效，无法匹配设备快照。");
             }
-            UsbAuditDeviceMappingSnapshot snapshot;
+            UsbAuditDeviceMappingSnapshot[] candidates;
             try
             {
-                snapshot = SelectSnapshot(snapshots.ReadHistory(MaximumSnapshots), eventUtc);
+                candidates = SelectSnapshots(snapshots.ReadHistory(MaximumSnapshots), eventUtc);
             }
             catch (Exception exception)
             {
@@ -51,17 +52,21 @@ namespace UsbReadOnlyGuard
                 return UsbAuditDeviceResolution.Unconfirmed(
                     "USB-AUDIT-DEVICE-SNAPSHOT-UNAVAILABLE", "无法读取 USB 设备快照，事件未归属到设备。");
             }
-            if (snapshot == null)
+            if (candidates[0] == null && candidates[1] == null)
             {
                 return UsbAuditDeviceResolution.Unconfirmed(
                     "USB-AUDIT-DEVICE-SNAPSHOT-MISSING", "没有可信的 USB 设备快照。");
             }
-            foreach (UsbAuditDeviceMapping mapping in snapshot.Mappings)
+            foreach (UsbAuditDeviceMappingSnapshot snapshot in candidates)
             {
-                if (mapping.BusType != UsbAuditDeviceBusType.Usb) continue;
-                if (IsUnder(objectPath, mapping.DriveRoot.Substring(0, 2)) || IsUnderDevicePath(objectPath, mapping.DriveRoot))
+                if (snapshot == null) continue;
+                foreach (UsbAuditDeviceMapping mapping in snapshot.Mappings)
                 {
-                    return UsbAuditDeviceResolution.Confirmed(mapping, snapshot.CapturedUtc, mapping.DisplayName);
+                    if (mapping.BusType != UsbAuditDeviceBusType.Usb) continue;
+                    if (IsUnder(objectPath, mapping.DriveRoot.Substring(0, 2)) || IsUnderDevicePath(objectPath, mapping.DriveRoot))
+                    {
+                        return UsbAuditDeviceResolution.Confirmed(mapping, snapshot.CapturedUtc, mapping.DisplayName);
+                    }
                 }
             }
             return UsbAuditDeviceResolution.Unconfirmed(
@@ -76,7 +81,8 @@ namespace UsbReadOnlyGuard
                 exception is ThreadAbortException;
         }
 
-        private static UsbAuditDeviceMappingSnapshot SelectSnapshot(
+        // The newest trusted snapshot at or before the event, then the earliest after it; either may be null.
+        private static UsbAuditDeviceMappingSnapshot[] SelectSnapshots(
             IList<UsbAuditDeviceMappingSnapshot> history,
             DateTime eventUtc)
         {
@@ -94,7 +100,7 @@ namespace UsbReadOnlyGuard
                 }
                 else if (newest == null || candidate.CapturedUtc > newest.CapturedUtc) newest = candidate;
             }
-            return newest ?? earliestAfter;
+            return new[] { newest, earliestAfter };
         }
 
         private bool IsUnderDevicePath(string objectPath, string driveRoot)

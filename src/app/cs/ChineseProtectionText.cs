@@ -224,22 +224,22 @@ internal static class ChineseProtectionText {
         return "无法安全保存保护状态记录。";
       case "USB-JOURNAL-UNEXPECTED":
         return "检测到与当前模式不一致的保护状态记录。";
-      case "TALRANO-JOURNAL-TAKEOVER-OBSERVE":
+      case "XZKS-JOURNAL-TAKEOVER-OBSERVE":
         return "无法读取当前写保护策略或 USB 磁盘状态，未执行接管恢复。";
-      case "TALRANO-JOURNAL-TAKEOVER-POLICY":
+      case "XZKS-JOURNAL-TAKEOVER-POLICY":
         return "写保护策略值类型异常，已停止接管并保留现状。";
-      case "TALRANO-JOURNAL-TAKEOVER-IDENTITY":
+      case "XZKS-JOURNAL-TAKEOVER-IDENTITY":
         return "存在身份无法唯一确认的 USB 磁盘，已停止接管，未修改磁盘。";
-      case "TALRANO-JOURNAL-TAKEOVER-DISK":
+      case "XZKS-JOURNAL-TAKEOVER-DISK":
         return "无法读取 USB 磁盘当前只读属性，已停止接管。";
-      case "TALRANO-JOURNAL-TAKEOVER-SAVE":
-      case "TALRANO-JOURNAL-TAKEOVER-PREPARE":
-      case "TALRANO-JOURNAL-TAKEOVER-CHECKPOINT":
+      case "XZKS-JOURNAL-TAKEOVER-SAVE":
+      case "XZKS-JOURNAL-TAKEOVER-PREPARE":
+      case "XZKS-JOURNAL-TAKEOVER-CHECKPOINT":
         return "无法建立并保存新的安全恢复记录，原记录和系统设置已保留。";
-      case "TALRANO-JOURNAL-TAKEOVER-RESTORE":
-      case "TALRANO-JOURNAL-TAKEOVER-INCOMPLETE":
+      case "XZKS-JOURNAL-TAKEOVER-RESTORE":
+      case "XZKS-JOURNAL-TAKEOVER-INCOMPLETE":
         return "已替换损坏记录，但 USB 保护状态尚未完成同步，请查看完整原因。";
-      case "TALRANO-JOURNAL-TAKEOVER-DELETE":
+      case "XZKS-JOURNAL-TAKEOVER-DELETE":
         return "USB 已恢复可写，但接管恢复记录未能清理。";
       case "USB-MODE-INVALID":
         return "请求的 USB 保护模式无效。";

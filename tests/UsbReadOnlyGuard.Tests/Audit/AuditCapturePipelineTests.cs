@@ -20,7 +20,7 @@ namespace UsbReadOnlyGuard.Tests
         {
             public bool TryGetDevicePath(string driveRoot, out string devicePath)
             {
-                devicePath = driveRoot == "E:\\" ? @"\Device\HarddiskVolume7" : null;
+                devicePath = driveRoot == "E:\\" ? @"\Device\HarddiskVolume7" : driveRoot == "F:\\" ? @"\Device\HarddiskVolume8" : null;
                 return devicePath != null;
             }
         }
@@ -112,6 +112,39 @@ namespace UsbReadOnlyGuard.Tests
             }
         }
 
+        // Stick A was written seconds ago, so the newest snapshot before stick B's first event holds only A; the snapshot
+        // taken while that event is resolved holds B.
+        [Fact]
+        public void FirstEventOfANewlyInsertedStickIsConfirmedAndStored()
+        {
+            using (AuditStoreTestRoot root = new AuditStoreTestRoot())
+            {
+                CoreDisks disks = new CoreDisks();
+                disks.Plug(1, "SN-0001");
+                UsbDiskInventory inventory = new UsbDiskInventory(disks, disks, disks);
+                TestClock clock = new TestClock(new DateTime(2026, 5, 20, 12, 0, 0, DateTimeKind.Utc));
+                AuditCaptureWatcherFactory watchers;
+                AuditCaptureBookmarkStore bookmarks;
+                ProductionWindowsAuditCaptureSession session = StartSession(root,
+                    new CurrentUsbAuditDeviceSnapshotSource(inventory, disks, clock), out watchers, out bookmarks);
+                watchers.Last.Deliver(AuditCaptureXml.Event4663(1001, "2026-05-20T12:00:00.0000000Z",
+                    @"\Device\HarddiskVolume7\a.txt", "0x2"), AuditCaptureXml.Bookmark(1001));
+                disks.Unplug(1);
+                disks.Plug(2, "SN-0002");
+                string stickB = DeviceAuthorizationKey.Build(inventory.GetUsbDisks().Single());
+                clock.UtcNow = new DateTime(2026, 5, 20, 12, 0, 5, 200, DateTimeKind.Utc);
+                watchers.Last.Deliver(AuditCaptureXml.Event4663(1002, "2026-05-20T12:00:05.0000000Z",
+                    @"\Device\HarddiskVolume8\b.txt", "0x2"), AuditCaptureXml.Bookmark(1002));
+                AuditLifecycleStopEvidence evidence = session.StopAndFinalize();
+                session.Dispose();
+
+                Assert.True(evidence.QueueDrained && evidence.BookmarkSaved, evidence.Diagnostic);
+                IList<UsbAuditEvent> events = root.OpenQueryService().Query(new AuditQuery()).Events;
+                Assert.Equal(new[] { @"\Device\HarddiskVolume8\b.txt", @"\Device\HarddiskVolume7\a.txt" }, events.Select(item => item.ObjectPath));
+                Assert.Equal(stickB, events[0].DeviceId);
+            }
+        }
+
         [Fact]
         public void ResolverUsesTheNewestTrustedSnapshotTakenAtOrBeforeTheEvent()
         {
@@ -119,7 +152,6 @@ namespace UsbReadOnlyGuard.Tests
             DateTime eventUtc = new DateTime(2026, 5, 20, 12, 0, 0, DateTimeKind.Utc);
             UsbAuditDeviceMapping onE = new UsbAuditDeviceMapping("E:\\", @"\\?\Volume{6f0e4c1a-2b3d-4e5f-8a9b-0c1d2e3f4a5b}\",
                 @"\\.\PhysicalDrive3", DeviceKey, "USB 存储设备", UsbAuditDeviceBusType.Usb, null);
-            snapshots.History.Add(new UsbAuditDeviceMappingSnapshot(eventUtc.AddSeconds(1), true, new[] { onE }));
             snapshots.History.Add(new UsbAuditDeviceMappingSnapshot(eventUtc.AddSeconds(-1), false, new[] { onE }));
             snapshots.History.Add(new UsbAuditDeviceMappingSnapshot(eventUtc.AddSeconds(-2), true, new UsbAuditDeviceMapping[0]));
             UsbAuditDeviceResolver resolver = new UsbAuditDeviceResolver(snapshots, new DevicePaths());
@@ -128,6 +160,9 @@ namespace UsbReadOnlyGuard.Tests
 
             snapshots.History.Add(new UsbAuditDeviceMappingSnapshot(eventUtc.AddSeconds(-3), true, new[] { onE }));
             Assert.False(resolver.Resolve(@"\Device\HarddiskVolume7\a.txt", eventUtc).ConfirmedUsbStorage);
+
+            snapshots.History.Add(new UsbAuditDeviceMappingSnapshot(eventUtc.AddSeconds(1), true, new[] { onE }));
+            Assert.Equal(eventUtc.AddSeconds(1), resolver.Resolve(@"\Device\HarddiskVolume7\a.txt", eventUtc).MappingCapturedUtc);
 
             snapshots.History.Add(new UsbAuditDeviceMappingSnapshot(eventUtc, true, new[] { onE }));
             UsbAuditDeviceResolution confirmed = resolver.Resolve(@"\Device\HarddiskVolume7\a.txt", eventUtc);
