@@ -1,8 +1,8 @@
 namespace UsbReadOnlyGuard
 {
-    // The NT device path (\Device\HarddiskVolumeN) a drive root currently names.
+    // The NT device path (\Device\HarddiskVolumeN) of a volume (\\?\Volume{...}\) while it is present.
     internal interface IUsbAuditVolumeDevicePathSource
     {
-        bool TryGetDevicePath(string driveRoot, out string devicePath);
+        bool TryGetDevicePath(string volumeGuid, out string devicePath);
     }
 }

@@ -5,7 +5,8 @@ using System.Threading;
 namespace UsbReadOnlyGuard
 {
     // Maps a Security event's object path (\Device\HarddiskVolumeN\... or X:\...) to the USB device that held the
-    // volume: the newest trusted device snapshot taken at or before the event is searched through its drive roots.
+    // volume: the newest trusted device snapshot taken at or before the event is searched through its drive roots, and
+    // \Device\ paths through the device path of each mapping's own volume, never the one its letter names now.
     // The source takes snapshots only when an event is resolved, so when none at or before it holds the event's volume
     // (none taken yet, or one taken before a new stick arrived) the earliest one after it is tried.
     internal sealed class UsbAuditDeviceResolver : IUsbAuditDeviceResolver
@@ -63,7 +64,7 @@ namespace UsbReadOnlyGuard
                 foreach (UsbAuditDeviceMapping mapping in snapshot.Mappings)
                 {
                     if (mapping.BusType != UsbAuditDeviceBusType.Usb) continue;
-                    if (IsUnder(objectPath, mapping.DriveRoot.Substring(0, 2)) || IsUnderDevicePath(objectPath, mapping.DriveRoot))
+                    if (IsUnder(objectPath, mapping.DriveRoot.Substring(0, 2)) || IsUnderDevicePath(objectPath, mapping.VolumeGuid))
                     {
                         return UsbAuditDeviceResolution.Confirmed(mapping, snapshot.CapturedUtc, mapping.DisplayName);
                     }
@@ -103,13 +104,13 @@ namespace UsbReadOnlyGuard
             return new[] { newest, earliestAfter };
         }
 
-        private bool IsUnderDevicePath(string objectPath, string driveRoot)
+        private bool IsUnderDevicePath(string objectPath, string volumeGuid)
         {
             if (!objectPath.StartsWith(@"\Device\", StringComparison.OrdinalIgnoreCase)) return false;
             string devicePath;
             try
             {
-                if (!devicePaths.TryGetDevicePath(driveRoot, out devicePath) || string.IsNullOrEmpty(devicePath))
+                if (!devicePaths.TryGetDevicePath(volumeGuid, out devicePath) || string.IsNullOrEmpty(devicePath))
                 {
                     return false;
                 }

@@ -3,18 +3,18 @@ using System.Runtime.InteropServices;
 
 namespace UsbReadOnlyGuard
 {
-    // kernel32 QueryDosDevice("E:") -> "\Device\HarddiskVolumeN".
+    // kernel32 QueryDosDevice("Volume{...}") -> "\Device\HarddiskVolumeN".
     internal sealed class WindowsUsbAuditVolumeDevicePathSource : IUsbAuditVolumeDevicePathSource
     {
         private const int MaximumTargetCharacters = 1024;
 
-        public bool TryGetDevicePath(string driveRoot, out string devicePath)
+        public bool TryGetDevicePath(string volumeGuid, out string devicePath)
         {
             devicePath = null;
-            string root;
-            if (!UsbAuditDeviceMapping.TryCanonicalizeDriveRoot(driveRoot, out root)) return false;
+            string volume;
+            if (!VolumeIdentity.TryCanonicalize(volumeGuid, out volume)) return false;
             char[] buffer = new char[MaximumTargetCharacters];
-            int length = QueryDosDevice(root.Substring(0, 2), buffer, buffer.Length);
+            int length = QueryDosDevice(volume.Substring(4, volume.Length - 5), buffer, buffer.Length);
             if (length <= 0) return false;
             // The result is a list of NUL-terminated names; the first is the current target.
             int end = Array.IndexOf(buffer, '\0', 0, Math.Min(length, buffer.Length));

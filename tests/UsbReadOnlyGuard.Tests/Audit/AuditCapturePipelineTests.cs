@@ -18,9 +18,10 @@ namespace UsbReadOnlyGuard.Tests
 
         private sealed class DevicePaths : IUsbAuditVolumeDevicePathSource
         {
-            public bool TryGetDevicePath(string driveRoot, out string devicePath)
+            public bool TryGetDevicePath(string volumeGuid, out string devicePath)
             {
-                devicePath = driveRoot == "E:\\" ? @"\Device\HarddiskVolume7" : driveRoot == "F:\\" ? @"\Device\HarddiskVolume8" : null;
+                devicePath = volumeGuid.EndsWith("0001}\\") || volumeGuid.Contains("6f0e4c1a") ? @"\Device\HarddiskVolume7"
+                    : volumeGuid.EndsWith("0002}\\") ? @"\Device\HarddiskVolume8" : null;
                 return devicePath != null;
             }
         }
@@ -112,8 +113,8 @@ namespace UsbReadOnlyGuard.Tests
             }
         }
 
-        // Stick A was written seconds ago, so the newest snapshot before stick B's first event holds only A; the snapshot
-        // taken while that event is resolved holds B.
+        // Stick A was written seconds ago, so the newest snapshot before stick B's first event maps B's letter E: to A; the
+        // snapshot taken while that event is resolved holds B.
         [Fact]
         public void FirstEventOfANewlyInsertedStickIsConfirmedAndStored()
         {
@@ -130,7 +131,7 @@ namespace UsbReadOnlyGuard.Tests
                 watchers.Last.Deliver(AuditCaptureXml.Event4663(1001, "2026-05-20T12:00:00.0000000Z",
                     @"\Device\HarddiskVolume7\a.txt", "0x2"), AuditCaptureXml.Bookmark(1001));
                 disks.Unplug(1);
-                disks.Plug(2, "SN-0002");
+                disks.Plug(2, "SN-0002", "E");
                 string stickB = DeviceAuthorizationKey.Build(inventory.GetUsbDisks().Single());
                 clock.UtcNow = new DateTime(2026, 5, 20, 12, 0, 5, 200, DateTimeKind.Utc);
                 watchers.Last.Deliver(AuditCaptureXml.Event4663(1002, "2026-05-20T12:00:05.0000000Z",

@@ -14,12 +14,14 @@ namespace UsbReadOnlyGuard.Tests
         private const string SystemVolume = @"\\?\Volume{00000000-0000-0000-0000-0000000000c0}\";
         private readonly SortedDictionary<int, DiskRecord> usb = new SortedDictionary<int, DiskRecord>();
         private readonly Dictionary<int, bool> readOnly = new Dictionary<int, bool>();
+        private readonly Dictionary<int, string> letters = new Dictionary<int, string>();
 
         internal int Writes { get; private set; }
         internal bool FailWrites { get; set; }
 
-        internal void Plug(int number, string serial)
+        internal void Plug(int number, string serial, string letter = null)
         {
+            letters[number] = letter ?? ((char)('D' + number)).ToString();
             usb[number] = new DiskRecord
             {
                 Number = number, NumberKnown = true, BusType = 7, BusTypeKnown = true, InterfaceType = "USB",
@@ -111,7 +113,7 @@ namespace UsbReadOnlyGuard.Tests
             return number;
         }
 
-        private static string Letter(int number) { return ((char)('D' + number)).ToString(); }
+        private string Letter(int number) { return letters[number]; }
 
         private static string Volume(int number)
         {
