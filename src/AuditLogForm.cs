@@ -140,7 +140,7 @@ namespace UsbReadOnlyGuard
                 return;
             }
             AuditQuery query;
-            try { query = BuildQuery(true); } catch (Exception ex) { ShowOperationError("查询条件无效", ex); return; }
+            try { query = BuildQuery(true); } catch (Exception ex) { if (userRequested) { ShowOperationError("查询条件无效", ex); } else { statusLabel.ForeColor = UiTheme.Error; statusLabel.Text = AuditLogText.FullError("查询条件无效", ex); } return; }
             queryRunning = true; lastQueryStartedUtc = DateTime.UtcNow; int sequence = ++querySequence; SetControlsEnabled(false); statusLabel.Text = "正在后台读取日志…";
             ThreadPool.QueueUserWorkItem(delegate {
                 AuditQueryPage result = null; Exception failure = null;
@@ -180,16 +180,19 @@ namespace UsbReadOnlyGuard
 
         private void ApplyPage(AuditQueryPage page)
         {
+            UsbAuditEvent selected = grid.SelectedRows.Count > 0 ? grid.SelectedRows[0].Tag as UsbAuditEvent : null;
+            int selectedIndex = 0;
             grid.Rows.Clear();
             foreach (UsbAuditEvent item in page.Events)
             {
                 int index = grid.Rows.Add(AuditLogText.Time(item.TimestampUtc), AuditLogText.Device(item.DeviceId), AuditLogText.Operation(item.Operation), AuditLogText.Result(item), item.ObjectPath, item.ProcessPath, item.Account, Math.Max(1, item.RepeatCount).ToString(CultureInfo.InvariantCulture));
                 grid.Rows[index].Tag = item;
+                if (selected != null && item.Id == selected.Id) { selectedIndex = index; }
             }
             hasMore = page.HasMore;
             statusLabel.ForeColor = page.GapRecordCount > 0 ? UiTheme.Warning : UiTheme.Muted;
             statusLabel.Text = string.Format(CultureInfo.CurrentCulture, "已显示 {0} 条；读取 {1} 个日志文件，索引跳过 {2} 个。{3}", page.Events.Count, page.SegmentsVisited, page.SegmentsSkippedByIndex, page.GapRecordCount > 0 ? "检测到 " + page.GapRecordCount.ToString(CultureInfo.CurrentCulture) + " 条聚合或拥堵统计。" : string.Empty);
-            if (grid.Rows.Count > 0) { grid.Rows[0].Selected = true; } else { technicalDetail.Text = "当前筛选条件下没有日志记录。"; }
+            if (grid.Rows.Count > 0) { grid.CurrentCell = grid.Rows[selectedIndex].Cells[0]; } else { technicalDetail.Text = "当前筛选条件下没有日志记录。"; }
             RenderPaging();
         }
 

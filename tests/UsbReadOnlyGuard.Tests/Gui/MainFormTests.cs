@@ -95,6 +95,34 @@ namespace UsbReadOnlyGuard.Tests
             }
         }
 
+        // The once-a-second refresh keeps the row the user chose, even when a newer event moves it down.
+        [Fact]
+        public void AuditLogRefreshKeepsTheSelectedEvent()
+        {
+            using (AuditStoreTestRoot root = new AuditStoreTestRoot())
+            using (SegmentedAuditLogStore store = root.OpenStore())
+            {
+                store.Commit(AuditStoreTestRoot.Batch(Enumerable.Range(1, 3)
+                    .Select(i => AuditStoreTestRoot.Event(root.UtcNow.AddMinutes(i - 10), "e" + i)).ToArray()));
+                bool added = false;
+                RunWindow(() => new AuditLogForm(root.OpenQueryService()), form => form.LogGrid.Rows.Count + " rows, added " + added, form =>
+                {
+                    DataGridView grid = form.LogGrid;
+                    if (!added)
+                    {
+                        if (grid.Rows.Count != 3) return false;
+                        grid.CurrentCell = grid.Rows[2].Cells[0];
+                        store.Commit(AuditStoreTestRoot.Batch(AuditStoreTestRoot.Event(root.UtcNow, "e4")));
+                        added = true;
+                        return false;
+                    }
+                    if (grid.Rows.Count != 4) return false;
+                    Assert.Equal(@"E:\e1", ((UsbAuditEvent)Assert.Single(grid.SelectedRows.Cast<DataGridViewRow>()).Tag).ObjectPath);
+                    return true;
+                });
+            }
+        }
+
         [Fact]
         public void FoundUpdateIsDownloadedIntoTheChosenFolderAndItsPathShown()
         {
