@@ -792,6 +792,12 @@ namespace UsbReadOnlyGuard
                         currentErrorCallback(slot.Error);
                     }
                 }
+                catch
+                {
+                    lock (sync)
+                        epoch.DrainQueued = false;
+                    throw;
+                }
                 finally
                 {
                     ReleaseDeliveryOwner(slot);
