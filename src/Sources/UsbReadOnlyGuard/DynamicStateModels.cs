@@ -152,9 +152,13 @@ namespace UsbReadOnlyGuard {
             get { return deviceKey; }
             set { deviceKey=value; HasDeviceKey=true; }
         }
-        [DataMember(Order=7,EmitDefaultValue=false)] internal long ExpectedConfigurationVersion {
+        internal long ExpectedConfigurationVersion {
             get { return expectedConfigurationVersion; }
             set { expectedConfigurationVersion=value; HasExpectedConfigurationVersion=true; }
+        }
+        [DataMember(Name="ExpectedConfigurationVersion",Order=7,EmitDefaultValue=false)] private long? SerializedExpectedConfigurationVersion {
+            get { return HasExpectedConfigurationVersion ? (long?)expectedConfigurationVersion : null; }
+            set { if (value.HasValue) ExpectedConfigurationVersion=value.Value; }
         }
         internal bool HasTargetMode { get; private set; }
         internal bool HasDeviceKey { get; private set; }
