@@ -9,7 +9,8 @@ namespace UsbReadOnlyGuard {
     internal sealed class ProtectionModeCoordinator : IProtectionModeCoordinator, IServiceLifecycleCommandCoordinator {
         private sealed class LifecycleExecutionContext
         {
-            private ServiceLifecycleCommandOutcome outcome;
+            private ServiceLifecycleCommandOutcome outcome =
+                ServiceLifecycleCommandOutcome.PreJournalValidationFailure;
 
             internal void MarkCommitted()
             {
@@ -24,9 +25,7 @@ namespace UsbReadOnlyGuard {
 
             internal ServiceLifecycleCommandResult Result(DevicePolicyStatus status)
             {
-                var effective = outcome == ServiceLifecycleCommandOutcome.Unknown
-                    ? ServiceLifecycleCommandOutcome.PreJournalValidationFailure
-                    : outcome;
+                var effective = outcome;
                 return new ServiceLifecycleCommandResult(status, effective);
             }
         }

@@ -1,11 +1,12 @@
 namespace UsbReadOnlyGuard
 {
-    // Unknown is the unset default; ServiceLifecycleCommandResult rejects it as None.
+    // None is the unset value that ServiceLifecycleCommandResult rejects; Unknown
+    // is a command that may have committed, so the worker keeps its drain.
     internal enum ServiceLifecycleCommandOutcome
     {
-        Unknown = 0,
-        None = Unknown,
+        None = 0,
         PreJournalValidationFailure = 1,
-        CommittedOrPostJournalFailure = 2
+        CommittedOrPostJournalFailure = 2,
+        Unknown = 3
     }
 }

@@ -151,10 +151,12 @@ namespace UsbReadOnlyGuard.Tests
         private byte[] document;
 
         internal int Saves { get; private set; }
+        internal Exception LoadFailure;
         public bool Exists { get { return document != null; } }
 
         public ProtectionTransaction Load()
         {
+            if (LoadFailure != null) throw LoadFailure;
             if (document == null) throw new FileNotFoundException("No protection journal.");
             using (MemoryStream stream = new MemoryStream(document))
                 return new JsonProtectionTransactionSerializer(inspector).Read(stream);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Xunit;
 
 namespace UsbReadOnlyGuard.Tests
@@ -40,6 +41,21 @@ namespace UsbReadOnlyGuard.Tests
 
             journal.Operation = ProtectionTransitionOperation.AddAllowedDevice;
             Assert.Equal("Protection transaction operation mode is invalid.", Error(journal));
+        }
+
+        // A journal that cannot be read may hold a committed prepare: the service must keep its drain.
+        [Fact]
+        public void UnreadableJournalMakesAPrepareOutcomeUnknownNotARejection()
+        {
+            CoreRig rig = new CoreRig();
+            ActiveJournal(rig);
+            rig.Journal.LoadFailure = new IOException("The journal cannot be read.");
+
+            ServiceLifecycleCommandResult result = ((IServiceLifecycleCommandCoordinator)rig.Coordinator)
+                .ExecuteLifecycleCommand(ServiceCommandKind.PrepareUpdate, rig.Version);
+
+            Assert.Equal(ServiceLifecycleCommandOutcome.Unknown, result.Outcome);
+            Assert.Contains(result.Status.Errors, error => error.Code == "USB-JOURNAL-LOAD");
         }
 
         [Fact]
