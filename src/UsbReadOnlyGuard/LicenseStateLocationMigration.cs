@@ -458,12 +458,18 @@ namespace UsbReadOnlyGuard {
         }
 
         private string DirectoryForPath(string path) {
-            string parent = Path.GetDirectoryName(Path.GetFullPath(path));
-            if (string.Equals(parent, this.sourceDirectory, StringComparison.OrdinalIgnoreCase)) {
+            string parent = Path.GetDirectoryName(Path.GetFullPath(path))
+                .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            if (string.Equals(
+                parent,
+                this.sourceDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                StringComparison.OrdinalIgnoreCase)) {
                 return this.sourceDirectory;
             }
             if (string.Equals(
-                parent, this.destinationDirectory, StringComparison.OrdinalIgnoreCase)) {
+                parent,
+                this.destinationDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar),
+                StringComparison.OrdinalIgnoreCase)) {
                 return this.destinationDirectory;
             }
             throw new SecurityException("The license state path escaped its trusted roots.");
