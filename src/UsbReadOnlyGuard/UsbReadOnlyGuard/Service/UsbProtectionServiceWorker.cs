@@ -645,6 +645,11 @@ namespace UsbReadOnlyGuard
             {
                 if (IsCritical(exception)) throw;
                 resumeFailure = exception;
+                lock (sync)
+                {
+                    protectionPauseBeginning = false;
+                    Monitor.PulseAll(sync);
+                }
             }
             finally
             {
