@@ -1105,10 +1105,15 @@ namespace UsbReadOnlyGuard
                                     {
                                         throw;
                                     }
+                                    return RequireRecovery(
+                                        currentUpdate,
+                                        currentOwnership);
                                 }
                                 continue;
                             }
-                            continue;
+                            return RequireRecovery(
+                                currentUpdate,
+                                currentOwnership);
                         }
                     }
                 }
