@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace UsbReadOnlyGuard {
     internal static class ProtectionTransactionValidator {
-        internal const string ServiceUpdateJournalEvidenceContract = "Load-time journal evidence only; expires before GetError returns. Task4 performs no filesystem mutation and cannot close the post-return race. MUST NOT authorize hash, copy, replace, or delete. Task9 must obtain a fresh mutation-scoped handle and identity observation immediately around each action, including exclusive CreateNew for missing stage and backup leaves.";
+        internal const string ServiceUpdateJournalEvidenceContract = "Load-time journal evidence only; expires before GetError returns. Validation performs no filesystem mutation and cannot close the post-return race. MUST NOT authorize hash, copy, replace, or delete. Each mutation must obtain a fresh mutation-scoped handle and identity observation immediately around each action, including exclusive CreateNew for missing stage and backup leaves.";
         const int MaximumVersionLength = 128;
         const string InstalledExecutableName = "数据取证USB只读保护器.exe";
         internal static string GetError(ProtectionTransaction transaction) {

@@ -39,10 +39,10 @@ namespace UsbReadOnlyGuard
                 if (string.IsNullOrWhiteSpace(reportPath))
                     throw new InvalidOperationException("The service startup diagnostic writer returned an empty report path.");
             }
-            catch (Exception exception2)
+            catch (Exception writeException)
             {
-                if (IsCritical(exception2)) throw;
-                reportWriteFailure = exception2;
+                if (IsCritical(writeException)) throw;
+                reportWriteFailure = writeException;
             }
             return new ServiceStartupFailureRecord(diagnostic, reportPath, reportWriteFailure);
         }

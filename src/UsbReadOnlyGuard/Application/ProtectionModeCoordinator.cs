@@ -25,8 +25,7 @@ namespace UsbReadOnlyGuard {
 
             internal ServiceLifecycleCommandResult Result(DevicePolicyStatus status)
             {
-                var effective = outcome;
-                return new ServiceLifecycleCommandResult(status, effective);
+                return new ServiceLifecycleCommandResult(status, outcome);
             }
         }
 
@@ -93,8 +92,8 @@ namespace UsbReadOnlyGuard {
             return WithGate("switch-mode", delegate {
                 bool configurationExists;
                 DevicePolicyConfiguration configuration = LoadConfigurationForDecision(out configurationExists);
-                DevicePolicyStatus conflict0 = RejectConflictingMutation(configuration, "switch-mode");
-                if (conflict0 != null) return conflict0;
+                DevicePolicyStatus conflict = RejectConflictingMutation(configuration, "switch-mode");
+                if (conflict != null) return conflict;
                 if (configuration.Version != expectedVersion)
                     return Stale(configuration, "switch-mode");
                 if (!IsMutableTarget(target)) {
@@ -126,8 +125,8 @@ namespace UsbReadOnlyGuard {
             return WithGate("allow-device", delegate {
                 bool configurationExists;
                 DevicePolicyConfiguration configuration = LoadConfigurationForDecision(out configurationExists);
-                DevicePolicyStatus conflict0 = RejectConflictingMutation(configuration, "allow-device");
-                if (conflict0 != null) return conflict0;
+                DevicePolicyStatus conflict = RejectConflictingMutation(configuration, "allow-device");
+                if (conflict != null) return conflict;
                 if (configuration.Version != expectedVersion)
                     return Stale(configuration, "allow-device");
                 if (!platform.IsSupportedOperatingSystem)
@@ -213,8 +212,8 @@ namespace UsbReadOnlyGuard {
             return WithGate("remove-device", delegate {
                 bool configurationExists;
                 DevicePolicyConfiguration configuration = LoadConfigurationForDecision(out configurationExists);
-                DevicePolicyStatus conflict0 = RejectConflictingMutation(configuration, "remove-device");
-                if (conflict0 != null) return conflict0;
+                DevicePolicyStatus conflict = RejectConflictingMutation(configuration, "remove-device");
+                if (conflict != null) return conflict;
                 if (configuration.Version != expectedVersion)
                     return Stale(configuration, "remove-device");
                 if (!platform.IsSupportedOperatingSystem)
@@ -273,8 +272,8 @@ namespace UsbReadOnlyGuard {
             return WithGate("recover", delegate {
                 bool configurationExists;
                 DevicePolicyConfiguration configuration = LoadConfigurationForDecision(out configurationExists);
-                DevicePolicyStatus conflict0 = RejectConflictingMutation(configuration, "recover");
-                if (conflict0 != null) return conflict0;
+                DevicePolicyStatus conflict = RejectConflictingMutation(configuration, "recover");
+                if (conflict != null) return conflict;
                 if (expectedVersion.HasValue && configuration.Version != expectedVersion.Value)
                     return Stale(configuration, "recover");
                 if (!stateStore.Exists)
