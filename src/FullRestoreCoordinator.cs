@@ -134,15 +134,15 @@ namespace UsbReadOnlyGuard
                     try { preparedHandoff.Abort(); }
                     catch (Exception exception) { AddIssue(result, "TALRANO-FULL-RESTORE-HANDOFF", "owned-files-handoff", exception); critical = true; }
                 }
-                if (preparedHandoff != null)
-                {
-                    try { preparedHandoff.Dispose(); }
-                    catch (Exception exception) { AddIssue(result, "TALRANO-FULL-RESTORE-RELEASE", "owned-files-handoff", exception); critical = true; }
-                }
                 if (launched && !critical && result.Issues.Count == 0)
                 {
                     try { preparedHandoff.MarkParentReady(); }
                     catch (Exception exception) { AddIssue(result, "TALRANO-FULL-RESTORE-HANDOFF", "owned-files-handoff", exception); critical = true; }
+                }
+                if (preparedHandoff != null)
+                {
+                    try { preparedHandoff.Dispose(); }
+                    catch (Exception exception) { AddIssue(result, "TALRANO-FULL-RESTORE-RELEASE", "owned-files-handoff", exception); critical = true; }
                 }
                 critical |= !TryRelease(result, restoreLease, "full-restore-lock");
                 critical |= !TryRelease(result, barrierLease, "full-restore-barrier");

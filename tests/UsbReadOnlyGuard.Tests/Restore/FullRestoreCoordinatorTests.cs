@@ -28,7 +28,7 @@ namespace UsbReadOnlyGuard.Tests
                 "barrier", "gate", "latch", "pause", "marker:Partial", "prepare", "audit",
                 "service:" + ProductIdentity.CurrentService.ServiceName, "service:" + ProductIdentity.LegacyService.ServiceName,
                 "delete:device-policy", "delete:transaction-state", "report:Partial", "marker:Partial", "launch",
-                "dispose", "parent-ready", "release-gate", "release-barrier"
+                "parent-ready", "dispose", "release-gate", "release-barrier"
             }, log);
             Assert.Equal(FullRestoreStage.HandoffLaunched, result.LastStage);
             Assert.Empty(result.Issues);
@@ -120,7 +120,7 @@ namespace UsbReadOnlyGuard.Tests
             }
             public void Launch() { log.Add("launch"); }
             public void Abort() { log.Add("abort"); }
-            public void MarkParentReady() { log.Add("parent-ready"); }
+            public void MarkParentReady() { if (log.Contains("dispose")) throw new ObjectDisposedException("handoff"); log.Add("parent-ready"); }
             public void Dispose() { log.Add("dispose"); }
         }
     }
